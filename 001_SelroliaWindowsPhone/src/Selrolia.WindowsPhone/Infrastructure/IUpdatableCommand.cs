@@ -1,0 +1,9 @@
+using System.Windows.Input;
+
+namespace Selrolia.WindowsPhone.Infrastructure
+{
+    public interface IUpdatableCommand : ICommand
+    {
+        void FireCanExecuteChanged();
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+using System.Windows.Input;
+
+namespace Selrolia.WindowsPhone.ViewModels
+{
+    public interface IRemoteListViewModel
+    {
+        ICommand LoadMoreCommand { get; }
+
+        ListLoadState State { get; }
+
+        Exception Exception { get; }
+
+        event EventHandler StateChanged;
+    }
+}

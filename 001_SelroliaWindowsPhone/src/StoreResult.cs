@@ -1,0 +1,6 @@
+namespace Selrolia.WindowsPhone.Model
+{
+    internal class StoreResults
+    {
+    }
+}

@@ -1,0 +1,26 @@
+using System.Windows;
+using System.Collections.Generic;
+using System.Windows.Media;
+using LinqToVisualTree;
+
+namespace LinqToVisualTree
+{
+    public class VisualTreeAdapter : ILinqTree<DependencyObject>
+    {
+        private DependencyObject _item;
+
+        public VisualTreeAdapter(DependencyObject item)
+        {
+            _item = item;
+        }
+
+        public IEnumerable<DependencyObject> Children()
+        {
+            int childrenCount = VisualTreeHelper.GetChildrenCount(_item);
+            for (int i = 0; i < childrenCount; i++)
+                yield return VisualTreeHelper.GetChild(_item, i);
+        }
+
+        public DependencyObject Parent => VisualTreeHelper.GetParent(_item);
+    }
+}

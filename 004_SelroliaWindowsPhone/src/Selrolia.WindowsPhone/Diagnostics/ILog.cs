@@ -1,0 +1,7 @@
+namespace Selrolia.WindowsPhone.Diagnostics
+{
+    public interface ILog
+    {
+        void Write(string text);
+    }
+}

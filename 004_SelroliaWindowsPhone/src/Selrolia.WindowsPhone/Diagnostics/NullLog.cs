@@ -1,0 +1,10 @@
+namespace Selrolia.WindowsPhone.Diagnostics
+{
+	public class NullLog : ILog
+	{
+		public void Write(string text)
+		{
+			
+		}
+	}
+}

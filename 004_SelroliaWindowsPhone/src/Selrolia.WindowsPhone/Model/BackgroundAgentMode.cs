@@ -1,0 +1,9 @@
+namespace Selrolia.WindowsPhone.Model
+{
+    public enum BackgroundAgentMode
+    {
+        Disabled,
+        SyncOnly,
+        Enabled
+    }
+}

@@ -1,0 +1,9 @@
+namespace Selrolia.WindowsPhone.Model
+{
+    public enum DownloadReason
+    {
+        None,
+        Subscription,
+        User
+    }
+}

@@ -1,0 +1,12 @@
+namespace Selrolia.WindowsPhone.Model
+{
+    public enum DownloadStatus
+    {
+        None,
+        Pending,
+        Started,
+        Downloaded,
+        Failed,
+        Deleted
+    }
+}

@@ -1,0 +1,10 @@
+namespace Selrolia.WindowsPhone.Model
+{
+    public enum FeedLoadExceptionReason
+    {
+        Server,
+        NotFound,
+        Format,
+        Authentication
+    }
+}

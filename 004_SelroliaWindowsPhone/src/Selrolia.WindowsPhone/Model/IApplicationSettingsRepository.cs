@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace Selrolia.WindowsPhone.Model
+{
+    public interface IApplicationSettingsRepository
+    {
+        Task<ApplicationSettings> Get();
+
+        Task Update(ApplicationSettings applicationSettings);
+    }
+}

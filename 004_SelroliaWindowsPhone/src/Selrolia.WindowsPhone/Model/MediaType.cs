@@ -1,0 +1,8 @@
+namespace Selrolia.WindowsPhone.Model
+{
+    public enum MediaType
+    {
+        Audio,
+        Video
+    }
+}

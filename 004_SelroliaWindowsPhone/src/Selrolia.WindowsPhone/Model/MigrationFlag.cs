@@ -1,0 +1,7 @@
+namespace Selrolia.WindowsPhone.Model
+{
+    public enum MigrationFlag
+    {
+        TileImages = 1,
+    }
+}

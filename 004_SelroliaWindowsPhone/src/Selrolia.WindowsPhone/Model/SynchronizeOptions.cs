@@ -1,0 +1,12 @@
+using System;
+
+namespace Selrolia.WindowsPhone.Model
+{
+    [Flags]
+    public enum SynchronizeOptions
+    {
+        None = 0,
+        AlbumArt = 1,
+        IgnoreCache = 2
+    }
+}

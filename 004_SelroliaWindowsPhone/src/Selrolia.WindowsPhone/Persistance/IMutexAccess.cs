@@ -1,0 +1,9 @@
+using System;
+
+namespace Selrolia.WindowsPhone.Persistance
+{
+    public interface IMutexAccess
+    {
+        IDisposable Get();
+    }
+}
