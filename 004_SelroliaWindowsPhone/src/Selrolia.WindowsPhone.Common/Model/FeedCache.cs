@@ -405,6 +405,7 @@ namespace Selrolia.WindowsPhone.Model
       cachedFeed.Description = serverFeed.Description;
       cachedFeed.Source = serverFeed.Source;
       cachedFeed.LastModified = serverFeed.LastModified;
+      cachedFeed.ETag = serverFeed.ETag;
       cachedFeed.CacheExpires = serverFeed.CacheExpires;
       cachedFeed.MediaType = serverFeed.MediaType;
     }

@@ -24,7 +24,7 @@ namespace Selrolia.WindowsPhone.Extensions
 			return ParseQueryString(queryString);
 		}
 
-		public static IDictionary<string, string> ParseQueryString(string query)
+		public static IDictionary<string, string> ParseQueryString(this string query)
 		{
 			var pairStrings = query.Split('&');
 			return pairStrings.Select(pairString => pairString.Split(new[] {'='}))

@@ -4,6 +4,8 @@ namespace Selrolia.WindowsPhone.Model
     {
         None,
         Subscription,
-        User
+        User,
+        PinnedToOffline = User,
+        OnDemand = User
     }
 }

@@ -7,6 +7,12 @@ namespace Selrolia.WindowsPhone.Model
         Started,
         Downloaded,
         Failed,
-        Deleted
+        Deleted,
+        Queued = Pending,
+        Active = Started,
+        Downloading = Started,
+        Complete = Downloaded,
+        Completed = Downloaded,
+        Cancelled = Deleted
     }
 }

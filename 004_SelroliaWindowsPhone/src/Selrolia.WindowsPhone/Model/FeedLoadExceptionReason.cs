@@ -5,6 +5,10 @@ namespace Selrolia.WindowsPhone.Model
         Server,
         NotFound,
         Format,
-        Authentication
+        Authentication,
+        UnavailableHost,
+        AuthenticationRequired = Authentication,
+        UnsupportedFormat = Format,
+        DownloadError = NotFound
     }
 }

@@ -3,6 +3,7 @@ namespace Selrolia.WindowsPhone.Model
     public enum MediaType
     {
         Audio,
-        Video
+        Video,
+        AudioPodcast = Audio
     }
 }

@@ -7,6 +7,8 @@ namespace Selrolia.WindowsPhone.Model
     {
         None = 0,
         AlbumArt = 1,
-        IgnoreCache = 2
+        IgnoreCache = 2,
+        SkipPendingSynchronization = 4,
+        Remote = IgnoreCache
     }
 }

@@ -5,6 +5,8 @@ namespace Selrolia.WindowsPhone.Model
         None = 0,
         AllowCellular = 1,
         AllowBattery = 2,
-        AllowCellularAndBattery = 3
+        AllowCellularAndBattery = 3,
+        AllowCarrierNetwork = AllowCellular,
+        AllowRoaming = AllowBattery
     }
 }

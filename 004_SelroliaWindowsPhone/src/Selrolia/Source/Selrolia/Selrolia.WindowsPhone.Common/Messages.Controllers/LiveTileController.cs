@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Resources;
 using Selrolia.WindowsPhone.Messages;
 using Microsoft.Phone.Shell;

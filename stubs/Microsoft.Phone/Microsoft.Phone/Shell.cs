@@ -1,0 +1,78 @@
+// Stand-in for the phone's Start screen tiles (Microsoft.Phone.Shell): the active
+// tiles, starting with the app's primary tile, created, updated and deleted in memory.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Microsoft.Phone.Shell
+{
+    public abstract class ShellTileData
+    {
+        public string Title { get; set; }
+    }
+
+    public class StandardTileData : ShellTileData
+    {
+        public int? Count { get; set; }
+        public Uri BackgroundImage { get; set; }
+        public Uri BackBackgroundImage { get; set; }
+        public string BackTitle { get; set; }
+        public string BackContent { get; set; }
+    }
+
+    public class CycleTileData : ShellTileData
+    {
+        public int? Count { get; set; }
+        public Uri SmallBackgroundImage { get; set; }
+        public IEnumerable<Uri> CycleImages { get; set; }
+    }
+
+    public sealed class ShellTile
+    {
+        private static readonly List<ShellTile> tiles = new List<ShellTile> { new ShellTile(new Uri("/", UriKind.Relative), null) };
+
+        private ShellTile(Uri navigationUri, ShellTileData data)
+        {
+            NavigationUri = navigationUri;
+            Data = data;
+        }
+
+        public static IEnumerable<ShellTile> ActiveTiles
+        {
+            get { lock (tiles) return tiles.ToList(); }
+        }
+
+        public Uri NavigationUri { get; private set; }
+
+        /// <summary>What the tile shows now.</summary>
+        public ShellTileData Data { get; private set; }
+
+        public static void Create(Uri navigationUri, ShellTileData initialData)
+        {
+            Create(navigationUri, initialData, false);
+        }
+
+        public static void Create(Uri navigationUri, ShellTileData initialData, bool supportsWideTile)
+        {
+            lock (tiles)
+            {
+                if (tiles.Any(t => t.NavigationUri == navigationUri))
+                    throw new InvalidOperationException("Tiles can only be created once for each navigation URI.");
+                tiles.Add(new ShellTile(navigationUri, initialData));
+            }
+        }
+
+        public void Update(ShellTileData data)
+        {
+            Data = data;
+        }
+
+        public void Delete()
+        {
+            if (NavigationUri.OriginalString == "/")
+                throw new InvalidOperationException("The application tile cannot be deleted.");
+            lock (tiles)
+                tiles.Remove(this);
+        }
+    }
+}

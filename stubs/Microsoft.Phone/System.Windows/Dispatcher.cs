@@ -1,0 +1,129 @@
+// Stand-in for Silverlight's dispatcher on Windows Phone: one UI thread that runs
+// queued actions in order, with its SynchronizationContext, and DispatcherTimer.
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+
+namespace System.Windows.Threading
+{
+    public class Dispatcher
+    {
+        private readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+        private readonly Thread thread;
+
+        internal Dispatcher()
+        {
+            thread = new Thread(Run) { IsBackground = true, Name = "UI thread" };
+            thread.Start();
+        }
+
+        private void Run()
+        {
+            SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(this));
+            foreach (var action in queue.GetConsumingEnumerable())
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception ex)
+                {
+                    Application.RaiseUnhandledException(ex);
+                }
+            }
+        }
+
+        public bool CheckAccess()
+        {
+            return Thread.CurrentThread == thread;
+        }
+
+        public void BeginInvoke(Action action)
+        {
+            queue.Add(action);
+        }
+
+        public void BeginInvoke(Delegate method, params object[] args)
+        {
+            queue.Add(() => method.DynamicInvoke(args));
+        }
+    }
+
+    public class DispatcherSynchronizationContext : SynchronizationContext
+    {
+        private readonly Dispatcher dispatcher;
+
+        public DispatcherSynchronizationContext(Dispatcher dispatcher)
+        {
+            this.dispatcher = dispatcher;
+        }
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            dispatcher.BeginInvoke(() => d(state));
+        }
+
+        public override void Send(SendOrPostCallback d, object state)
+        {
+            if (dispatcher.CheckAccess())
+            {
+                d(state);
+                return;
+            }
+            using (var done = new ManualResetEventSlim())
+            {
+                Exception error = null;
+                dispatcher.BeginInvoke(() =>
+                {
+                    try { d(state); }
+                    catch (Exception ex) { error = ex; }
+                    finally { done.Set(); }
+                });
+                done.Wait();
+                if (error != null)
+                    throw error;
+            }
+        }
+
+        public override SynchronizationContext CreateCopy()
+        {
+            return this;
+        }
+    }
+
+    public class DispatcherTimer
+    {
+        private Timer timer;
+
+        public TimeSpan Interval { get; set; }
+
+        public bool IsEnabled
+        {
+            get { return timer != null; }
+        }
+
+        public event EventHandler Tick;
+
+        public void Start()
+        {
+            Stop();
+            var dispatcher = Deployment.Current.Dispatcher;
+            var period = Interval > TimeSpan.Zero ? Interval : TimeSpan.FromMilliseconds(1);
+            timer = new Timer(_ => dispatcher.BeginInvoke(() =>
+            {
+                var handler = Tick;
+                if (timer != null && handler != null)
+                    handler(this, EventArgs.Empty);
+            }), null, period, period);
+        }
+
+        public void Stop()
+        {
+            if (timer != null)
+            {
+                timer.Dispose();
+                timer = null;
+            }
+        }
+    }
+}

@@ -1,0 +1,53 @@
+using System;
+using System.IO.IsolatedStorage;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using Microsoft.Phone.Shell;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Selrolia.Tests
+{
+    /// <summary>Puts the stand-in phone in a fresh state before each test: empty storage, only the primary tile.</summary>
+    public abstract class PhoneTest : IDisposable
+    {
+        protected readonly TestServer Server = new TestServer();
+
+        protected PhoneTest()
+        {
+            IsolatedStorageFile.GetUserStoreForApplication().Remove();
+            foreach (var tile in ShellTile.ActiveTiles.Where(t => t.NavigationUri.OriginalString != "/"))
+                tile.Delete();
+        }
+
+        /// <summary>Runs the work on the UI thread, as the app does, and waits for it.</summary>
+        protected static T OnUiThread<T>(Func<Task<T>> work)
+        {
+            return Deployment.Current.Dispatcher.InvokeAsync(work).Result.GetAwaiter().GetResult();
+        }
+
+        protected static void OnUiThread(Func<Task> work)
+        {
+            Deployment.Current.Dispatcher.InvokeAsync(work).Result.GetAwaiter().GetResult();
+        }
+
+        protected static void Eventually(Func<bool> condition)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException("The condition was not met in time.");
+                Thread.Sleep(20);
+            }
+        }
+
+        public void Dispose()
+        {
+            Server.Dispose();
+        }
+    }
+}
