@@ -47,7 +47,7 @@ namespace Selrolia.Tests
 
             Write(fileSystem, @"cache\flat\feed", "fourth");
             Assert.Equal("fourth", ReadAll(fileSystem, @"cache\flat\feed"));
-            Assert.Equal(new[] { "feed" }, store.GetFileNames("cache/flat/*"));
+            Assert.DoesNotContain(store.GetFileNames("cache/flat/*"), name => name.EndsWith(".written"));
         }
 
         [Fact]

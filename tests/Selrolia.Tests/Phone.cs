@@ -18,9 +18,21 @@ namespace Selrolia.Tests
 
         protected PhoneTest()
         {
-            IsolatedStorageFile.GetUserStoreForApplication().Remove();
+            Clear(IsolatedStorageFile.GetUserStoreForApplication(), "");
             foreach (var tile in ShellTile.ActiveTiles.Where(t => t.NavigationUri.OriginalString != "/"))
                 tile.Delete();
+            ShellTile.ActiveTiles.Single().Update(null);
+        }
+
+        private static void Clear(IsolatedStorageFile store, string directory)
+        {
+            foreach (var file in store.GetFileNames(directory + "*"))
+                store.DeleteFile(directory + file);
+            foreach (var child in store.GetDirectoryNames(directory + "*"))
+            {
+                Clear(store, directory + child + "/");
+                store.DeleteDirectory(directory + child);
+            }
         }
 
         /// <summary>Runs the work on the UI thread, as the app does, and waits for it.</summary>

@@ -380,8 +380,13 @@ namespace Microsoft.Phone.BackgroundAudio
         {
             lock (lockObject)
             {
-                if (!clock.IsRunning || position + clock.Elapsed < track.Duration)
+                if (!clock.IsRunning)
                     return;
+                if (position + clock.Elapsed < track.Duration)
+                {
+                    endTimer.Change(track.Duration - position - clock.Elapsed + TimeSpan.FromMilliseconds(1), Timeout.InfiniteTimeSpan);
+                    return;
+                }
                 StopClock();
                 position = track.Duration;
             }

@@ -108,7 +108,7 @@ namespace Selrolia.WindowsPhone.BackgroundAgent
                     {
                         try
                         {
-                            await feedCache.Synchronize(subscription);
+                            await feedCache.Synchronize(subscription, SynchronizeOptions.None);
                         }
                         catch (Exception ex)
                         {

@@ -16,6 +16,8 @@ namespace Selrolia.WindowsPhone.Model
         private const string WritingSuffix = ".writing";
         private const string WrittenSuffix = ".written";
 
+        private static readonly object replaceLock = new object();
+
         private readonly IFileSystem inner;
 
         public TerminationResistantFileSystem(IFileSystem inner)
@@ -25,7 +27,8 @@ namespace Selrolia.WindowsPhone.Model
 
         public Stream OpenWrite(string relativeFilePath)
         {
-            return new ReplacingStream(this, relativeFilePath, inner.OpenWrite(relativeFilePath + WritingSuffix));
+            var writingPath = relativeFilePath + "." + Guid.NewGuid().ToString("N") + WritingSuffix;
+            return new ReplacingStream(this, relativeFilePath, writingPath, inner.OpenWrite(writingPath));
         }
 
         public async Task WriteAllBytesAsync(string relativeFilePath, Stream stream)
@@ -36,31 +39,43 @@ namespace Selrolia.WindowsPhone.Model
             }
         }
 
-        private void Replace(string path)
+        private void Replace(string path, string writingPath)
         {
-            inner.MoveFile(path + WritingSuffix, path + WrittenSuffix);
-            Recover(path);
+            lock (replaceLock)
+            {
+                if (inner.FileExists(path + WrittenSuffix))
+                    inner.DeleteFile(path + WrittenSuffix);
+                inner.MoveFile(writingPath, path + WrittenSuffix);
+                Recover(path);
+            }
         }
 
         /// <summary>Puts a completely written file in place of its target.</summary>
         private void Recover(string path)
         {
-            if (!inner.FileExists(path + WrittenSuffix))
-                return;
-            if (inner.FileExists(path))
-                inner.DeleteFile(path);
-            inner.MoveFile(path + WrittenSuffix, path);
+            lock (replaceLock)
+            {
+                if (!inner.FileExists(path + WrittenSuffix))
+                    return;
+                if (inner.FileExists(path))
+                    inner.DeleteFile(path);
+                inner.MoveFile(path + WrittenSuffix, path);
+            }
         }
 
         public Stream OpenRead(string path)
         {
-            Recover(path);
-            return inner.OpenRead(path);
+            lock (replaceLock)
+            {
+                Recover(path);
+                return inner.OpenRead(path);
+            }
         }
 
         public bool FileExists(string path)
         {
-            return inner.FileExists(path) || inner.FileExists(path + WrittenSuffix);
+            lock (replaceLock)
+                return inner.FileExists(path) || inner.FileExists(path + WrittenSuffix);
         }
 
         public IEnumerable<string> GetFiles(string path)
@@ -74,8 +89,11 @@ namespace Selrolia.WindowsPhone.Model
 
         public Stream OpenAppend(string path)
         {
-            Recover(path);
-            return inner.OpenAppend(path);
+            lock (replaceLock)
+            {
+                Recover(path);
+                return inner.OpenAppend(path);
+            }
         }
 
         public Task CreateDirectory(string path)
@@ -122,12 +140,14 @@ namespace Selrolia.WindowsPhone.Model
         {
             private readonly TerminationResistantFileSystem fileSystem;
             private readonly string path;
+            private readonly string writingPath;
             private Stream stream;
 
-            public ReplacingStream(TerminationResistantFileSystem fileSystem, string path, Stream stream)
+            public ReplacingStream(TerminationResistantFileSystem fileSystem, string path, string writingPath, Stream stream)
             {
                 this.fileSystem = fileSystem;
                 this.path = path;
+                this.writingPath = writingPath;
                 this.stream = stream;
             }
 
@@ -173,7 +193,7 @@ namespace Selrolia.WindowsPhone.Model
                 {
                     stream.Dispose();
                     stream = null;
-                    fileSystem.Replace(path);
+                    fileSystem.Replace(path, writingPath);
                 }
                 base.Dispose(disposing);
             }
