@@ -4,7 +4,7 @@ namespace Selrolia.WindowsPhone.Model
 {
     public class NamedCommand
     {
-        public NamedCommand(string text, ICommand command, object commandParameter)
+        public NamedCommand(string text, ICommand command, object commandParameter = null)
         {
             this.Text = text;
             this.Command = command;

@@ -20,7 +20,7 @@ namespace Selrolia.WindowsPhone.Model
 
             var backgroundDownloadRequest = new BackgroundTransferRequest(remoteUri, new Uri(localPath, UriKind.RelativeOrAbsolute));
             backgroundDownloadRequest.Tag = downloadData.ToString();
-            backgroundDownloadRequest.TransferPreferences = transferPreferences;
+            backgroundDownloadRequest.TransferPreferences = (Microsoft.Phone.BackgroundTransfer.TransferPreferences)transferPreferences;
 
             using (var isoStore = IsolatedStorageFile.GetUserStoreForApplication())
             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
-using Selrolia.WindowsPhone.Common;
 
 namespace Selrolia.WindowsPhone.Model
 {

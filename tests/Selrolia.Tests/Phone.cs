@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using Microsoft.Phone.Scheduler;
 using Microsoft.Phone.Shell;
 using Xunit;
 
@@ -22,6 +23,8 @@ namespace Selrolia.Tests
             foreach (var tile in ShellTile.ActiveTiles.Where(t => t.NavigationUri.OriginalString != "/"))
                 tile.Delete();
             ShellTile.ActiveTiles.Single().Update(null);
+            foreach (var action in ScheduledActionService.GetActions<ScheduledAction>())
+                ScheduledActionService.Remove(action.Name);
         }
 
         private static void Clear(IsolatedStorageFile store, string directory)

@@ -6,10 +6,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.ComponentModel;
-using System.Diagnostics;
-using System.IO;
-using System.IO.IsolatedStorage;
-using System.Net.Http;
 using System.Threading;
 using System.Windows;
 
@@ -111,50 +107,12 @@ namespace Microsoft.Phone.BackgroundAudio
         {
             try
             {
-                byte[] header;
-                if (Source.IsAbsoluteUri && (Source.Scheme == "http" || Source.Scheme == "https"))
-                {
-                    using (var client = new HttpClient())
-                    {
-                        var request = new HttpRequestMessage(HttpMethod.Get, Source);
-                        request.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(0, 4095);
-                        header = client.SendAsync(request).Result.Content.ReadAsByteArrayAsync().Result;
-                    }
-                }
-                else
-                {
-                    var path = (Source.IsAbsoluteUri ? Source.AbsolutePath : Source.OriginalString).Replace('\\', '/').TrimStart('/');
-                    using (var store = IsolatedStorageFile.GetUserStoreForApplication())
-                    using (var file = store.OpenFile(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                    {
-                        header = new byte[Math.Min(4096, file.Length)];
-                        file.Read(header, 0, header.Length);
-                    }
-                }
-                Duration = WaveDuration(header);
+                Duration = MediaClock.ReadDuration(Source);
             }
             catch (Exception)
             {
                 Duration = TimeSpan.Zero;
             }
-        }
-
-        private static TimeSpan WaveDuration(byte[] header)
-        {
-            if (header.Length < 12 || System.Text.Encoding.ASCII.GetString(header, 0, 4) != "RIFF" || System.Text.Encoding.ASCII.GetString(header, 8, 4) != "WAVE")
-                return TimeSpan.Zero;
-            int byteRate = 0;
-            for (int offset = 12; offset + 8 <= header.Length; )
-            {
-                var id = System.Text.Encoding.ASCII.GetString(header, offset, 4);
-                var size = BitConverter.ToInt32(header, offset + 4);
-                if (id == "fmt ")
-                    byteRate = BitConverter.ToInt32(header, offset + 16);
-                else if (id == "data" && byteRate > 0)
-                    return TimeSpan.FromSeconds((double)(uint)size / byteRate);
-                offset += 8 + size + (size & 1);
-            }
-            return TimeSpan.Zero;
         }
     }
 
@@ -200,16 +158,15 @@ namespace Microsoft.Phone.BackgroundAudio
         private readonly object lockObject = new object();
         private readonly BlockingCollection<Action<AudioPlayerAgent>> agentCalls = new BlockingCollection<Action<AudioPlayerAgent>>();
         private readonly AsyncLocal<bool> inAgent = new AsyncLocal<bool>();
-        private readonly Stopwatch clock = new Stopwatch();
+        private readonly MediaClock clock;
         private Thread agentThread;
         private AudioTrack track;
-        private TimeSpan position;
         private PlayState playerState = PlayState.Stopped;
-        private Timer endTimer;
 
         private BackgroundAudioPlayer()
         {
             Volume = 0.85;
+            clock = new MediaClock(() => SetState(PlayState.TrackEnded));
         }
 
         public static BackgroundAudioPlayer Instance
@@ -245,8 +202,9 @@ namespace Microsoft.Phone.BackgroundAudio
             {
                 lock (lockObject)
                 {
-                    StopClock();
-                    position = TimeSpan.Zero;
+                    clock.Stop();
+                    clock.Duration = TimeSpan.Zero;
+                    clock.Position = TimeSpan.Zero;
                     track = value;
                     Error = null;
                 }
@@ -256,29 +214,18 @@ namespace Microsoft.Phone.BackgroundAudio
                     return;
                 }
                 value.ReadDuration();
+                clock.Duration = value.Duration;
                 SetState(PlayState.TrackReady);
             }
         }
 
         public TimeSpan Position
         {
-            get
-            {
-                lock (lockObject)
-                    return Clamp(position + clock.Elapsed);
-            }
+            get { return clock.Position; }
             set
             {
-                if (RequestedByApp(UserAction.Seek, value))
-                    return;
-                lock (lockObject)
-                {
-                    var playing = clock.IsRunning;
-                    StopClock();
-                    position = Clamp(value);
-                    if (playing)
-                        StartClock();
-                }
+                if (!RequestedByApp(UserAction.Seek, value))
+                    clock.Position = value;
             }
         }
 
@@ -286,12 +233,7 @@ namespace Microsoft.Phone.BackgroundAudio
         {
             if (RequestedByApp(UserAction.Play, null) || track == null)
                 return;
-            lock (lockObject)
-            {
-                if (track.Duration > TimeSpan.Zero && position >= track.Duration)
-                    position = TimeSpan.Zero;
-                StartClock();
-            }
+            clock.Start();
             SetState(PlayState.Playing);
         }
 
@@ -299,8 +241,7 @@ namespace Microsoft.Phone.BackgroundAudio
         {
             if (RequestedByApp(UserAction.Pause, null) || track == null)
                 return;
-            lock (lockObject)
-                StopClock();
+            clock.Stop();
             SetState(PlayState.Paused);
         }
 
@@ -308,24 +249,21 @@ namespace Microsoft.Phone.BackgroundAudio
         {
             if (RequestedByApp(UserAction.Stop, null) || track == null)
                 return;
-            lock (lockObject)
-            {
-                StopClock();
-                position = TimeSpan.Zero;
-            }
+            clock.Stop();
+            clock.Position = TimeSpan.Zero;
             SetState(PlayState.Stopped);
         }
 
         public void FastForward()
         {
             if (!RequestedByApp(UserAction.FastForward, null))
-                Position = Position + SkipInterval;
+                clock.Position += SkipInterval;
         }
 
         public void Rewind()
         {
             if (!RequestedByApp(UserAction.Rewind, null))
-                Position = Position - SkipInterval;
+                clock.Position -= SkipInterval;
         }
 
         public void SkipNext()
@@ -342,55 +280,11 @@ namespace Microsoft.Phone.BackgroundAudio
         {
             lock (lockObject)
             {
-                StopClock();
+                clock.Stop();
+                clock.Position = TimeSpan.Zero;
                 track = null;
-                position = TimeSpan.Zero;
                 playerState = PlayState.Stopped;
             }
-        }
-
-        private TimeSpan Clamp(TimeSpan value)
-        {
-            if (value < TimeSpan.Zero)
-                return TimeSpan.Zero;
-            if (track != null && track.Duration > TimeSpan.Zero && value > track.Duration)
-                return track.Duration;
-            return value;
-        }
-
-        private void StartClock()
-        {
-            clock.Restart();
-            if (track.Duration > TimeSpan.Zero)
-                endTimer = new Timer(_ => OnTrackEnded(), null, track.Duration - position, Timeout.InfiniteTimeSpan);
-        }
-
-        private void StopClock()
-        {
-            position = Clamp(position + clock.Elapsed);
-            clock.Reset();
-            if (endTimer != null)
-            {
-                endTimer.Dispose();
-                endTimer = null;
-            }
-        }
-
-        private void OnTrackEnded()
-        {
-            lock (lockObject)
-            {
-                if (!clock.IsRunning)
-                    return;
-                if (position + clock.Elapsed < track.Duration)
-                {
-                    endTimer.Change(track.Duration - position - clock.Elapsed + TimeSpan.FromMilliseconds(1), Timeout.InfiniteTimeSpan);
-                    return;
-                }
-                StopClock();
-                position = track.Duration;
-            }
-            SetState(PlayState.TrackEnded);
         }
 
         private void SetState(PlayState state)

@@ -1,6 +1,8 @@
 // Stand-in for Silverlight's Application and Deployment on Windows Phone: the
 // current application, its resources (content files beside the app) and the UI dispatcher.
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Windows.Resources;
 using System.Windows.Threading;
@@ -23,6 +25,17 @@ namespace System.Windows
 
         public UIElement RootVisual { get; set; }
 
+        public ResourceDictionary Resources { get; } = new ResourceDictionary();
+
+        public IList ApplicationLifetimeObjects { get; } = new List<object>();
+
+        public SilverlightHost Host { get; } = new SilverlightHost();
+
+        public static void LoadComponent(object component, Uri resourceLocator)
+        {
+            XamlLoader.Load(component, resourceLocator);
+        }
+
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
 
         internal static void RaiseUnhandledException(Exception exception)
@@ -42,6 +55,16 @@ namespace System.Windows
                 return null;
             return new StreamResourceInfo(File.OpenRead(path), null);
         }
+    }
+
+    public class SilverlightHost
+    {
+        public Settings Settings { get; } = new Settings();
+    }
+
+    public class Settings
+    {
+        public bool EnableFrameRateCounter { get; set; }
     }
 
     public class ApplicationUnhandledExceptionEventArgs : EventArgs
@@ -70,18 +93,6 @@ namespace System.Windows
         {
             get { return dispatcher.Value; }
         }
-    }
-
-    public class DependencyObject
-    {
-        public Dispatcher Dispatcher
-        {
-            get { return Deployment.Current.Dispatcher; }
-        }
-    }
-
-    public class UIElement : DependencyObject
-    {
     }
 
     public struct Size

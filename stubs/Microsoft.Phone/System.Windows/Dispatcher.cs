@@ -30,7 +30,17 @@ namespace System.Windows.Threading
                 {
                     Application.RaiseUnhandledException(ex);
                 }
+                LastActivity = DateTime.UtcNow;
             }
+        }
+
+        /// <summary>Stand-in phone: when the UI thread last finished an action.</summary>
+        internal DateTime LastActivity { get; private set; }
+
+        /// <summary>Stand-in phone: whether actions wait to run.</summary>
+        internal bool HasPendingActions
+        {
+            get { return queue.Count > 0; }
         }
 
         public bool CheckAccess()

@@ -4,5 +4,9 @@ namespace Selrolia.WindowsPhone.Messages
     {
         RecentlyPlayed = 1,
         Newest = 2,
+        Next = Newest,
+        NextUnheard = Newest,
+        Latest = RecentlyPlayed,
+        Queue = RecentlyPlayed,
     }
 }

@@ -22,7 +22,7 @@ namespace Selrolia.WindowsPhone.Model
         public async Task<RemoteList<StoreFeed>> Search(string query, StoreEpisodeOrder order, Func<CancellationToken> cancellationTokenAccessor)
         {
             Uri uri = new Uri(query);
-            var feed = await this.feedLoader.LoadFeed(uri);
+            var feed = await this.feedLoader.LoadFeed(uri, null, 0);
             return new RemoteList<StoreFeed>(new[]
             {
                 new StoreFeed(
@@ -35,7 +35,7 @@ namespace Selrolia.WindowsPhone.Model
                     feed.ImageUri,
                     MediaType.Audio,
                     this)
-            });
+            }, null);
         }
 
         public Task<RemoteList<StoreFeed>> Search(StoreCategory category, MediaType mediaType, StoreEpisodeOrder order, Func<CancellationToken> cancellationTokenAccessor)

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Funq;
 using Newtonsoft.Json.Linq;
-using Selrolia.WindowsPhone.Common;
 
 namespace Selrolia.WindowsPhone.Model
 {

@@ -38,7 +38,7 @@ namespace Selrolia.WindowsPhone.ViewModels
             get
             {
                 TimeSpan value = default(TimeSpan);
-                player.TryGetPosition(ref value);
+                player.TryGetPosition(out value);
                 return value;
             }
             set
@@ -52,7 +52,7 @@ namespace Selrolia.WindowsPhone.ViewModels
             get
             {
                 PlayState value = default(PlayState);
-                player.TryGetPlayerState(ref value);
+                player.TryGetPlayerState(out value);
                 return value;
             }
         }

@@ -15,6 +15,7 @@ using Selrolia.WindowsPhone.Resources;
 using Selrolia.WindowsPhone.Views;
 using Microsoft.Phone.Controls;
 using DelegateCommand = Selrolia.WindowsPhone.Infrastructure.DelegateCommand;
+using PhoneCommonStrings = Selrolia.PhoneCommon.Strings;
 
 namespace Selrolia.WindowsPhone.ViewModels
 {
@@ -329,7 +330,7 @@ namespace Selrolia.WindowsPhone.ViewModels
 		{
 			if (this.Subscription == null)
 			{
-				Subscription = await subscriptionService.CreateSubscription(Feed.CreateSubscription());
+				Subscription = await subscriptionService.CreateSubscription(Feed.CreateSubscription(0));
 				
 				OnPropertyChanged("IsSubscribed");
 
@@ -501,7 +502,7 @@ namespace Selrolia.WindowsPhone.ViewModels
 
 		public IFeedDescriptor FeedDescriptor
 		{
-			get { return (IFeedDescriptor)Feed ?? Subscription ?? storeViewModel.SelectedFeed; }
+			get { return (IFeedDescriptor)Feed ?? (IFeedDescriptor)Subscription ?? storeViewModel.SelectedFeed; }
 		}
 	}
 }

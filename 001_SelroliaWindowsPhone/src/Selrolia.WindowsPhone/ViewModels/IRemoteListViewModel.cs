@@ -7,6 +7,8 @@ namespace Selrolia.WindowsPhone.ViewModels
     {
         ICommand LoadMoreCommand { get; }
 
+        void LoadMore();
+
         ListLoadState State { get; }
 
         Exception Exception { get; }

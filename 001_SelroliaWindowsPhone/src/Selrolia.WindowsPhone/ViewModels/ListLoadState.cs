@@ -8,5 +8,6 @@ namespace Selrolia.WindowsPhone.ViewModels
         Loading = 1,
         Loaded = 2,
         Error = 3,
+        Ready = None,
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Input;
 using System.Windows.Navigation;
 using BugSense;
-using Selrolia.WindowsPhone.Common.Extensions;
 using Selrolia.WindowsPhone.Extensions;
 using Selrolia.WindowsPhone.Infrastructure;
 using Selrolia.WindowsPhone.Messages;

@@ -140,13 +140,4 @@ namespace Selrolia.WindowsPhone.ViewModels
             }
         }
     }
-
-    public interface IRemoteListViewModel
-    {
-        ICommand LoadMoreCommand { get; }
-        void LoadMore();
-        ListLoadState State { get; }
-
-        event EventHandler StateChanged;
-    }
 }

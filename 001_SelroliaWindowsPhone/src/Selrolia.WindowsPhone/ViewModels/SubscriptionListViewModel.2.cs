@@ -1,8 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Windows.Input;
-using Coding4Fun.Phone.Controls.Data;
-using Selrolia.WindowsPhone.Core;
 using Selrolia.WindowsPhone.Infrastructure;
 using Selrolia.WindowsPhone.Messages;
 using Selrolia.WindowsPhone.Model;

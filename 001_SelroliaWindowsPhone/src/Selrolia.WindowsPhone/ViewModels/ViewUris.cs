@@ -16,7 +16,7 @@ namespace Selrolia.WindowsPhone.Views
             return new Uri("/Views/FeedDetails.xaml?subscriptionId=" + Uri.EscapeDataString(subscriptionId.ToString("N")), UriKind.Relative);
         }
 
-        public static Uri NowPlaying(string query)
+        public static Uri NowPlaying(string query = null)
         {
             var target = "/Views/NowPlaying.xaml";
 
@@ -28,7 +28,7 @@ namespace Selrolia.WindowsPhone.Views
             return new Uri(target, UriKind.Relative);
         }
 
-        public static Uri NowPlayingVideo(string query)
+        public static Uri NowPlayingVideo(string query = null)
         {
             var target = "/Views/NowPlayingVideo.xaml";
 

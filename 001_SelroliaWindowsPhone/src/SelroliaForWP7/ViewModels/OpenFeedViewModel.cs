@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using System.Threading;
 using System.Windows.Navigation;
 using Selrolia.WindowsPhone.Resources;
-using PhoneCommonStrings;
+using PhoneCommonStrings = Selrolia.PhoneCommon.Strings;
 
 namespace Selrolia.WindowsPhone.ViewModels
 {

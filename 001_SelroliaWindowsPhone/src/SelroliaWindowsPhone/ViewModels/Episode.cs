@@ -4,12 +4,9 @@ using System.ComponentModel;
 using System.Linq;
 using System.Text;
 using System.Windows.Input;
-using Selrolia.WindowsPhone.Collections;
 using Selrolia.WindowsPhone.Infrastructure;
-using Selrolia.WindowsPhone.Infrastructure.State;
 using Selrolia.WindowsPhone.Messages;
 using Selrolia.WindowsPhone.Model;
-using Selrolia.WindowsPhone.ObjectModel;
 using Selrolia.WindowsPhone.Resources;
 using Newtonsoft.Json;
 

@@ -768,7 +768,7 @@ namespace Selrolia.WindowsPhone.Model
       var feedTasks = subscriptions.Select(s => s.Guid).Select(this.GetFeedDetails);
       var feeds = await TaskEx.WhenAll(feedTasks);
 
-      var missingEpisodedownloads = feeds.SelectMany(feed => feed.Episodes.LinqLock()).Where(episode => episode.IsValidForDownload || episode.DownloadStatus == DownloadStatus.Failed);
+      var missingEpisodedownloads = feeds.Where(feed => feed != null).SelectMany(feed => feed.Episodes.LinqLock()).Where(episode => episode.IsValidForDownload || episode.DownloadStatus == DownloadStatus.Failed);
       
       return missingEpisodedownloads.ToList();
     }

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using Selrolia.WindowsPhone.Model;
 using Selrolia.WindowsPhone.Messages;
 using Selrolia.WindowsPhone.Resources;
+using PhoneCommonStrings = Selrolia.PhoneCommon.Strings;
 
 namespace Selrolia.WindowsPhone.ViewModels
 {

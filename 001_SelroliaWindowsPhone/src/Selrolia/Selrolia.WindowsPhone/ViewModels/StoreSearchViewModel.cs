@@ -5,7 +5,9 @@ using Selrolia.WindowsPhone.Model;
 using System.Windows.Input;
 using Selrolia.WindowsPhone.Infrastructure;
 using System.Threading;
+using System.Threading.Tasks;
 using Selrolia.WindowsPhone.Resources;
+using PhoneCommonStrings = Selrolia.PhoneCommon.Strings;
 using Selrolia.WindowsPhone.Views;
 using Funq;
 

@@ -6,7 +6,6 @@ using Selrolia.WindowsPhone.Messages;
 using Selrolia.WindowsPhone.Resources;
 using Selrolia.WindowsPhone.Views;
 using PhoneCommonStrings = Selrolia.PhoneCommon.Strings;
-using CommonStrings = Selrolia.Resources.Strings;
 using System.Windows.Navigation;
 
 namespace Selrolia.WindowsPhone.ViewModels

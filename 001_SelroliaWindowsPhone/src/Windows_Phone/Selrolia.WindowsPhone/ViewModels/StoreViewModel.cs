@@ -9,7 +9,6 @@ using Selrolia.WindowsPhone.Model;
 using Selrolia.WindowsPhone.Resources;
 using Selrolia.WindowsPhone.Views;
 using PhoneCommonStrings = Selrolia.PhoneCommon.Strings;
-using CommonStrings = Selrolia.Resources.Strings;
 using System.Windows.Navigation;
 using System.Threading;
 

@@ -93,7 +93,7 @@ namespace Selrolia.WindowsPhone.Model
 
             return audioPlayer.TryGetTrack(out track) &&
                    track != null &&
-                   audioPlayer.TryGetPlayerState(ref playState) &&
+                   audioPlayer.TryGetPlayerState(out playState) &&
                    (audioPlayer.PlayerState == PlayState.TrackEnded ||
                     audioPlayer.PlayerState == PlayState.Stopped ||
                     audioPlayer.PlayerState == PlayState.Paused);
@@ -243,7 +243,7 @@ namespace Selrolia.WindowsPhone.Model
 
             if (audioPlayer.TryGetTrack(out currentTrack) &&
                 currentTrack != null &&
-                audioPlayer.TryGetPosition(ref currentTrackPosition) &&
+                audioPlayer.TryGetPosition(out currentTrackPosition) &&
                 currentTrackPosition != TimeSpan.Zero)
             {
                 return feedCache.UpdateEpisodePosition(currentTrackData.FeedId, currentTrackData.EpisodeId,

@@ -1,0 +1,6 @@
+namespace Selrolia.WindowsPhone.Messages
+{
+    public class ApplicationObscured
+    {
+    }
+}
