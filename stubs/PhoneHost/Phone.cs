@@ -116,7 +116,8 @@ namespace PhoneHost
                 case "":
                     break;
                 case "tap":
-                    var tapParts = argument.Split(new[] { ' ' }, 2);
+                    var listItem = Regex.Match(argument, @"^(.+)\s+([\w.]+/\d+)$");
+                    var tapParts = listItem.Success ? new[] { listItem.Groups[1].Value, listItem.Groups[2].Value } : argument.Split(new[] { ' ' }, 2);
                     OnUiThread(() => Tap(tapParts[0], tapParts.Length > 1 ? tapParts[1] : null));
                     break;
                 case "set":

@@ -14,18 +14,11 @@ namespace Selrolia.Tests
 {
     public class AgentTests : PhoneTest
     {
-        private static readonly DateTimeOffset Today = new DateTimeOffset(2026, 12, 1, 9, 0, 0, TimeSpan.Zero);
         private readonly IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
 
         private Subscription Subscribe(string name, byte[] media, int episodeCount, SubscriptionCacheSummary summary = null)
         {
-            var items = Enumerable.Range(1, episodeCount)
-                .Select(i => (name + " " + i, Today.AddDays(i), Server.Uri(name + i + ".wav"), "audio/wav"))
-                .ToArray();
-            Server.Content(name, Encoding.UTF8.GetBytes(TestServer.Rss(name, items)), "application/rss+xml");
-            for (int i = 1; i <= episodeCount; i++)
-                Server.Content(name + i + ".wav", media, "audio/wav");
-            var subscription = new Subscription(Server.Uri(name)) { SynchronizedEpisodeCount = (short)episodeCount, NewestFirst = true, CacheSummary = summary };
+            var subscription = new Subscription(Server.Feed(name, episodeCount, media)) { SynchronizedEpisodeCount = (short)episodeCount, NewestFirst = true, CacheSummary = summary };
             CommonComposition.Create().Resolve<ISubscriptionService>().CreateSubscription(subscription).Wait();
             return subscription;
         }

@@ -66,3 +66,58 @@ namespace Selrolia.Tests
         }
     }
 }
+
+namespace Selrolia.Tests
+{
+    /// <summary>Runs the app on the stand-in phone as PhoneHost does; the test answers the app's questions.</summary>
+    public abstract class AppTest : PhoneTest
+    {
+        protected readonly System.Collections.Generic.Queue<string> Answers = new System.Collections.Generic.Queue<string>();
+        protected readonly System.Collections.Generic.List<string> Questions = new System.Collections.Generic.List<string>();
+        protected PhoneHost.Phone Phone;
+
+        protected AppTest()
+        {
+            PhoneUser.Answer = (question, choices) =>
+            {
+                lock (Questions)
+                {
+                    Questions.Add(question);
+                    return Answers.Count > 0 ? Answers.Dequeue() : choices.FirstOrDefault();
+                }
+            };
+        }
+
+        protected void Launch(string startUri = null)
+        {
+            Phone = PhoneHost.Phone.Launch(typeof(Selrolia.WindowsPhone.App), startUri);
+        }
+
+        /// <summary>Runs a PhoneHost command; returns the page as PhoneHost prints it.</summary>
+        protected string Do(string command)
+        {
+            Phone.Execute(command);
+            return Page;
+        }
+
+        protected string Page
+        {
+            get { return Phone.Describe().Replace("\r", ""); }
+        }
+
+        /// <summary>Waits until the page shows the text.</summary>
+        protected string Shows(string text)
+        {
+            string page = null;
+            try
+            {
+                Eventually(() => (page = Page).Contains(text));
+            }
+            catch (TimeoutException)
+            {
+                throw new TimeoutException("The page did not show \"" + text + "\":\n" + page);
+            }
+            return page;
+        }
+    }
+}

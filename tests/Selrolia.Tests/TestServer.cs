@@ -88,24 +88,41 @@ namespace Selrolia.Tests
                 {
                     return;
                 }
-                Action<HttpListenerContext> handler;
-                lock (routes)
-                    routes.TryGetValue(context.Request.Url.AbsolutePath, out handler);
-                try
-                {
-                    if (handler == null)
-                        context.Response.StatusCode = 404;
-                    else
-                        handler(context);
-                    lock (Log)
-                        Log.Add(new KeyValuePair<string, int>(context.Request.Url.AbsolutePath.TrimStart('/'), context.Response.StatusCode));
-                    context.Response.Close();
-                }
-                catch (Exception)
-                {
-                    context.Response.Abort();
-                }
+                Task.Run(() => Handle(context));
             }
+        }
+
+        private void Handle(HttpListenerContext context)
+        {
+            Action<HttpListenerContext> handler;
+            lock (routes)
+                routes.TryGetValue(context.Request.Url.AbsolutePath, out handler);
+            try
+            {
+                if (handler == null)
+                    context.Response.StatusCode = 404;
+                else
+                    handler(context);
+                lock (Log)
+                    Log.Add(new KeyValuePair<string, int>(context.Request.Url.AbsolutePath.TrimStart('/'), context.Response.StatusCode));
+                context.Response.Close();
+            }
+            catch (Exception)
+            {
+                context.Response.Abort();
+            }
+        }
+
+        /// <summary>Serves a feed named after its path, with episodes "name 1".."name N" (the newest last) and their media.</summary>
+        public Uri Feed(string name, int episodeCount, byte[] media, string type = "audio/wav")
+        {
+            var items = Enumerable.Range(1, episodeCount)
+                .Select(i => (name + " " + i, new DateTimeOffset(2026, 12, 1, 9, 0, 0, TimeSpan.Zero).AddDays(i), Uri(name + i + ".wav"), type))
+                .ToArray();
+            Content(name, Encoding.UTF8.GetBytes(Rss(name, items)), "application/rss+xml");
+            for (int i = 1; i <= episodeCount; i++)
+                Content(name + i + ".wav", media, type);
+            return Uri(name);
         }
 
         public static string Rss(string title, params (string Title, DateTimeOffset Date, Uri Enclosure, string Type)[] items)

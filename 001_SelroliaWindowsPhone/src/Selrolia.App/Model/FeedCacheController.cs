@@ -65,6 +65,7 @@ namespace Selrolia.WindowsPhone.Model
 				}
 			}
 
+			feedCache.DeleteEpisode(obj.Episode);
 			await feedCache.UpdateFeedStatus(feed);
 		}
 

@@ -139,7 +139,15 @@ namespace Selrolia.WindowsPhone.Model
                 request.Headers.IfModifiedSince = feed.LastModified;
             }
 
-            return await this.httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+            try
+            {
+                return await this.httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+            }
+            catch (HttpRequestException ex)
+            {
+                // No host answered.
+                throw new FeedLoadException(FeedLoadExceptionReason.UnavailableHost, ex);
+            }
         }
 
         private static AuthenticationHeaderValue CreateBasicAuthorizationHeader(NetworkCredential credential)
