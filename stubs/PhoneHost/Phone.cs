@@ -317,6 +317,9 @@ namespace PhoneHost
                         if (extra != null && !(extra is string && (string)extra == string.Empty))
                             summary += " | " + detail + ": " + extra;
                     }
+                    var episodes = Value(value, "Episodes") as IEnumerable;
+                    if (episodes != null)
+                        summary += " | Episodes: " + string.Join(", ", episodes.Cast<object>().Select(Summary));
                     var commands = Value(value, "Commands") as IEnumerable;
                     if (commands != null)
                         summary += " | commands: " + string.Join(", ", commands.Cast<object>().Select(c => Value(c, "Text")));

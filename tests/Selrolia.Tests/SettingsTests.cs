@@ -1,0 +1,153 @@
+using System;
+using System.IO.IsolatedStorage;
+using System.Linq;
+using Microsoft.Phone.Scheduler;
+using Microsoft.Phone.Shell;
+using Microsoft.Phone.Tasks;
+using Selrolia.WindowsPhone;
+using Selrolia.WindowsPhone.Model;
+using Xunit;
+
+namespace Selrolia.Tests
+{
+    public class SettingsTests : AppTest
+    {
+        private readonly byte[] media = TestServer.Wave(2);
+        private readonly IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
+
+        private void Subscribe(string name, int episodeCount)
+        {
+            Do("go /Views/StoreSearch.xaml?mode=Feed");
+            Do("tap SearchCommand " + Server.Feed(name, episodeCount, media));
+            Shows("Audio: " + name);
+            Do("tap SelectCommand Audio.Items/0");
+            Do("tap SeriesSettingsCommand");
+            Do("set EpisodeDownloadCount " + episodeCount);
+            Do("tap SaveSubscriptionCommand");
+            Shows("CachedEpisodes: " + episodeCount + " item(s)");
+            Do("back");
+            Do("back");
+        }
+
+        private static string[] Tasks
+        {
+            get { return ScheduledActionService.GetActions<ScheduledTask>().Select(t => t.GetType().Name).OrderBy(n => n).ToArray(); }
+        }
+
+        [Fact]
+        public void SettingsAreSavedOnBackAndReadAtTheNextStart()
+        {
+            Launch();
+            Eventually(() => Tasks.SequenceEqual(new[] { "PeriodicTask", "ResourceIntensiveTask" }));
+            Do("tap SettingsCommand");
+            var page = Shows("ApplicationVersion: 1.0.0");
+            Assert.Contains("DownloadOverWiFi: True", page);
+            Assert.Contains("SelectedStoreIndex: 0", page);
+
+            Answers.Enqueue("cancel");
+            Assert.Contains("DownloadOverWiFi: True", Do("set DownloadOverWiFi False"));
+            Assert.Contains("Downloading on a cellular connection", Questions.Single());
+            Answers.Enqueue("ok");
+            Assert.Contains("DownloadOverWiFi: False", Do("set DownloadOverWiFi False"));
+            Do("set BackgroundAgentMode 0");
+            Do("set SelectedStoreIndex 1");
+            Do("tap SendFeedbackCommand");
+            Do("tap ReviewCommand");
+            Assert.IsType<MarketplaceReviewTask>(ShownTasks.All.Last());
+            Assert.Equal("feedback@podcaster.example", ((EmailComposeTask)ShownTasks.All[ShownTasks.All.Count - 2]).To);
+
+            Do("back");
+            Eventually(() => Tasks.Length == 0);
+            Eventually(() => CommonComposition.Create().Resolve<IApplicationSettingsRepository>().Get().Result.Store == "iTunes");
+            Assert.Contains("SelectedStoreIndex: 1", Do("tap SettingsCommand"));
+
+            Launch();
+            page = Do("tap SettingsCommand");
+            Assert.Contains("BackgroundAgentMode: 0", page);
+            Assert.Contains("DownloadOverWiFi: False", page);
+            Assert.Contains("SelectedStoreIndex: 1", page);
+            Assert.Empty(Tasks);
+        }
+
+        [Fact]
+        public void DataUsageShowsTheDownloadedSizes()
+        {
+            Launch();
+            Subscribe("radio", 2);
+            Eventually(() => store.GetDirectoryNames("shared/transfers/*").SelectMany(d => store.GetFileNames("shared/transfers/" + d + "/*")).Count() == 2);
+
+            Do("tap ViewDataUsageCommand");
+
+            Assert.Contains("Feeds: 1 item(s)\n    [0] radio | DisplaySize: 0.00 MB | Episodes: radio 2 | DisplaySize: 0.00 MB, radio 1 | DisplaySize: 0.00 MB", Shows("== /Views/DataUsage.xaml"));
+        }
+
+        [Fact]
+        public void DeleteAllCachedData()
+        {
+            Launch();
+            Subscribe("radio", 1);
+            Eventually(() => store.GetDirectoryNames("shared/transfers/*").Length == 1 && store.GetFileNames("shared/transfers/" + store.GetDirectoryNames("shared/transfers/*")[0] + "/*").Length == 1);
+
+            Do("tap DeleteAllCacheCommand");
+
+            Eventually(() => store.GetFileNames("cache/flat/*").Length == 0);
+            Assert.Empty(store.GetDirectoryNames("shared/transfers/*").SelectMany(d => store.GetFileNames("shared/transfers/" + d + "/*")));
+            Assert.Contains("[0] radio", Page);
+        }
+
+        [Fact]
+        public void PinTheAppAndAFeedToStart()
+        {
+            Launch();
+            Subscribe("radio", 2);
+            Subscribe("news", 1);
+
+            Do("tap PinToStartCommand");
+            Shows("PinToStartCommand (off)");
+            Do("tap PinFeedToStartCommand AudioSubscriptions/1");
+            Eventually(() => ShellTile.ActiveTiles.Count() == 3);
+            Assert.Equal(new[] { "/", "/Views/SubscriptionList.xaml?cycle=1", "/Views/FeedDetails.xaml?subscriptionId=" + CommonComposition.Create().Resolve<ISubscriptionService>().GetSubscriptions().Result.Single(s => s.Title == "radio").Guid.ToString("N") },
+                ShellTile.ActiveTiles.Select(t => t.NavigationUri.OriginalString));
+            Assert.Contains("PinFeedToStartCommand (off)", Do("back"));
+            var feedTile = ShellTile.ActiveTiles.Last();
+            Eventually(() => ((StandardTileData)feedTile.Data).Count == 2);
+            Eventually(() => ((StandardTileData)ShellTile.ActiveTiles.First().Data).Count == 3);
+
+            Do("tap FeedDetailsCommand AudioSubscriptions/1");
+            Do("tap Mark as Played CachedEpisodes/0");
+            Eventually(() => ((StandardTileData)feedTile.Data).Count == 1);
+            Answers.Enqueue("ok");
+            Do("tap UnsubscribeCommand");
+            Eventually(() => ShellTile.ActiveTiles.Count() == 2);
+        }
+
+        [Fact]
+        public void PinAFeedThatIsNotSubscribedYet()
+        {
+            Launch();
+            Do("go /Views/StoreSearch.xaml?mode=Feed");
+            Do("tap SearchCommand " + Server.Feed("radio", 2, media));
+            Shows("Audio: radio");
+            Do("tap SelectCommand Audio.Items/0");
+            Shows("RemoteEpisodes: 2 item(s)");
+
+            Do("tap PinToStartCommand");
+
+            Shows("IsSubscribed: True");
+            Eventually(() => ShellTile.ActiveTiles.Count() == 2);
+            Shows("PinToStartCommand (off)");
+        }
+
+        [Fact]
+        public void ViewTheAgentLog()
+        {
+            Launch();
+            Do("agent");
+
+            var page = Do("tap ViewAgentLogCommand");
+
+            Assert.Contains("== /Views/ViewAgentLog.xaml", page);
+            Assert.Contains("Agent finished", page);
+        }
+    }
+}
