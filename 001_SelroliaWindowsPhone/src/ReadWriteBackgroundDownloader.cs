@@ -24,7 +24,7 @@ namespace Selrolia.WindowsPhone.Model
 
             using (var isoStore = IsolatedStorageFile.GetUserStoreForApplication())
             {
-                var folder = Path.GetDirectoryName(localPath);
+                var folder = Path.GetDirectoryName(localPath).Replace('\\', '/');
                 if (!isoStore.DirectoryExists(folder))
                 {
                     try

@@ -24,10 +24,13 @@ namespace PhoneHost
     public class Phone
     {
         private static readonly TimeSpan QuietTime = TimeSpan.FromMilliseconds(300);
-        private static readonly TimeSpan SettleTimeout = TimeSpan.FromSeconds(20);
+        private static readonly TimeSpan SettleTimeout = TimeSpan.FromSeconds(10);
 
-        private Phone()
+        private readonly Type appType;
+
+        private Phone(Type appType)
         {
+            this.appType = appType;
         }
 
         /// <summary>Set while the app waits for the user to answer a question.</summary>
@@ -61,7 +64,7 @@ namespace PhoneHost
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = culture;
             CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = culture;
 
-            var phone = new Phone();
+            var phone = new Phone(appType);
             var start = new Uri(startUri ?? "/" + AppManifest.NavigationPage, UriKind.Relative);
             phone.OnUiThread(() =>
             {
@@ -142,12 +145,37 @@ namespace PhoneHost
                 case "quit":
                     OnUiThread(Close);
                     break;
+                case "deactivate":
+                    OnUiThread(() => PhoneApplicationService.Current.RaiseDeactivated());
+                    break;
+                case "activate":
+                    OnUiThread(() => Activate(argument == "tombstoned"));
+                    break;
+                case "obscure":
+                case "unobscure":
+                    OnUiThread(() => Frame.RaiseObscured(parts[0] == "obscure"));
+                    break;
                 default:
-                    Console.WriteLine("commands: tap <Command> [<List>/<index> | text], set <Property> <text>, back, go <uri>, agent [intensive], quit");
+                    Console.WriteLine("commands: tap <Command> [<List>/<index> | text], set <Property> <text>, back, go <uri>, agent [intensive], deactivate, activate [tombstoned], obscure, unobscure, quit");
                     return true;
             }
             Settle();
             return !IsClosed;
+        }
+
+        /// <summary>The user comes back to the app; a tombstoned app is created anew with its saved state, at its last page.</summary>
+        private void Activate(bool tombstoned)
+        {
+            if (!tombstoned)
+            {
+                PhoneApplicationService.Current.RaiseActivated(true);
+                return;
+            }
+            var lastPage = Frame.CurrentSource;
+            PhoneApplicationService.Current.Tombstone();
+            Activator.CreateInstance(appType);
+            PhoneApplicationService.Current.RaiseActivated(false);
+            Frame.Navigate(lastPage);
         }
 
         private void Close()

@@ -6,6 +6,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Phone.Scheduler;
 using Microsoft.Phone.Shell;
+using Selrolia.WindowsPhone;
+using Selrolia.WindowsPhone.Model;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -86,6 +88,36 @@ namespace Selrolia.Tests
                     return Answers.Count > 0 ? Answers.Dequeue() : choices.FirstOrDefault();
                 }
             };
+        }
+
+        protected readonly IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
+
+        protected Subscription[] Stored
+        {
+            get { return CommonComposition.Create().Resolve<ISubscriptionService>().GetSubscriptions().Result.ToArray(); }
+        }
+
+        protected Feed CachedFeed(Subscription subscription)
+        {
+            return CommonComposition.Create().Resolve<IFeedCache>().GetFeedDetails(subscription.Guid).Result;
+        }
+
+        protected string[] DownloadedFiles
+        {
+            get { return store.DirectoryExists("shared/transfers") ? store.GetDirectoryNames("shared/transfers/*").SelectMany(d => store.GetFileNames("shared/transfers/" + d + "/*")).ToArray() : new string[0]; }
+        }
+
+        /// <summary>A stored subscription, synchronized, before the app starts (which downloads its episodes).</summary>
+        protected Subscription Seed(Uri feed, short episodeCount)
+        {
+            var container = CommonComposition.Create();
+            var subscription = new Subscription(feed) { SynchronizedEpisodeCount = episodeCount, NewestFirst = true };
+            OnUiThread(async () =>
+            {
+                await container.Resolve<ISubscriptionService>().CreateSubscription(subscription);
+                await container.Resolve<IFeedCache>().Synchronize(subscription, SynchronizeOptions.None);
+            });
+            return subscription;
         }
 
         protected void Launch(string startUri = null)

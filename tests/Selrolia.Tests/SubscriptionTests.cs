@@ -12,36 +12,6 @@ namespace Selrolia.Tests
     public class SubscriptionTests : AppTest
     {
         private readonly byte[] media = TestServer.Wave(1);
-        private readonly IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
-
-        private Subscription[] Stored
-        {
-            get { return CommonComposition.Create().Resolve<ISubscriptionService>().GetSubscriptions().Result.ToArray(); }
-        }
-
-        private Feed CachedFeed(Subscription subscription)
-        {
-            return CommonComposition.Create().Resolve<IFeedCache>().GetFeedDetails(subscription.Guid).Result;
-        }
-
-        private string[] DownloadedFiles
-        {
-            get { return store.DirectoryExists("shared/transfers") ? store.GetDirectoryNames("shared/transfers/*").SelectMany(d => store.GetFileNames("shared/transfers/" + d + "/*")).ToArray() : new string[0]; }
-        }
-
-        /// <summary>A stored subscription, synchronized, before the app starts (which downloads its episodes).</summary>
-        private Subscription Seed(Uri feed, short episodeCount)
-        {
-            var container = CommonComposition.Create();
-            var subscription = new Subscription(feed) { SynchronizedEpisodeCount = episodeCount, NewestFirst = true };
-            OnUiThread(async () =>
-            {
-                await container.Resolve<ISubscriptionService>().CreateSubscription(subscription);
-                await container.Resolve<IFeedCache>().Synchronize(subscription, SynchronizeOptions.None);
-            });
-            return subscription;
-        }
-
         /// <summary>Opens the feed at the URL from the store's open-feed page.</summary>
         private string OpenFeed(Uri feed)
         {

@@ -65,7 +65,7 @@ namespace Selrolia.WindowsPhone.Model
             }
             else
             {
-                var path = uri.OriginalString;
+                var path = uri.OriginalString.Replace('\\', '/');
                 using (var store = IsolatedStorageFile.GetUserStoreForApplication())
                 {
                     using (var stream = store.OpenFile(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))

@@ -153,6 +153,8 @@ namespace Microsoft.Phone.BackgroundAudio
     {
         private static readonly TimeSpan SkipInterval = TimeSpan.FromSeconds(10);
         private static readonly TimeSpan AgentTimeout = TimeSpan.FromSeconds(30);
+        private static readonly TimeSpan BufferingTime = TimeSpan.FromMilliseconds(250);
+        private int playGeneration;
         private static BackgroundAudioPlayer instance;
 
         private readonly object lockObject = new object();
@@ -202,6 +204,7 @@ namespace Microsoft.Phone.BackgroundAudio
             {
                 lock (lockObject)
                 {
+                    Interlocked.Increment(ref playGeneration);
                     clock.Stop();
                     clock.Duration = TimeSpan.Zero;
                     clock.Position = TimeSpan.Zero;
@@ -229,28 +232,41 @@ namespace Microsoft.Phone.BackgroundAudio
             }
         }
 
+        /// <summary>Plays the track once it has buffered, as the phone's player does.</summary>
         public void Play()
         {
             if (RequestedByApp(UserAction.Play, null) || track == null)
                 return;
-            clock.Start();
-            SetState(PlayState.Playing);
+            var generation = Interlocked.Increment(ref playGeneration);
+            SetState(PlayState.BufferingStarted);
+            System.Threading.Tasks.Task.Delay(BufferingTime).ContinueWith(_ =>
+            {
+                lock (lockObject)
+                {
+                    if (generation != playGeneration)
+                        return;
+                    clock.Start();
+                }
+                SetState(PlayState.Playing);
+            });
         }
 
         public void Pause()
         {
             if (RequestedByApp(UserAction.Pause, null) || track == null)
                 return;
+            Interlocked.Increment(ref playGeneration);
             clock.Stop();
             SetState(PlayState.Paused);
         }
 
+        /// <summary>Stops playing; the stand-in keeps the position, which the agent saves.</summary>
         public void Stop()
         {
             if (RequestedByApp(UserAction.Stop, null) || track == null)
                 return;
+            Interlocked.Increment(ref playGeneration);
             clock.Stop();
-            clock.Position = TimeSpan.Zero;
             SetState(PlayState.Stopped);
         }
 
@@ -280,6 +296,7 @@ namespace Microsoft.Phone.BackgroundAudio
         {
             lock (lockObject)
             {
+                Interlocked.Increment(ref playGeneration);
                 clock.Stop();
                 clock.Position = TimeSpan.Zero;
                 track = null;

@@ -36,10 +36,19 @@ namespace Microsoft.Phone.Shell
 
     public class PhoneApplicationService
     {
+        private static IDictionary<string, object> tombstonedState;
+
         public PhoneApplicationService()
         {
             Current = this;
-            State = new Dictionary<string, object>();
+            State = tombstonedState ?? new Dictionary<string, object>();
+            tombstonedState = null;
+        }
+
+        /// <summary>Stand-in phone: the app is tombstoned; its state is handed to the app's next instance.</summary>
+        public void Tombstone()
+        {
+            tombstonedState = State;
         }
 
         public static PhoneApplicationService Current { get; private set; }

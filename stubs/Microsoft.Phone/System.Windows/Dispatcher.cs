@@ -2,13 +2,14 @@
 // queued actions in order, with its SynchronizationContext, and DispatcherTimer.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading;
 
 namespace System.Windows.Threading
 {
     public class Dispatcher
     {
-        private readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+        private readonly BlockingCollection<KeyValuePair<Action, bool>> queue = new BlockingCollection<KeyValuePair<Action, bool>>();
         private readonly Thread thread;
 
         internal Dispatcher()
@@ -24,17 +25,18 @@ namespace System.Windows.Threading
             {
                 try
                 {
-                    action();
+                    action.Key();
                 }
                 catch (Exception ex)
                 {
                     Application.RaiseUnhandledException(ex);
                 }
-                LastActivity = DateTime.UtcNow;
+                if (action.Value)
+                    LastActivity = DateTime.UtcNow;
             }
         }
 
-        /// <summary>Stand-in phone: when the UI thread last finished an action.</summary>
+        /// <summary>Stand-in phone: when the UI thread last finished an action other than a timer's tick.</summary>
         internal DateTime LastActivity { get; private set; }
 
         /// <summary>Stand-in phone: whether actions wait to run.</summary>
@@ -50,12 +52,17 @@ namespace System.Windows.Threading
 
         public void BeginInvoke(Action action)
         {
-            queue.Add(action);
+            queue.Add(new KeyValuePair<Action, bool>(action, true));
         }
 
         public void BeginInvoke(Delegate method, params object[] args)
         {
-            queue.Add(() => method.DynamicInvoke(args));
+            BeginInvoke(() => method.DynamicInvoke(args));
+        }
+
+        internal void BeginInvokeTick(Action action)
+        {
+            queue.Add(new KeyValuePair<Action, bool>(action, false));
         }
     }
 
@@ -119,7 +126,7 @@ namespace System.Windows.Threading
             Stop();
             var dispatcher = Deployment.Current.Dispatcher;
             var period = Interval > TimeSpan.Zero ? Interval : TimeSpan.FromMilliseconds(1);
-            timer = new Timer(_ => dispatcher.BeginInvoke(() =>
+            timer = new Timer(_ => dispatcher.BeginInvokeTick(() =>
             {
                 var handler = Tick;
                 if (timer != null && handler != null)

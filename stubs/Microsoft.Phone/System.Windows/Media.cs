@@ -48,21 +48,27 @@ namespace System.Windows
                     Stop();
                     position = Clamp(value);
                     if (running)
-                        Start();
+                        Run();
                 }
             }
         }
 
+        /// <summary>Plays from the position, or from the start once the media has ended.</summary>
         public void Start()
         {
             lock (lockObject)
             {
                 if (Duration > TimeSpan.Zero && position >= Duration)
                     position = TimeSpan.Zero;
-                watch.Restart();
-                if (Duration > TimeSpan.Zero)
-                    endTimer = new Timer(_ => OnTimer(), null, Duration - position, Timeout.InfiniteTimeSpan);
+                Run();
             }
+        }
+
+        private void Run()
+        {
+            watch.Restart();
+            if (Duration > TimeSpan.Zero)
+                endTimer = new Timer(_ => OnTimer(), null, Duration - position, Timeout.InfiniteTimeSpan);
         }
 
         public void Stop()
@@ -247,7 +253,7 @@ namespace System.Windows.Controls
                 Raise(MediaOpened, new RoutedEventArgs());
                 if (AutoPlay)
                     Play();
-                else
+                else if (currentState == MediaElementState.Opening)
                     SetState(MediaElementState.Stopped);
             });
         }
