@@ -178,9 +178,11 @@ namespace PhoneHost
             Frame.Navigate(lastPage);
         }
 
+        /// <summary>The app closes: it gets Closing, and its page goes with its process.</summary>
         private void Close()
         {
             PhoneApplicationService.Current.RaiseClosing();
+            Frame.Content = null;
             IsClosed = true;
         }
 

@@ -62,7 +62,7 @@ namespace Selrolia.Tests
             }
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Server.Dispose();
         }
@@ -118,6 +118,16 @@ namespace Selrolia.Tests
                 await container.Resolve<IFeedCache>().Synchronize(subscription, SynchronizeOptions.None);
             });
             return subscription;
+        }
+
+        /// <summary>The app's process ends; the phone's audio player stops.</summary>
+        public override void Dispose()
+        {
+            if (Phone != null && !Phone.IsClosed)
+                Phone.Execute("quit");
+            Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.Instance.Close();
+            VideoPlayer.Instance.Track = null;
+            base.Dispose();
         }
 
         protected void Launch(string startUri = null)

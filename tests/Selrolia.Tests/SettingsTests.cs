@@ -108,7 +108,8 @@ namespace Selrolia.Tests
             Eventually(() => ShellTile.ActiveTiles.Count() == 3);
             Assert.Equal(new[] { "/", "/Views/SubscriptionList.xaml?cycle=1", "/Views/FeedDetails.xaml?subscriptionId=" + CommonComposition.Create().Resolve<ISubscriptionService>().GetSubscriptions().Result.Single(s => s.Title == "radio").Guid.ToString("N") },
                 ShellTile.ActiveTiles.Select(t => t.NavigationUri.OriginalString));
-            Assert.Contains("PinFeedToStartCommand (off)", Do("back"));
+            Do("tap PinFeedToStartCommand AudioSubscriptions/1");
+            Assert.Equal(3, ShellTile.ActiveTiles.Count());
             var feedTile = ShellTile.ActiveTiles.Last();
             Eventually(() => ((StandardTileData)feedTile.Data).Count == 2);
             Eventually(() => ((StandardTileData)ShellTile.ActiveTiles.First().Data).Count == 3);
