@@ -104,7 +104,7 @@ namespace PhoneHost
             while (DateTime.UtcNow < deadline && !IsAsking)
             {
                 Thread.Sleep(50);
-                if (!Dispatcher.HasPendingActions && DateTime.UtcNow - Dispatcher.LastActivity > QuietTime)
+                if (!Dispatcher.HasPendingActions && (Frame == null || Frame.PendingNavigations == 0) && DateTime.UtcNow - Dispatcher.LastActivity > QuietTime)
                     return;
             }
         }

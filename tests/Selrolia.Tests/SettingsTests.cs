@@ -21,7 +21,9 @@ namespace Selrolia.Tests
             Do("tap SearchCommand " + Server.Feed(name, episodeCount, media));
             Shows("Audio: " + name);
             Do("tap SelectCommand Audio.Items/0");
+            Shows("RemoteEpisodes: " + episodeCount + " item(s)");
             Do("tap SeriesSettingsCommand");
+            Shows("StoreFeed: " + name);
             Do("set EpisodeDownloadCount " + episodeCount);
             Do("tap SaveSubscriptionCommand");
             Shows("CachedEpisodes: " + episodeCount + " item(s)");

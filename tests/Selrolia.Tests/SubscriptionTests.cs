@@ -45,6 +45,7 @@ namespace Selrolia.Tests
             OpenFeed(Server.Feed("radio", 3, media));
 
             Do("tap SeriesSettingsCommand");
+            Shows("StoreFeed: radio");
             Do("set EpisodeDownloadCount 2");
             Do("tap SaveSubscriptionCommand");
             Shows("IsSubscribed: True");
@@ -144,6 +145,7 @@ namespace Selrolia.Tests
             var subscription = Seed(Server.Feed("radio", 3, media), 1);
             Launch();
             Do("tap FeedDetailsCommand AudioSubscriptions/0");
+            Shows("CachedEpisodes: 1 item(s)");
             Do("tap SeriesSettingsCommand");
             Shows("EpisodeDownloadCount: 1");
 
@@ -265,6 +267,7 @@ namespace Selrolia.Tests
             Assert.Contains("UserName?", Questions[0]);
 
             Do("tap SeriesSettingsCommand");
+            Shows("StoreFeed: Members only");
             Do("tap SaveSubscriptionCommand");
             Shows("CachedEpisodes: 1 item(s)");
             Eventually(() => DownloadedFiles.Length == 1);

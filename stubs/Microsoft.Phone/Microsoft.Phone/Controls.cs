@@ -58,9 +58,12 @@ namespace Microsoft.Phone.Controls
         public event EventHandler<ObscuredEventArgs> Obscured;
         public event EventHandler Unobscured;
 
+        /// <summary>Stand-in phone: the navigations asked for and not yet done.</summary>
+        internal int PendingNavigations;
+
         public bool Navigate(Uri source)
         {
-            Dispatcher.BeginInvoke(() => NavigateNow(source, NavigationMode.New));
+            QueueNavigation(source, NavigationMode.New);
             return true;
         }
 
@@ -68,7 +71,23 @@ namespace Microsoft.Phone.Controls
         {
             if (!CanGoBack)
                 throw new InvalidOperationException("There is no page to go back to.");
-            Dispatcher.BeginInvoke(() => NavigateNow(null, NavigationMode.Back));
+            QueueNavigation(null, NavigationMode.Back);
+        }
+
+        private void QueueNavigation(Uri source, NavigationMode mode)
+        {
+            System.Threading.Interlocked.Increment(ref PendingNavigations);
+            Dispatcher.BeginInvoke(() =>
+            {
+                try
+                {
+                    NavigateNow(source, mode);
+                }
+                finally
+                {
+                    System.Threading.Interlocked.Decrement(ref PendingNavigations);
+                }
+            });
         }
 
         public JournalEntry RemoveBackEntry()
