@@ -286,8 +286,8 @@ namespace StoreCatalog
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + rss.ToString(SaveOptions.DisableFormatting);
         }
 
-        /// <summary>A silent 8-bit mono WAV file.</summary>
-        private static byte[] Wave(int seconds)
+        /// <summary>A silent 8-bit mono WAV file of the given length, at 800 bytes a second.</summary>
+        public static byte[] Wave(int seconds)
         {
             const int rate = 800;
             var data = seconds * rate;

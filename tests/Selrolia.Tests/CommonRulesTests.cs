@@ -74,5 +74,32 @@ namespace Selrolia.Tests
             Assert.Equal("A test feed", newest.Description);
             Assert.Equal(new[] { "New", "Old" }, all.Episodes.Select(e => e.Title));
         }
+    
+        [Fact]
+        public void FeedImagesAreCachedAndTheDefaultStandsInForAMissingOne()
+        {
+            var image = TestServer.Wave(1);
+            Server.Content("cover.png", image, "image/png");
+            var feedCache = CommonComposition.Create().Resolve<IFeedCache>();
+            var feed = new Feed(Server.Uri("feed")) { SubscriptionId = Guid.NewGuid(), ImageUri = Server.Uri("cover.png") };
+            var missing = new Feed(Server.Uri("other")) { SubscriptionId = Guid.NewGuid(), ImageUri = Server.Uri("missing.png") };
+            Func<Feed, byte[]> nowPlaying = f => OnUiThread(async () =>
+            {
+                using (var stream = await feedCache.GetFeedImage(f, MediaHistoryInfo.NowPlayingImage))
+                {
+                    var copy = new MemoryStream();
+                    stream.CopyTo(copy);
+                    return copy.ToArray();
+                }
+            });
+
+            Assert.Equal(image, nowPlaying(feed));
+            Assert.Equal("isostore", feed.ImageUri.Scheme);
+            Assert.Equal(image, nowPlaying(feed));
+            Assert.Single(Server.Log, entry => entry.Key == "cover.png");
+            Assert.True(IsolatedStorageFile.GetUserStoreForApplication().FileExists(feed.TileImageUri.AbsolutePath.TrimStart('/')));
+
+            Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Assets", "DefaultAlbumArt.png")), nowPlaying(missing));
+        }
     }
 }

@@ -141,27 +141,9 @@ namespace Selrolia.Tests
             return builder.ToString();
         }
 
-        /// <summary>A silent 8-bit mono WAV file of the given length, at 800 bytes a second.</summary>
         public static byte[] Wave(int seconds)
         {
-            const int rate = 800;
-            var data = seconds * rate;
-            var output = new System.IO.MemoryStream();
-            var writer = new System.IO.BinaryWriter(output);
-            writer.Write(Encoding.ASCII.GetBytes("RIFF"));
-            writer.Write(36 + data);
-            writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-            writer.Write(16);
-            writer.Write((short)1);
-            writer.Write((short)1);
-            writer.Write(rate);
-            writer.Write(rate);
-            writer.Write((short)1);
-            writer.Write((short)8);
-            writer.Write(Encoding.ASCII.GetBytes("data"));
-            writer.Write(data);
-            writer.Write(Enumerable.Repeat((byte)128, data).ToArray());
-            return output.ToArray();
+            return StoreCatalog.Catalog.Wave(seconds);
         }
 
         public void Dispose()

@@ -91,26 +91,8 @@ namespace System.Windows.Controls
         }
     }
 
-    [ContentProperty("Content")]
-    public class ContentPresenter : FrameworkElement
+    public class ContentPresenter : ContentControl
     {
-        private object content;
-
-        public object Content
-        {
-            get { return content; }
-            set
-            {
-                Release(content);
-                content = value;
-                Adopt(value);
-            }
-        }
-
-        internal override IEnumerable<DependencyObject> ChildrenOfTree
-        {
-            get { return content is DependencyObject ? new[] { (DependencyObject)content } : Enumerable.Empty<DependencyObject>(); }
-        }
     }
 
     public class UserControl : ContentControl
