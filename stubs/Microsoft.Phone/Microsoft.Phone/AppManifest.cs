@@ -27,11 +27,6 @@ namespace Microsoft.Phone
             }
         }
 
-        public static string GetAttribute(string name)
-        {
-            return App == null ? null : (string)App.Attribute(name);
-        }
-
         public static string NavigationPage
         {
             get { return (string)App.Descendants("DefaultTask").First().Attribute("NavigationPage"); }

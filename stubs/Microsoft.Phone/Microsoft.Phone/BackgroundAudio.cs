@@ -187,11 +187,6 @@ namespace Microsoft.Phone.BackgroundAudio
             get { return track != null; }
         }
 
-        public bool CanPause
-        {
-            get { return track != null; }
-        }
-
         public PlayState PlayerState
         {
             get { return playerState; }

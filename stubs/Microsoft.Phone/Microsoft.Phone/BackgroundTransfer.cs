@@ -53,14 +53,10 @@ namespace Microsoft.Phone.BackgroundTransfer
         {
             RequestUri = requestUri;
             DownloadLocation = downloadLocation;
-            RequestId = Guid.NewGuid().ToString();
-            Method = "GET";
         }
 
-        public string RequestId { get; private set; }
         public Uri RequestUri { get; private set; }
         public Uri DownloadLocation { get; set; }
-        public string Method { get; set; }
         public string Tag { get; set; }
         public TransferPreferences TransferPreferences { get; set; }
         public TransferStatus TransferStatus { get; internal set; }
@@ -100,11 +96,6 @@ namespace Microsoft.Phone.BackgroundTransfer
         public static IEnumerable<BackgroundTransferRequest> Requests
         {
             get { lock (requests) return requests.ToList(); }
-        }
-
-        public static BackgroundTransferRequest Find(string requestId)
-        {
-            lock (requests) return requests.FirstOrDefault(r => r.RequestId == requestId);
         }
 
         public static void Add(BackgroundTransferRequest request)

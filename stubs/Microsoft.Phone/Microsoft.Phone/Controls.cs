@@ -22,7 +22,6 @@ namespace Microsoft.Phone.Controls
 
     public class ObscuredEventArgs : EventArgs
     {
-        public bool IsLocked { get; set; }
     }
 
     public class PhoneApplicationFrame : ContentControl
@@ -102,7 +101,7 @@ namespace Microsoft.Phone.Controls
         public void RaiseObscured(bool obscured)
         {
             if (obscured && Obscured != null)
-                Obscured(this, new ObscuredEventArgs { IsLocked = true });
+                Obscured(this, new ObscuredEventArgs());
             if (!obscured && Unobscured != null)
                 Unobscured(this, EventArgs.Empty);
         }
@@ -195,8 +194,6 @@ namespace Microsoft.Phone.Controls
         event EventHandler Completed;
 
         void Begin();
-
-        void Stop();
     }
 
     /// <summary>A transition that runs a storyboard on an element.</summary>
@@ -219,11 +216,6 @@ namespace Microsoft.Phone.Controls
         public void Begin()
         {
             storyboard.Begin();
-        }
-
-        public void Stop()
-        {
-            storyboard.Stop();
         }
     }
 

@@ -25,15 +25,9 @@ namespace Microsoft.Phone.Scheduler
         protected ScheduledAction(string name)
         {
             Name = name;
-            IsEnabled = true;
-            ExpirationTime = DateTime.Now.AddDays(14);
         }
 
         public string Name { get; private set; }
-        public DateTime BeginTime { get; set; }
-        public DateTime ExpirationTime { get; set; }
-        public bool IsEnabled { get; internal set; }
-        public bool IsScheduled { get; internal set; }
     }
 
     public abstract class ScheduledTask : ScheduledAction
@@ -44,7 +38,6 @@ namespace Microsoft.Phone.Scheduler
         }
 
         public string Description { get; set; }
-        public DateTime LastScheduledTime { get; internal set; }
         public AgentExitReason LastExitReason { get; internal set; }
     }
 
@@ -84,7 +77,6 @@ namespace Microsoft.Phone.Scheduler
             {
                 if (actions.Any(a => a.Name == action.Name))
                     throw new InvalidOperationException("A scheduled action named " + action.Name + " already exists.");
-                action.IsScheduled = true;
                 actions.Add(action);
             }
         }
@@ -115,7 +107,6 @@ namespace Microsoft.Phone.Scheduler
             lock (actions)
             {
                 actions.RemoveAll(a => a.Name == action.Name);
-                action.IsScheduled = true;
                 actions.Add(action);
             }
         }
@@ -130,15 +121,9 @@ namespace Microsoft.Phone.Scheduler
             new Thread(() =>
             {
                 Thread.Sleep(delay);
-                task.LastScheduledTime = DateTime.Now;
                 task.LastExitReason = AgentExitReason.None;
                 var agent = (ScheduledTaskAgent)AppManifest.CreateAgent("ScheduledTaskAgent");
-                agent.Completed += () =>
-                {
-                    task.LastExitReason = agent.Aborted ? AgentExitReason.Aborted : AgentExitReason.Completed;
-                    if (agent.Aborted)
-                        task.IsScheduled = false;
-                };
+                agent.Completed += () => task.LastExitReason = agent.Aborted ? AgentExitReason.Aborted : AgentExitReason.Completed;
                 try
                 {
                     agent.Invoke(task);

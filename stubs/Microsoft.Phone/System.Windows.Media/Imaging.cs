@@ -34,18 +34,7 @@ namespace System.Windows.Media.Imaging
 
     public class BitmapImage : BitmapSource
     {
-        public BitmapImage()
-        {
-        }
-
-        public BitmapImage(Uri uriSource)
-        {
-            UriSource = uriSource;
-        }
-
         public BitmapCreateOptions CreateOptions { get; set; }
-
-        public Uri UriSource { get; set; }
     }
 
     public class WriteableBitmap : BitmapSource

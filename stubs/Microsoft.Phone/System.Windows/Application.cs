@@ -53,7 +53,7 @@ namespace System.Windows
             var path = Path.Combine(AppContext.BaseDirectory, uriResource.OriginalString.TrimStart('/'));
             if (!File.Exists(path))
                 return null;
-            return new StreamResourceInfo(File.OpenRead(path), null);
+            return new StreamResourceInfo(File.OpenRead(path));
         }
     }
 
@@ -113,14 +113,11 @@ namespace System.Windows.Resources
 {
     public class StreamResourceInfo
     {
-        public StreamResourceInfo(Stream stream, string contentType)
+        public StreamResourceInfo(Stream stream)
         {
             Stream = stream;
-            ContentType = contentType;
         }
 
         public Stream Stream { get; private set; }
-
-        public string ContentType { get; private set; }
     }
 }

@@ -80,28 +80,6 @@ namespace System.Windows.Threading
             dispatcher.BeginInvoke(() => d(state));
         }
 
-        public override void Send(SendOrPostCallback d, object state)
-        {
-            if (dispatcher.CheckAccess())
-            {
-                d(state);
-                return;
-            }
-            using (var done = new ManualResetEventSlim())
-            {
-                Exception error = null;
-                dispatcher.BeginInvoke(() =>
-                {
-                    try { d(state); }
-                    catch (Exception ex) { error = ex; }
-                    finally { done.Set(); }
-                });
-                done.Wait();
-                if (error != null)
-                    throw error;
-            }
-        }
-
         public override SynchronizationContext CreateCopy()
         {
             return this;

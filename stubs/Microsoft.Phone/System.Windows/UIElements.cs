@@ -323,9 +323,5 @@ namespace System.Windows.Media.Animation
             if (handler != null)
                 handler(this, EventArgs.Empty);
         }
-
-        public void Stop()
-        {
-        }
     }
 }
