@@ -80,6 +80,7 @@ namespace Selrolia.Tests
 
         protected AppTest()
         {
+            Environment.SetEnvironmentVariable("LANG", "en_US.UTF-8");
             PhoneUser.Answer = (question, choices) =>
             {
                 lock (Questions)
