@@ -150,6 +150,11 @@ namespace Selrolia.Tests
             Launch("/Views/SubscriptionList.xaml?deeplink=recent&subscriptionId=" + id + "&mediatype=audio");
             Shows("(NowPlaying)");
             Eventually(() => player.PlayerState == PlayState.Playing && player.Track.Title == "radio 1");
+
+            var video = Seed(Server.Feed("tv", 2, TestServer.Wave(20), "video/mp4"), 2);
+            Launch("/Views/SubscriptionList.xaml?deeplink=new&subscriptionId=" + video.Guid.ToString("N") + "&mediatype=video");
+            Shows("(NowPlayingVideo)");
+            Eventually(() => VideoPlayer.Instance.PlayerState == PlayState.Playing && VideoPlayer.Instance.Track.Title == "tv 2");
         }
     
         [Fact]
