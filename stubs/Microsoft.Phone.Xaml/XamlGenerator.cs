@@ -14,12 +14,7 @@ namespace Microsoft.Phone.Xaml
     [Generator]
     public class XamlGenerator : IIncrementalGenerator
     {
-        private const string PresentationNamespace = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
-        private static readonly XNamespace X = "http://schemas.microsoft.com/winfx/2006/xaml";
-        private static readonly string[] PresentationClrNamespaces =
-        {
-            "System.Windows", "System.Windows.Controls", "System.Windows.Media", "System.Windows.Media.Animation", "Microsoft.Phone.Controls"
-        };
+        private static readonly XNamespace X = XamlNamespaces.Xaml;
 
         public void Initialize(IncrementalGeneratorInitializationContext context)
         {
@@ -80,9 +75,9 @@ namespace Microsoft.Phone.Xaml
             var ns = name.NamespaceName;
             if (ns.StartsWith("clr-namespace:"))
                 return ns.Substring("clr-namespace:".Length).Split(';')[0] + "." + name.LocalName;
-            if (ns == PresentationNamespace)
+            if (ns == XamlNamespaces.Presentation)
             {
-                var found = PresentationClrNamespaces.FirstOrDefault(n => compilation.GetTypeByMetadataName(n + "." + name.LocalName) != null);
+                var found = XamlNamespaces.PresentationClrNamespaces.FirstOrDefault(n => compilation.GetTypeByMetadataName(n + "." + name.LocalName) != null);
                 if (found != null)
                     return found + "." + name.LocalName;
             }

@@ -55,11 +55,6 @@ namespace System.Windows.Threading
             queue.Add(new KeyValuePair<Action, bool>(action, true));
         }
 
-        public void BeginInvoke(Delegate method, params object[] args)
-        {
-            BeginInvoke(() => method.DynamicInvoke(args));
-        }
-
         internal void BeginInvokeTick(Action action)
         {
             queue.Add(new KeyValuePair<Action, bool>(action, false));

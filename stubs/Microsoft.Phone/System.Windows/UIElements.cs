@@ -127,8 +127,6 @@ namespace System.Windows
             get { return GetValue(DataContextProperty) != null; }
         }
 
-        public object Tag { get; set; }
-
         public ResourceDictionary Resources { get; } = new ResourceDictionary();
 
         public event RoutedEventHandler Loaded;

@@ -12,17 +12,13 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Markup;
 using System.Xml.Linq;
+using Microsoft.Phone.Xaml;
 
 namespace System.Windows
 {
     internal class XamlLoader
     {
-        private const string PresentationNamespace = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
-        private static readonly XNamespace X = "http://schemas.microsoft.com/winfx/2006/xaml";
-        private static readonly string[] PresentationClrNamespaces =
-        {
-            "System.Windows", "System.Windows.Controls", "System.Windows.Media", "System.Windows.Media.Animation", "Microsoft.Phone.Controls"
-        };
+        private static readonly XNamespace X = XamlNamespaces.Xaml;
 
         private readonly object root;
         private readonly Assembly localAssembly;
@@ -290,10 +286,10 @@ namespace System.Windows
         private Type ResolveType(XName name)
         {
             var ns = name.NamespaceName;
-            if (ns == PresentationNamespace)
+            if (ns == XamlNamespaces.Presentation)
             {
                 var assembly = typeof(FrameworkElement).Assembly;
-                var type = PresentationClrNamespaces.Select(n => assembly.GetType(n + "." + name.LocalName)).FirstOrDefault(t => t != null);
+                var type = XamlNamespaces.PresentationClrNamespaces.Select(n => assembly.GetType(n + "." + name.LocalName)).FirstOrDefault(t => t != null);
                 if (type != null)
                     return type;
             }
