@@ -131,6 +131,16 @@ namespace Selrolia.Tests
             base.Dispose();
         }
 
+        /// <summary>Opens the feed at the URL from the store's open-feed page; returns its details once its episodes show.</summary>
+        protected string OpenFeed(Uri feed, int episodeCount)
+        {
+            Do("go /Views/StoreSearch.xaml?mode=Feed");
+            Do("tap SearchCommand " + feed);
+            Shows("Audio: " + feed.Segments.Last());
+            Do("tap SelectCommand Audio.Items/0");
+            return Shows("RemoteEpisodes: " + episodeCount + " item(s)");
+        }
+
         protected void Launch(string startUri = null)
         {
             Phone = PhoneHost.Phone.Launch(typeof(Selrolia.WindowsPhone.App), startUri);

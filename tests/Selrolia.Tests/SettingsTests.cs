@@ -1,5 +1,4 @@
 using System;
-using System.IO.IsolatedStorage;
 using System.Linq;
 using Microsoft.Phone.Scheduler;
 using Microsoft.Phone.Shell;
@@ -13,15 +12,10 @@ namespace Selrolia.Tests
     public class SettingsTests : AppTest
     {
         private readonly byte[] media = TestServer.Wave(2);
-        private readonly IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
 
         private void Subscribe(string name, int episodeCount)
         {
-            Do("go /Views/StoreSearch.xaml?mode=Feed");
-            Do("tap SearchCommand " + Server.Feed(name, episodeCount, media));
-            Shows("Audio: " + name);
-            Do("tap SelectCommand Audio.Items/0");
-            Shows("RemoteEpisodes: " + episodeCount + " item(s)");
+            OpenFeed(Server.Feed(name, episodeCount, media), episodeCount);
             Do("tap SeriesSettingsCommand");
             Shows("StoreFeed: " + name);
             Do("set EpisodeDownloadCount " + episodeCount);
@@ -76,7 +70,7 @@ namespace Selrolia.Tests
         {
             Launch();
             Subscribe("radio", 2);
-            Eventually(() => store.GetDirectoryNames("shared/transfers/*").SelectMany(d => store.GetFileNames("shared/transfers/" + d + "/*")).Count() == 2);
+            Eventually(() => DownloadedFiles.Length == 2);
 
             Do("tap ViewDataUsageCommand");
 
@@ -88,12 +82,12 @@ namespace Selrolia.Tests
         {
             Launch();
             Subscribe("radio", 1);
-            Eventually(() => store.GetDirectoryNames("shared/transfers/*").Length == 1 && store.GetFileNames("shared/transfers/" + store.GetDirectoryNames("shared/transfers/*")[0] + "/*").Length == 1);
+            Eventually(() => DownloadedFiles.Length == 1);
 
             Do("tap DeleteAllCacheCommand");
 
             Eventually(() => store.GetFileNames("cache/flat/*").Length == 0);
-            Assert.Empty(store.GetDirectoryNames("shared/transfers/*").SelectMany(d => store.GetFileNames("shared/transfers/" + d + "/*")));
+            Assert.Empty(DownloadedFiles);
             Assert.Contains("[0] radio", Page);
         }
 
@@ -108,7 +102,7 @@ namespace Selrolia.Tests
             Shows("PinToStartCommand (off)");
             Do("tap PinFeedToStartCommand AudioSubscriptions/1");
             Eventually(() => ShellTile.ActiveTiles.Count() == 3);
-            Assert.Equal(new[] { "/", "/Views/SubscriptionList.xaml?cycle=1", "/Views/FeedDetails.xaml?subscriptionId=" + CommonComposition.Create().Resolve<ISubscriptionService>().GetSubscriptions().Result.Single(s => s.Title == "radio").Guid.ToString("N") },
+            Assert.Equal(new[] { "/", "/Views/SubscriptionList.xaml?cycle=1", "/Views/FeedDetails.xaml?subscriptionId=" + Stored.Single(s => s.Title == "radio").Guid.ToString("N") },
                 ShellTile.ActiveTiles.Select(t => t.NavigationUri.OriginalString));
             Do("tap PinFeedToStartCommand AudioSubscriptions/1");
             Assert.Equal(3, ShellTile.ActiveTiles.Count());
@@ -128,11 +122,7 @@ namespace Selrolia.Tests
         public void PinAFeedThatIsNotSubscribedYet()
         {
             Launch();
-            Do("go /Views/StoreSearch.xaml?mode=Feed");
-            Do("tap SearchCommand " + Server.Feed("radio", 2, media));
-            Shows("Audio: radio");
-            Do("tap SelectCommand Audio.Items/0");
-            Shows("RemoteEpisodes: 2 item(s)");
+            OpenFeed(Server.Feed("radio", 2, media), 2);
 
             Do("tap PinToStartCommand");
 

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Text;
 using Selrolia.WindowsPhone;
@@ -12,21 +11,12 @@ namespace Selrolia.Tests
     public class SubscriptionTests : AppTest
     {
         private readonly byte[] media = TestServer.Wave(1);
-        /// <summary>Opens the feed at the URL from the store's open-feed page.</summary>
-        private string OpenFeed(Uri feed)
-        {
-            Launch();
-            Do("go /Views/StoreSearch.xaml?mode=Feed");
-            Do("tap SearchCommand " + feed);
-            Shows("Audio: " + feed.Segments.Last());
-            Do("tap SelectCommand Audio.Items/0");
-            return Shows("RemoteEpisodes: 3 item(s)");
-        }
 
         [Fact]
         public void OpenAFeedByItsUrl()
         {
-            var page = OpenFeed(Server.Feed("radio", 3, media));
+            Launch();
+            var page = OpenFeed(Server.Feed("radio", 3, media), 3);
 
             Assert.Contains("== /Views/FeedDetails.xaml", page);
             Assert.Contains("[0] radio 3", page);
@@ -42,7 +32,8 @@ namespace Selrolia.Tests
         [Fact]
         public void SubscribeKeepsTheNewestEpisodesDownloaded()
         {
-            OpenFeed(Server.Feed("radio", 3, media));
+            Launch();
+            OpenFeed(Server.Feed("radio", 3, media), 3);
 
             Do("tap SeriesSettingsCommand");
             Shows("StoreFeed: radio");
