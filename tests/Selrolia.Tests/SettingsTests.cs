@@ -74,7 +74,8 @@ namespace Selrolia.Tests
 
             Do("tap ViewDataUsageCommand");
 
-            Assert.Contains("Feeds: 1 item(s)\n    [0] radio | DisplaySize: 0.00 MB | Episodes: radio 2 | DisplaySize: 0.00 MB, radio 1 | DisplaySize: 0.00 MB", Shows("== /Views/DataUsage.xaml"));
+            Shows("== /Views/DataUsage.xaml");
+            Shows("Feeds: 1 item(s)\n    [0] radio | DisplaySize: 0.00 MB | Episodes: radio 2 | DisplaySize: 0.00 MB, radio 1 | DisplaySize: 0.00 MB");
         }
 
         [Fact]

@@ -48,7 +48,8 @@ namespace Selrolia.Tests
             Eventually(() => CachedFeed(subscription).Episodes.All(e => e.DownloadStatus == DownloadStatus.Downloaded));
             Do("back");
             Do("back");
-            Assert.Contains("AudioSubscriptions: 1 item(s)\n    [0] radio", Shows("== /Views/SubscriptionList.xaml"));
+            Shows("== /Views/SubscriptionList.xaml");
+            Shows("AudioSubscriptions: 1 item(s)\n    [0] radio");
         }
     
         [Fact]
