@@ -232,6 +232,11 @@ namespace PhoneHost
         private static void Set(string propertyName, string text)
         {
             var property = Property(ViewModel, propertyName);
+            if (property == null)
+            {
+                Console.WriteLine("(no such field here)");
+                return;
+            }
             var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
             var value = type.IsEnum ? Enum.Parse(type, text, true) : Convert.ChangeType(text, type, CultureInfo.CurrentCulture);
             property.SetValue(ViewModel, value);
