@@ -144,6 +144,9 @@ namespace Selrolia.Tests
         protected void Launch(string startUri = null)
         {
             Phone = PhoneHost.Phone.Launch(typeof(Selrolia.WindowsPhone.App), startUri);
+            var list = ((FrameworkElement)PhoneHost.Phone.Frame.Content).DataContext as Selrolia.WindowsPhone.ViewModels.SubscriptionListViewModel;
+            if (list != null)
+                Eventually(() => list.AudioSubscriptions.State == Selrolia.WindowsPhone.ViewModels.ListLoadState.Loaded);
         }
 
         /// <summary>Runs a PhoneHost command; returns the page as PhoneHost prints it.</summary>

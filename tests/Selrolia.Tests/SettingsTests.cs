@@ -98,6 +98,7 @@ namespace Selrolia.Tests
             Launch();
             Subscribe("radio", 2);
             Subscribe("news", 1);
+            Shows("AudioSubscriptions: 2 item(s)");
 
             Do("tap PinToStartCommand");
             Shows("PinToStartCommand (off)");

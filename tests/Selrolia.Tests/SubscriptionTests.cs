@@ -73,7 +73,7 @@ namespace Selrolia.Tests
 
             Do("tap Mark as Played CachedEpisodes/0");
             Eventually(() => CachedFeed(subscription).Episodes.Single(e => e.Title == "radio 3").Played);
-            Assert.Contains("[0] radio 3 | Status: 12/4/2026 | commands: Mark as Unplayed, delete", Page);
+            Shows("[0] radio 3 | Status: 12/4/2026 | commands: Mark as Unplayed, delete");
             Do("tap Mark as Unplayed CachedEpisodes/0");
             Eventually(() => !CachedFeed(subscription).Episodes.Single(e => e.Title == "radio 3").Played);
 
@@ -199,7 +199,7 @@ namespace Selrolia.Tests
 
             Eventually(() => DownloadedFiles.Length == 2);
             Shows("ProgressIndicator: (hidden)");
-            Assert.Contains("SynchronizeAllCommand,", Page);
+            Shows("SynchronizeAllCommand,");
         }
 
         [Fact]
