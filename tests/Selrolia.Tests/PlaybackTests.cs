@@ -66,8 +66,10 @@ namespace Selrolia.Tests
             var start = player.Position.TotalSeconds;
 
             Do("tap FastForwardCommand");
+            Eventually(() => player.Position.TotalSeconds > start + 9.5);
             Near(start + 10, player.Position);
             Do("tap RewindCommand");
+            Eventually(() => player.Position.TotalSeconds < start + 4);
             Near(start, player.Position);
             Do("tap SkipForwardCommand");
             Eventually(() => player.Position.TotalSeconds > start + 29);

@@ -1,7 +1,8 @@
 // Stand-in for the phone's background audio player and its audio agent: the player
 // keeps the track, position (advancing with the clock while playing), state and volume,
 // and passes the app's requests and its state changes to the AudioPlayerAgent declared
-// in WMAppManifest.xml, one call at a time, as the phone does. No sound is played; a
+// in WMAppManifest.xml, one call at a time, as the phone does; the app hears of a state
+// change once the agent has handled it (saved the position). No sound is played; a
 // track's duration comes from a WAV file's header.
 using System;
 using System.Collections.Concurrent;
@@ -158,7 +159,7 @@ namespace Microsoft.Phone.BackgroundAudio
         private static BackgroundAudioPlayer instance;
 
         private readonly object lockObject = new object();
-        private readonly BlockingCollection<Action<AudioPlayerAgent>> agentCalls = new BlockingCollection<Action<AudioPlayerAgent>>();
+        private readonly BlockingCollection<(Action<AudioPlayerAgent> Call, Action Then)> agentCalls = new BlockingCollection<(Action<AudioPlayerAgent>, Action)>();
         private readonly AsyncLocal<bool> inAgent = new AsyncLocal<bool>();
         private readonly MediaClock clock;
         private Thread agentThread;
@@ -303,13 +304,12 @@ namespace Microsoft.Phone.BackgroundAudio
         {
             playerState = state;
             var current = track;
-            CallAgent(agent => agent.PlayStateChanged(this, current, state));
-            Deployment.Current.Dispatcher.BeginInvoke(() =>
+            CallAgent(agent => agent.PlayStateChanged(this, current, state), () => Deployment.Current.Dispatcher.BeginInvoke(() =>
             {
                 var handler = PlayStateChanged;
                 if (handler != null)
                     handler(this, EventArgs.Empty);
-            });
+            }));
         }
 
         /// <summary>A request from the app goes to the agent as a user action; the agent's own calls act on the player.</summary>
@@ -341,10 +341,13 @@ namespace Microsoft.Phone.BackgroundAudio
             }
         }
 
-        private void CallAgent(Action<AudioPlayerAgent> call)
+        /// <summary>Queues the call for the agent; <paramref name="then"/> runs once the agent has completed it.</summary>
+        private void CallAgent(Action<AudioPlayerAgent> call, Action then = null)
         {
             if (HasAgent)
-                agentCalls.Add(call);
+                agentCalls.Add((call, then));
+            else if (then != null)
+                then();
         }
 
         private void RunAgent(AudioPlayerAgent agent)
@@ -358,7 +361,7 @@ namespace Microsoft.Phone.BackgroundAudio
                     agent.Completed += onCompleted;
                     try
                     {
-                        call(agent);
+                        call.Call(agent);
                         completed.Wait(AgentTimeout);
                     }
                     catch (Exception ex)
@@ -368,6 +371,8 @@ namespace Microsoft.Phone.BackgroundAudio
                     finally
                     {
                         agent.Completed -= onCompleted;
+                        if (call.Then != null)
+                            call.Then();
                     }
                 }
             }
