@@ -143,11 +143,6 @@ namespace Microsoft.Phone.BackgroundAudio
         {
             OnUserAction(player, track, action, param);
         }
-
-        internal void ErrorOccurred(BackgroundAudioPlayer player, AudioTrack track, Exception error, bool isFatal)
-        {
-            OnError(player, track, error, isFatal);
-        }
     }
 
     public sealed class BackgroundAudioPlayer
