@@ -64,6 +64,10 @@ namespace PhoneHost
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = culture;
             CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = culture;
 
+            // A Windows Phone 8 phone reports its own version, not this host's.
+            typeof(Environment).GetField("s_osVersion", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, new OperatingSystem(PlatformID.Win32NT, new Version(8, 0, 10211, 204)));
+
             var phone = new Phone(appType);
             var start = new Uri(startUri ?? "/" + AppManifest.NavigationPage, UriKind.Relative);
             phone.OnUiThread(() =>
@@ -97,14 +101,14 @@ namespace PhoneHost
             }
         }
 
-        /// <summary>Waits until the app has been quiet for a moment, or asks its user something.</summary>
+        /// <summary>Waits until the app has been quiet for a moment, on its UI thread and in its background work, or asks its user something.</summary>
         public void Settle()
         {
             var deadline = DateTime.UtcNow + SettleTimeout;
             while (DateTime.UtcNow < deadline && !IsAsking)
             {
                 Thread.Sleep(50);
-                if (!Dispatcher.HasPendingActions && (Frame == null || Frame.PendingNavigations == 0) && DateTime.UtcNow - Dispatcher.LastActivity > QuietTime)
+                if (!Dispatcher.HasPendingActions && (Frame == null || Frame.PendingNavigations == 0) && DateTime.UtcNow - Dispatcher.LastActivity > QuietTime && !System.Threading.Tasks.TaskEx.IsBusy(QuietTime))
                     return;
             }
         }
@@ -142,6 +146,9 @@ namespace PhoneHost
                 case "agent":
                     RunAgent(argument == "intensive");
                     break;
+                case "tiles":
+                    ShowTiles();
+                    break;
                 case "quit":
                     OnUiThread(Close);
                     break;
@@ -156,14 +163,14 @@ namespace PhoneHost
                     OnUiThread(() => Frame.RaiseObscured(parts[0] == "obscure"));
                     break;
                 default:
-                    Console.WriteLine("commands: tap <Command> [<List>/<index> | text], set <Property> <text>, back, go <uri>, agent [intensive], deactivate, activate [tombstoned], obscure, unobscure, quit");
+                    Console.WriteLine("commands: tap <Command> [<List>/<index> | text], set <Property> <text>, back, go <uri>, agent [intensive], tiles, deactivate, activate [tombstoned], obscure, unobscure, quit");
                     return true;
             }
             Settle();
             return !IsClosed;
         }
 
-        /// <summary>The user comes back to the app; a tombstoned app is created anew with its saved state, at its last page.</summary>
+        /// <summary>The user comes back to the app; a tombstoned app's pages went with its process, and it is created anew with its saved state and back stack, at its last page.</summary>
         private void Activate(bool tombstoned)
         {
             if (!tombstoned)
@@ -172,9 +179,12 @@ namespace PhoneHost
                 return;
             }
             var lastPage = Frame.CurrentSource;
+            var backStack = Frame.BackStack.Select(entry => entry.Source).ToList();
+            Frame.Content = null;
             PhoneApplicationService.Current.Tombstone();
             Activator.CreateInstance(appType);
             PhoneApplicationService.Current.RaiseActivated(false);
+            Frame.RestoreBackStack(backStack);
             Frame.Navigate(lastPage);
         }
 
@@ -238,26 +248,56 @@ namespace PhoneHost
                 return;
             }
             var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
-            var value = type.IsEnum ? Enum.Parse(type, text, true) : Convert.ChangeType(text, type, CultureInfo.CurrentCulture);
+            object value;
+            try
+            {
+                value = type.IsEnum ? Enum.Parse(type, text, true) : Convert.ChangeType(text, type, CultureInfo.CurrentCulture);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException || ex is ArgumentException || ex is InvalidCastException)
+            {
+                Console.WriteLine("(not a value for that field; it keeps its value)");
+                return;
+            }
             property.SetValue(ViewModel, value);
         }
 
+        /// <summary>Runs the app's own periodic or resource-intensive task, as the phone does when it is due.</summary>
         private void RunAgent(bool intensive)
         {
-            var name = intensive ? "PhoneHost.ResourceIntensiveTask" : "PhoneHost.PeriodicTask";
-            var task = (ScheduledTask)ScheduledActionService.Find(name);
+            var kind = intensive ? "resource-intensive" : "periodic";
+            var task = ScheduledActionService.GetActions<ScheduledTask>().FirstOrDefault(t => intensive ? t is ResourceIntensiveTask : t is PeriodicTask);
             if (task == null)
             {
-                task = intensive ? (ScheduledTask)new ResourceIntensiveTask(name) : new PeriodicTask(name);
-                task.Description = name;
-                ScheduledActionService.Add(task);
+                Console.WriteLine("[the app has no " + kind + " task scheduled]");
+                return;
             }
             task.LastExitReason = AgentExitReason.None;
-            ScheduledActionService.LaunchForTest(name, TimeSpan.Zero);
+            ScheduledActionService.LaunchForTest(task.Name, TimeSpan.Zero);
             var deadline = DateTime.UtcNow + TimeSpan.FromMinutes(5);
             while (task.LastExitReason == AgentExitReason.None && DateTime.UtcNow < deadline)
                 Thread.Sleep(50);
-            Console.WriteLine("[agent " + (intensive ? "resource-intensive" : "periodic") + " task: " + task.LastExitReason + "]");
+            Console.WriteLine("[agent " + kind + " task: " + task.LastExitReason + "]");
+        }
+
+        /// <summary>The Start screen's tiles: where each one leads and what it shows.</summary>
+        private static void ShowTiles()
+        {
+            foreach (var tile in ShellTile.ActiveTiles)
+            {
+                var line = new StringBuilder("[tile] " + tile.NavigationUri);
+                if (tile.Data != null)
+                {
+                    line.Append(" (" + tile.Data.GetType().Name + ")");
+                    foreach (var property in tile.Data.GetType().GetProperties())
+                    {
+                        var value = property.GetValue(tile.Data);
+                        var text = value is IEnumerable<Uri> ? string.Join(", ", ((IEnumerable<Uri>)value).Where(uri => uri.OriginalString.Length > 0)) : Convert.ToString(value);
+                        if (!string.IsNullOrEmpty(text))
+                            line.Append(" | " + property.Name + ": " + text);
+                    }
+                }
+                Console.WriteLine(line);
+            }
         }
 
         private static PropertyInfo Property(object target, string name)

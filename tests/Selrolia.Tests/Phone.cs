@@ -1,6 +1,7 @@
 using System;
 using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -121,13 +122,16 @@ namespace Selrolia.Tests
             return subscription;
         }
 
-        /// <summary>The app's process ends; the phone's audio player stops.</summary>
+        /// <summary>The app's process ends, and its handlers on the players with it; the phone's audio player stops.</summary>
         public override void Dispose()
         {
             if (Phone != null && !Phone.IsClosed)
                 Phone.Execute("quit");
-            Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.Instance.Close();
+            var audioPlayer = Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.Instance;
+            audioPlayer.Close();
+            audioPlayer.GetType().GetField("PlayStateChanged", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(audioPlayer, null);
             VideoPlayer.Instance.Track = null;
+            typeof(VideoPlayer).GetField("playStateChanged", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(VideoPlayer.Instance, null);
             base.Dispose();
         }
 

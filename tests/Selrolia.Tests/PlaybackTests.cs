@@ -28,7 +28,7 @@ namespace Selrolia.Tests
             Launch();
             Eventually(() => DownloadedFiles.Length == 1);
             Do(type.StartsWith("video") ? "tap FeedDetailsCommand VideoSubscriptions/0" : "tap FeedDetailsCommand AudioSubscriptions/0");
-            Shows("CachedEpisodes: 1 item(s)");
+            Shows("commands: Mark as Played, delete");
             return subscription;
         }
 
@@ -112,7 +112,7 @@ namespace Selrolia.Tests
 
             Assert.Contains("== /Views/NowPlayingVideo.xaml", Shows("Track: radio 1"));
             Eventually(() => video.PlayerState == PlayState.Playing);
-            Assert.Contains("SwitchToAudioIsSupported: False", Page);
+            Assert.Contains("SwitchToAudioIsSupported: True", Page);
             Do("tap PauseCommand");
             Eventually(() => video.PlayerState == PlayState.Paused);
             Eventually(() => Saved(subscription).PlaybackPosition > TimeSpan.Zero);

@@ -111,6 +111,7 @@ namespace Selrolia.Tests
             var feedTile = ShellTile.ActiveTiles.Last();
             Eventually(() => ((StandardTileData)feedTile.Data).Count == 2);
             Eventually(() => ((StandardTileData)ShellTile.ActiveTiles.First().Data).Count == 3);
+            Eventually(() => ((CycleTileData)ShellTile.ActiveTiles.ElementAt(1).Data).Count == 3);
 
             Do("tap FeedDetailsCommand AudioSubscriptions/1");
             Do("tap Mark as Played CachedEpisodes/0");

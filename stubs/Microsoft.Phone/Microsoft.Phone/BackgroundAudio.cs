@@ -223,14 +223,16 @@ namespace Microsoft.Phone.BackgroundAudio
             }
         }
 
-        /// <summary>Plays the track once it has buffered, as the phone's player does.</summary>
+        /// <summary>Plays a newly opened track once it has buffered, as the phone's player does; a paused or stopped track it has open resumes at once.</summary>
         public void Play()
         {
             if (RequestedByApp(UserAction.Play, null) || track == null)
                 return;
             var generation = Interlocked.Increment(ref playGeneration);
-            SetState(PlayState.BufferingStarted);
-            System.Threading.Tasks.Task.Delay(BufferingTime).ContinueWith(_ =>
+            var resuming = playerState == PlayState.Paused || playerState == PlayState.Stopped;
+            if (!resuming)
+                SetState(PlayState.BufferingStarted);
+            System.Threading.Tasks.Task.Delay(resuming ? TimeSpan.Zero : BufferingTime).ContinueWith(_ =>
             {
                 lock (lockObject)
                 {

@@ -89,6 +89,12 @@ namespace Microsoft.Phone.Controls
             });
         }
 
+        /// <summary>Stand-in phone: a tombstoned app gets its back stack again; its pages are created anew when the user goes back to them.</summary>
+        internal void RestoreBackStack(IEnumerable<Uri> sources)
+        {
+            backStack.AddRange(sources.Select(source => new JournalEntry(source, null)));
+        }
+
         public JournalEntry RemoveBackEntry()
         {
             var entry = backStack.FirstOrDefault();
@@ -125,7 +131,7 @@ namespace Microsoft.Phone.Controls
             object page;
             try
             {
-                page = entry != null ? entry.Content : CreatePage(source);
+                page = entry?.Content ?? CreatePage(source);
             }
             catch (Exception ex)
             {
@@ -376,8 +382,8 @@ namespace Microsoft.Phone.Controls
                 }
                 var choices = new[] { LeftButtonContent, RightButtonContent }.Where(c => c != null).Select(c => c.ToString()).ToArray();
                 var answer = PhoneUser.Ask(Caption + ": " + Message, choices);
-                var result = answer == (string)LeftButtonContent ? CustomMessageBoxResult.LeftButton
-                    : answer == (string)RightButtonContent ? CustomMessageBoxResult.RightButton : CustomMessageBoxResult.None;
+                var result = string.Equals(answer, (string)LeftButtonContent, StringComparison.OrdinalIgnoreCase) ? CustomMessageBoxResult.LeftButton
+                    : string.Equals(answer, (string)RightButtonContent, StringComparison.OrdinalIgnoreCase) ? CustomMessageBoxResult.RightButton : CustomMessageBoxResult.None;
                 if (Dismissed != null)
                     Dismissed(this, new DismissedEventArgs(result));
             });

@@ -1,11 +1,19 @@
 // Stand-in for the phone's Start screen tiles (Microsoft.Phone.Shell): the active
-// tiles, starting with the app's primary tile, created, updated and deleted in memory.
+// tiles, starting with the app's primary tile, created, updated and deleted; the phone
+// keeps them (navigation URI and data) in a file of its own beside the app's isolated
+// storage, so they stay on Start until they are unpinned.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Microsoft.Phone.Shell
 {
+    [JsonDerivedType(typeof(StandardTileData), "standard")]
+    [JsonDerivedType(typeof(CycleTileData), "cycle")]
     public abstract class ShellTileData
     {
         public string Title { get; set; }
@@ -29,8 +37,10 @@ namespace Microsoft.Phone.Shell
 
     public sealed class ShellTile
     {
-        private static readonly List<ShellTile> tiles = new List<ShellTile> { new ShellTile(new Uri("/", UriKind.Relative), null) };
+        private const string FileName = "ShellTiles.json";
+        private static readonly List<ShellTile> tiles = Load();
 
+        [JsonConstructor]
         private ShellTile(Uri navigationUri, ShellTileData data)
         {
             NavigationUri = navigationUri;
@@ -59,12 +69,17 @@ namespace Microsoft.Phone.Shell
                 if (tiles.Any(t => t.NavigationUri == navigationUri))
                     throw new InvalidOperationException("Tiles can only be created once for each navigation URI.");
                 tiles.Add(new ShellTile(navigationUri, initialData));
+                Save();
             }
         }
 
         public void Update(ShellTileData data)
         {
-            Data = data;
+            lock (tiles)
+            {
+                Data = data;
+                Save();
+            }
         }
 
         public void Delete()
@@ -72,7 +87,28 @@ namespace Microsoft.Phone.Shell
             if (NavigationUri.OriginalString == "/")
                 throw new InvalidOperationException("The application tile cannot be deleted.");
             lock (tiles)
+            {
                 tiles.Remove(this);
+                Save();
+            }
+        }
+
+        private static List<ShellTile> Load()
+        {
+            using (var store = IsolatedStorageFile.GetMachineStoreForApplication())
+            {
+                if (!store.FileExists(FileName))
+                    return new List<ShellTile> { new ShellTile(new Uri("/", UriKind.Relative), null) };
+                using (var file = store.OpenFile(FileName, FileMode.Open, FileAccess.Read))
+                    return JsonSerializer.Deserialize<List<ShellTile>>(file);
+            }
+        }
+
+        private static void Save()
+        {
+            using (var store = IsolatedStorageFile.GetMachineStoreForApplication())
+            using (var file = store.OpenFile(FileName, FileMode.Create, FileAccess.Write))
+                JsonSerializer.Serialize(file, tiles);
         }
     }
 }

@@ -240,7 +240,7 @@ namespace System.Windows
         public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button)
         {
             var answer = PhoneUser.Ask(caption + ": " + messageBoxText, button == MessageBoxButton.OK ? new[] { "ok" } : new[] { "ok", "cancel" });
-            return answer == "cancel" ? MessageBoxResult.Cancel : MessageBoxResult.OK;
+            return string.Equals(answer, "cancel", StringComparison.OrdinalIgnoreCase) ? MessageBoxResult.Cancel : MessageBoxResult.OK;
         }
     }
 
