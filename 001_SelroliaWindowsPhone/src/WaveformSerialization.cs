@@ -106,7 +106,10 @@ namespace Selrolia.WindowsPhone.Model
 
                 if (current == null || predicate(current.Source))
                 {    
-                    frame.GoBack();
+                    if (current != null)
+                    {
+                        frame.GoBack();
+                    }
                     return;
                 }
 
@@ -131,9 +134,9 @@ namespace Selrolia.WindowsPhone.Model
             string trimmedQueryString = queryString.Substring(1);
 
             string[] rawParams = trimmedQueryString.Split('&');
-            return rawParams.Select(pairString => pairString.Split('=')).ToDictionary(
-                kvp => Uri.UnescapeDataString(kvp[0]),
-                kvp => Uri.UnescapeDataString(kvp[1])
+            return rawParams.Select(pairString => pairString.Split('=')).GroupBy(kvp => Uri.UnescapeDataString(kvp[0])).ToDictionary(
+                group => group.Key,
+                group => Uri.UnescapeDataString(group.First()[1])
                 );
         }
 

@@ -27,6 +27,7 @@ namespace StoreCatalog
         public bool New { get; set; }
         public DateTime Added { get; set; }
         public int Episodes { get; set; }
+        /// <summary>Where the podcast's feed is; empty when the catalog has no feed for it.</summary>
         public string FeedUrl { get; set; }
 
         public string ZuneId
@@ -163,7 +164,7 @@ namespace StoreCatalog
                 ["collectionId"] = p.Id,
                 ["collectionName"] = p.Title,
                 ["artistName"] = p.Author,
-                ["feedUrl"] = FeedUrl(p),
+                ["feedUrl"] = p.FeedUrl == "" ? null : FeedUrl(p),
                 ["artworkUrl100"] = "http://is1.mzstatic.com/image/" + p.Id + "/100x100.png",
             }).ToArray());
             return Response.Text("application/json", new JsonObject { ["resultCount"] = results.Count, ["results"] = results }.ToJsonString());

@@ -51,6 +51,22 @@ namespace Selrolia.Tests
         }
 
         [Fact]
+        public void StreamingAnEpisodeOfAFeedNotCachedYetCachesItWithItsSubscription()
+        {
+            var subscription = new Subscription(Server.Feed("radio", 1, TestServer.Wave(20))) { NewestFirst = true };
+            Selrolia.WindowsPhone.CommonComposition.Create().Resolve<ISubscriptionService>().CreateSubscription(subscription).Wait();
+            Launch();
+            Do("tap FeedDetailsCommand AudioSubscriptions/0");
+            Shows("RemoteEpisodes: 1 item(s)");
+
+            Do("tap PlayEpisodeCommand RemoteEpisodes/0");
+
+            Eventually(() => player.PlayerState == PlayState.Playing);
+            Assert.True(player.Track.Source.IsAbsoluteUri);
+            Assert.Equal("radio 1", CachedFeed(subscription).Episodes.Single().Title);
+        }
+
+        [Fact]
         public void NowPlayingControlsAndTheEndOfTheTrack()
         {
             var subscription = Downloaded(40);
@@ -78,7 +94,7 @@ namespace Selrolia.Tests
             Assert.Contains("ShowPause: True", Page);
 
             Do("tap FastForwardCommand");
-            Do("tap FastForwardCommand");
+            Do("tap SkipForwardCommand");
             Eventually(() => player.Track == null);
             Eventually(() => Saved(subscription).Played);
         }
@@ -131,6 +147,10 @@ namespace Selrolia.Tests
             Shows("== /Views/NowPlayingVideo.xaml");
             Eventually(() => video.PlayerState == PlayState.Playing);
             Near(position.TotalSeconds, video.Position);
+
+            Do("tap SkipForwardCommand");
+            Eventually(() => video.Track == null);
+            Eventually(() => Saved(subscription).Played);
         }
 
         [Fact]

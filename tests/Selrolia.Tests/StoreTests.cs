@@ -13,14 +13,20 @@ namespace Selrolia.Tests
     /// </summary>
     public class StoreTests : IDisposable
     {
-        private readonly StoreCatalog.Server catalog;
-        private readonly Process phone;
+        private static readonly string CatalogFile = Path.Combine(AppContext.BaseDirectory, "catalog.json");
+        private StoreCatalog.Server catalog;
+        private Process phone;
         private readonly BlockingCollection<string> output = new BlockingCollection<string>();
 
         public StoreTests()
         {
+            Open(CatalogFile);
+        }
+
+        private void Open(string catalogFile)
+        {
             var certificate = Path.Combine(Path.GetTempPath(), "storetests-ca-" + Guid.NewGuid().ToString("N") + ".pem");
-            catalog = new StoreCatalog.Server(Path.Combine(AppContext.BaseDirectory, "catalog.json"), 0, certificate);
+            catalog = new StoreCatalog.Server(catalogFile, 0, certificate);
             phone = Start(catalog.Uri.ToString(), certificate);
         }
 
@@ -126,6 +132,21 @@ namespace Selrolia.Tests
             Shows("Audio: Radio Kernel, Compiler Radio, City Radio, Science Radio | State: Loaded");
             Do("tap SelectCommand Audio.Items/2");
             Assert.Contains("[0] City Radio #2", Shows("RemoteEpisodes: 2 item(s)"));
+        }
+
+        [Fact]
+        public void ITunesLeavesOutAPodcastWithoutAFeed()
+        {
+            Dispose();
+            var file = Path.Combine(Path.GetTempPath(), "storetests-catalog-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(file, File.ReadAllText(CatalogFile).Replace("\"title\": \"City Radio\",", "\"title\": \"City Radio\", \"feedUrl\": \"\","));
+            Open(file);
+
+            ChooseStore(1);
+            Do("tap SearchCommand");
+            Do("tap SearchCommand radio");
+
+            Shows("Audio: Radio Kernel, Compiler Radio, Science Radio | State: Loaded");
         }
 
         [Fact]

@@ -15,6 +15,7 @@ namespace Selrolia.WindowsPhone.Model
         private TimeSpan position;
         private bool playWhenOpened;
         private VideoTrack videoTrack;
+        private System.IO.Stream sourceStream;
 
         public event EventHandler PlayStateChanged
         {
@@ -59,6 +60,7 @@ namespace Selrolia.WindowsPhone.Model
 
         private void SetSource(Uri uri)
         {
+            CloseSourceStream();
             if (uri.IsAbsoluteUri)
             {
                 mediaElement.Source = uri;
@@ -68,11 +70,21 @@ namespace Selrolia.WindowsPhone.Model
                 var path = uri.OriginalString.Replace('\\', '/');
                 using (var store = IsolatedStorageFile.GetUserStoreForApplication())
                 {
-                    using (var stream = store.OpenFile(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
-                    {
-                        mediaElement.SetSource(stream);
-                    }
+                    sourceStream = store.OpenFile(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
+                    mediaElement.SetSource(sourceStream);
                 }
+            }
+        }
+
+        /// <summary>
+        /// The media element reads a stream source while it plays, so the stream stays open until the source changes.
+        /// </summary>
+        private void CloseSourceStream()
+        {
+            if (sourceStream != null)
+            {
+                sourceStream.Dispose();
+                sourceStream = null;
             }
         }
 
@@ -82,6 +94,7 @@ namespace Selrolia.WindowsPhone.Model
             {
                 mediaElement.ClearValue(MediaElement.SourceProperty);
             }
+            CloseSourceStream();
         }
 
         public void Detach(MediaElement mediaElement)
@@ -188,6 +201,7 @@ namespace Selrolia.WindowsPhone.Model
                     if (value == null)
                     {
                         mediaElement.Source = null;
+                        CloseSourceStream();
                     }
                     else
                     {

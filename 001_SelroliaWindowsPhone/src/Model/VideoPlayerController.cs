@@ -255,9 +255,16 @@ namespace Selrolia.WindowsPhone.Model
         private Task<VideoTrack> GetVideoTrackStartedAsync()
         {
             var completionSource = new TaskCompletionSource<VideoTrack>();
+            var track = videoPlayer.Track;
             EventHandler playStateChanges = null;
             playStateChanges = (s, e) =>
             {
+                if (videoPlayer.Track != track)
+                {
+                    videoPlayer.PlayStateChanged -= playStateChanges;
+                    completionSource.SetCanceled();
+                    return;
+                }
                 if (videoPlayer.PlayerState == PlayState.Playing)
                 {
                     videoPlayer.PlayStateChanged -= playStateChanges;

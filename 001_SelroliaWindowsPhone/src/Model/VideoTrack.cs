@@ -15,6 +15,7 @@ namespace Selrolia.WindowsPhone.Model
             Title = title;
             Artist = artist;
             Album = album;
+            AlbumArt = albumArt;
             Tag = tag;
         }
 
@@ -29,6 +30,9 @@ namespace Selrolia.WindowsPhone.Model
 
         [DataMember]
         public string Album { get; set; }
+
+        [DataMember]
+        public Uri AlbumArt { get; set; }
 
         [DataMember]
         public string Tag { get; set; }

@@ -171,6 +171,7 @@ namespace System.Windows.Controls
         public static readonly DependencyProperty SourceProperty = new DependencyProperty("Source");
         private readonly MediaClock clock;
         private MediaElementState currentState = MediaElementState.Closed;
+        private int openings;
 
         public MediaElement()
         {
@@ -221,14 +222,16 @@ namespace System.Windows.Controls
                 Open(() => Source == null ? (TimeSpan?)null : MediaClock.ReadDuration(Source));
         }
 
+        /// <summary>Opens the media in the stream, which the phone goes on reading after SetSource has returned.</summary>
         public void SetSource(Stream stream)
         {
             var duration = MediaClock.ReadDuration(stream);
-            Open(() => duration);
+            Open(() => duration, stream);
         }
 
-        private void Open(Func<TimeSpan?> readDuration)
+        private void Open(Func<TimeSpan?> readDuration, Stream stream = null)
         {
+            var opening = ++openings;
             clock.Stop();
             clock.Position = TimeSpan.Zero;
             TimeSpan? duration;
@@ -250,6 +253,13 @@ namespace System.Windows.Controls
             SetState(MediaElementState.Opening);
             Dispatcher.BeginInvoke(() =>
             {
+                if (opening != openings)
+                    return;
+                if (stream != null && !stream.CanRead)
+                {
+                    Raise(MediaFailed, new ExceptionRoutedEventArgs(new ObjectDisposedException("stream", "The media's stream was closed while it was opening.")));
+                    return;
+                }
                 Raise(MediaOpened, new RoutedEventArgs());
                 if (AutoPlay)
                     Play();

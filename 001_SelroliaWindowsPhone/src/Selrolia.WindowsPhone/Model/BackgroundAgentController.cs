@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Microsoft.Phone.Scheduler;
 using Selrolia.WindowsPhone.Messages;
@@ -47,7 +48,14 @@ namespace Selrolia.WindowsPhone.Model
             foreach (var task in tasks)
             {
                 task.Description = Strings.PeriodicTaskDescription;
-                ScheduledActionService.Add(task);
+                try
+                {
+                    ScheduledActionService.Add(task);
+                }
+                catch (InvalidOperationException)
+                {
+                    // The user turned the app's background tasks off, or the phone runs as many as it allows.
+                }
             }
         }
     }

@@ -163,7 +163,7 @@ namespace Selrolia.WindowsPhone.Model
         {
             var jObj = await LoadJObject(uri, cancellationToken);
             var results = (JArray)jObj["results"];
-            return results.Cast<JObject>().Select(this.CreateStoreFeedFromLookupResult).ToList();
+            return results.Cast<JObject>().Where(obj => (string)obj["feedUrl"] != null).Select(this.CreateStoreFeedFromLookupResult).ToList();
         }
 
         private StoreFeed CreateStoreFeedFromLookupResult(JObject obj)

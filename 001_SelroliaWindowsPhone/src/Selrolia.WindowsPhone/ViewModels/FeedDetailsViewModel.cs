@@ -161,6 +161,7 @@ namespace Selrolia.WindowsPhone.ViewModels
 			}
 			catch (Exception)
 			{
+				CachedEpisodes.State = ListLoadState.Error;
 			}
 		}
 
@@ -259,9 +260,9 @@ namespace Selrolia.WindowsPhone.ViewModels
 				this.messenger.Post(new DeleteEpisode(model.Episode));
 
 				PopulateCachedEpisodes();
-			}
 
-			this.navigationService.GoBackTo(u => ViewUris.FeedDetailsBase == u.RemoveQuery());
+				this.navigationService.GoBackTo(u => ViewUris.FeedDetailsBase == u.RemoveQuery());
+			}
 		}
 
 

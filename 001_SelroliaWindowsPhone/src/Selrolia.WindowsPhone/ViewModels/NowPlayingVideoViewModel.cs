@@ -197,7 +197,7 @@ namespace Selrolia.WindowsPhone.ViewModels
 
             var fwdPosition = videoPlayer.Position.Add(TimeSpan.FromSeconds(30));
             if (fwdPosition >= track.Duration)
-                fwdPosition = TimeSpan.Zero;
+                fwdPosition = track.Duration;
 
             videoPlayer.Position = fwdPosition;
             UpdateProgress();
@@ -546,9 +546,10 @@ namespace Selrolia.WindowsPhone.ViewModels
         // IDisposable support.
         //
 
-        public void Dispose()
+        public override void Dispose()
         {
             timer.Stop();
+            base.Dispose();
         }
 
         public NowPlayingState State

@@ -142,7 +142,6 @@ namespace Selrolia.WindowsPhone.ViewModels
 					if( isScrubbing )
 					{
 						isScrubbing = false;
-						return;
 					}
 
 					if( !hasStartedPlaying )
@@ -304,7 +303,7 @@ namespace Selrolia.WindowsPhone.ViewModels
 			TimeSpan updatedPosition = lastKnownPosition + TimeSpan.FromSeconds( 30 );
 			if( updatedPosition >= lastKnownDuration )
 			{
-				updatedPosition = TimeSpan.Zero;
+				updatedPosition = lastKnownDuration;
 			}
 
 			UpdateProgress( lastKnownDuration, updatedPosition );
@@ -418,9 +417,10 @@ namespace Selrolia.WindowsPhone.ViewModels
 			}
 		}
 
-		public void Dispose()
+		public override void Dispose()
 		{
 			timer.Stop();
+			base.Dispose();
 		}
 
 		public NowPlayingState State 

@@ -118,7 +118,7 @@ namespace Selrolia.WindowsPhone.ViewModels
 
         public bool ResultsVisible
         {
-            get { return (state == ListLoadState.Loading || state == ListLoadState.Loaded) && items.Count > 0; }
+            get { return (state == ListLoadState.Loading || state == ListLoadState.Loaded || state == ListLoadState.Error) && items.Count > 0; }
         }
 
         public bool EmptyMessageVisible

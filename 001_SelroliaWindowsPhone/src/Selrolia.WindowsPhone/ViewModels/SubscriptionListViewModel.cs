@@ -132,7 +132,9 @@ namespace Selrolia.WindowsPhone.ViewModels
 				.OrderBy(subscription => subscription.Title)
 				.ToList();
 
+			this.AudioSubscriptions.Clear();
 			this.AudioSubscriptions.AddRange(allSubscriptions.Where(m => m.Subscription.MediaType == MediaType.Audio));
+			this.VideoSubscriptions.Clear();
 			this.VideoSubscriptions.AddRange(allSubscriptions.Where(m => m.Subscription.MediaType == MediaType.Video));
 
 			this.AudioSubscriptions.State = ListLoadState.Loaded;

@@ -74,10 +74,10 @@ namespace Selrolia.WindowsPhone.ViewModels
         {
             if (instances.ContainsKey(typeof(T)))
             {
-                var weakReference = instances[typeof(T)];
-                if (weakReference.IsAlive)
+                var target = instances[typeof(T)].Target;
+                if (target != null)
                 {
-                    return (T)weakReference.Target;
+                    return (T)target;
                 }
             }
 

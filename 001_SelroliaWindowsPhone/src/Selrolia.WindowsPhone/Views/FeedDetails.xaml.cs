@@ -70,9 +70,9 @@ namespace Selrolia.WindowsPhone.Views
 
         private void EpisodesSelector_Unlink(object sender, LinkUnlinkEventArgs e)
         {
-            if (this.linkedItems.ContainsKey(sender))
+            if (e.ContentPresenter.Content != null && this.linkedItems.ContainsKey(e.ContentPresenter.Content))
             {
-                this.linkedItems.Remove(sender);
+                this.linkedItems.Remove(e.ContentPresenter.Content);
             }
         }
 

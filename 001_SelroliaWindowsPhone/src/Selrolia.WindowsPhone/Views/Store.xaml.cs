@@ -77,8 +77,8 @@ namespace Selrolia.WindowsPhone.Views
         /// </summary>
         void EpisodesSelector_Unlink(object sender, LinkUnlinkEventArgs e)
         {
-            if(activeLinkedItems.ContainsKey(sender))
-                activeLinkedItems.Remove(sender);
+            if(e.ContentPresenter.Content != null && activeLinkedItems.ContainsKey(e.ContentPresenter.Content))
+                activeLinkedItems.Remove(e.ContentPresenter.Content);
         }
 
         void EpisodesSelector_Link(object sender, LinkUnlinkEventArgs e)

@@ -48,8 +48,8 @@ namespace Selrolia.WindowsPhone.Views
 
         private void EpisodesSelector_Unlink(object sender, LinkUnlinkEventArgs e)
         {
-            if (linkedItems.ContainsKey(sender))
-                linkedItems.Remove(sender);
+            if (e.ContentPresenter.Content != null && linkedItems.ContainsKey(e.ContentPresenter.Content))
+                linkedItems.Remove(e.ContentPresenter.Content);
         }
 
         /// <summary>

@@ -185,7 +185,7 @@ namespace Selrolia.WindowsPhone.ViewModels
                         Uri feedUri = await this.storeFeed.StoreProvider.GetFeedUri(
                             this.storeFeed, this.cancellationToken.Token);
 
-                        this.subscription = new Subscription(feedUri)
+                        var newSubscription = new Subscription(feedUri)
                         {
                             Guid = this.subscriptionId,
                             NewestFirst = true,
@@ -196,7 +196,7 @@ namespace Selrolia.WindowsPhone.ViewModels
                             Credential = this.storeFeed.Credential
                         };
                         this.subscription = await this.subscriptionService.CreateSubscription(
-                            this.subscription);
+                            newSubscription);
                     }
                     else
                     {

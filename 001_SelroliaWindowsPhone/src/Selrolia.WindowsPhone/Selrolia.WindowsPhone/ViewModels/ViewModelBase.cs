@@ -126,7 +126,7 @@ namespace Selrolia.WindowsPhone.ViewModels
 
         public virtual void Dispose()
         {
-
+            navigationService.Navigated -= OnNavigated;
         }
 
         class DelegateDisposable : IDisposable

@@ -202,7 +202,7 @@ namespace Selrolia.WindowsPhone.ViewModels
         {
           try
           {
-            results = await storeProvider.GetSearchHint(localValue, searchHintCancellationToken.Token);
+            results = await storeProvider.GetSearchHint(localValue, localSearchHintCancellationToken.Token);
           }
           catch (OperationCanceledException)
           {

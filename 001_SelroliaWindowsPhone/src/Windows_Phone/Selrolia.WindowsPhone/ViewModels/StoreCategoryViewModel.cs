@@ -69,6 +69,11 @@ namespace Selrolia.WindowsPhone.ViewModels
                 this.video = new RemoteListViewModel<StoreFeed>(() => storeProviderFactory.DefaultProvider.Search(this.Category, MediaType.Video, StoreEpisodeOrder.SubscriptionRank, GetCancellationToken));
                 this.video.SelectedItemChanged += OnStoreFeedSelected;
 
+                if (this.listViewModels != null && activeListIndex != -1)
+                {
+                    DetachFromList(this.ActiveList);
+                    activeListIndex = -1;
+                }
                 this.listViewModels = new IRemoteListViewModel[]
                     {
                         this.audio, this.video,

@@ -37,6 +37,10 @@ namespace Selrolia.WindowsPhone.ViewModels
 
             if (args.NavigationMode == NavigationMode.New || FeaturedPodcasts == null)
             {
+                if (this.listViewModels != null && activeListIndex != -1)
+                {
+                    DetachFromList(this.ActiveList);
+                }
                 activeListIndex = 0;
 
                 storeProvider = storeProviderFactory.DefaultProvider;

@@ -204,7 +204,7 @@ namespace Selrolia.WindowsPhone.Model
             var feed = episode.Feed;
 
             var artUri = feed.ImageUri != null && (!feed.ImageUri.IsAbsoluteUri || feed.ImageUri.Scheme == "isostore")
-                ? new Uri(feed.ImageUri.AbsolutePath.TrimStart('/'), UriKind.Relative) 
+                ? new Uri((feed.ImageUri.IsAbsoluteUri ? feed.ImageUri.AbsolutePath : feed.ImageUri.OriginalString).TrimStart('/'), UriKind.Relative) 
                 : feed.ImageUri;
 
             if (artUri == null)
@@ -304,6 +304,8 @@ namespace Selrolia.WindowsPhone.Model
                 }
             };
             audioPlayer.PlayStateChanged += playStateChanges;
+            // The player may have reached the state before the handler was attached.
+            playStateChanges(audioPlayer, EventArgs.Empty);
 
             return completionSource.Task;
         }

@@ -186,7 +186,7 @@ namespace Selrolia.WindowsPhone.Model
             var id = element.Element(AtomElement("id")).Value;
             var title = element.Element(AtomElement("title")).ValueOrDefault();
             var authorElement = element.Element(AtomElement("author"));
-            var author = authorElement.Element(AtomElement("name")).ValueOrDefault();
+            var author = authorElement == null ? null : authorElement.Element(AtomElement("name")).ValueOrDefault();
             var description = element.Element(Zune08Element("shortText")).ValueOrDefault();
             var imageElement = element.Element(Zune08Element("image"));
             var imageId = imageElement == null ? null : imageElement.Element(Zune08Element("id")).Value;
