@@ -48,6 +48,27 @@ namespace Selrolia.Tests
             Write(fileSystem, @"cache\flat\feed", "fourth");
             Assert.Equal("fourth", ReadAll(fileSystem, @"cache\flat\feed"));
             Assert.DoesNotContain(store.GetFileNames("cache/flat/*"), name => name.EndsWith(".written"));
+
+            // a copy whose source breaks off
+            var files = store.GetFileNames("cache/flat/*");
+            Assert.ThrowsAny<IOException>(() => fileSystem.WriteAllBytesAsync(@"cache\flat\feed", new BrokenStream(Encoding.UTF8.GetBytes("fifth, broken off"))).GetAwaiter().GetResult());
+            Assert.Equal("fourth", ReadAll(fileSystem, @"cache\flat\feed"));
+            Assert.Equal(files, store.GetFileNames("cache/flat/*"));
+        }
+
+        /// <summary>A download whose connection breaks after its first bytes.</summary>
+        private class BrokenStream : MemoryStream
+        {
+            public BrokenStream(byte[] bytes) : base(bytes)
+            {
+            }
+
+            public override System.Threading.Tasks.ValueTask<int> ReadAsync(Memory<byte> buffer, System.Threading.CancellationToken cancellationToken = default)
+            {
+                if (Position > 0)
+                    throw new IOException("The connection was reset.");
+                return base.ReadAsync(buffer.Slice(0, 4), cancellationToken);
+            }
         }
 
         [Fact]
@@ -59,6 +80,9 @@ namespace Selrolia.Tests
                 ("Old", date, new Uri("http://127.0.0.1/old.mp4"), "video/mp4"),
                 ("No enclosure", date.AddDays(2), null, null),
                 ("New", date.AddDays(1), new Uri("http://127.0.0.1/new.m4v?x=1"), "video/x-m4v"));
+
+            var zoned = TestServer.Rss("Zones", ("K", date, new Uri("http://127.0.0.1/k.mp3"), "audio/mpeg"), ("Z", date.AddDays(1), new Uri("http://127.0.0.1/z.mp3"), "audio/mpeg"))
+                .Replace("Sun, 01 Mar 2026 20:15:00 +0200", "Sun, 01 Mar 2026 20:15:00 K").Replace("Mon, 02 Mar 2026 20:15:00 +0200", "Mon, 02 Mar 2026 20:15:00 Z");
 
             var newest = parser.Parse(new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(rss))), 1);
             var all = parser.Parse(new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(rss))), 0);
@@ -73,6 +97,9 @@ namespace Selrolia.Tests
             Assert.Equal(MediaType.Video, newest.MediaType);
             Assert.Equal("A test feed", newest.Description);
             Assert.Equal(new[] { "New", "Old" }, all.Episodes.Select(e => e.Title));
+            var zones = parser.Parse(new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(zoned))), 0).Episodes;
+            Assert.Equal(new DateTimeOffset(2026, 3, 1, 20, 15, 0, TimeSpan.FromHours(-10)), zones.Single(e => e.Title == "K").Date);
+            Assert.Equal(new DateTimeOffset(2026, 3, 2, 20, 15, 0, TimeSpan.Zero), zones.Single(e => e.Title == "Z").Date);
         }
     
         [Fact]
@@ -98,6 +125,8 @@ namespace Selrolia.Tests
             Assert.Equal(image, nowPlaying(feed));
             Assert.Single(Server.Log, entry => entry.Key == "cover.png");
             Assert.True(IsolatedStorageFile.GetUserStoreForApplication().FileExists(feed.TileImageUri.AbsolutePath.TrimStart('/')));
+            var unreachable = new Feed(Server.Uri("feed")) { SubscriptionId = feed.SubscriptionId, ImageUri = new Uri("http://127.0.0.1:1/cover.png") };
+            Assert.Equal(image, nowPlaying(unreachable));
 
             Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Assets", "DefaultAlbumArt.png")), nowPlaying(missing));
         }

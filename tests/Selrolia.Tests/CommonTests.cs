@@ -44,12 +44,23 @@ namespace Selrolia.Tests
             Assert.Equal("Stored", stored.Title);
             Assert.Equal("listener", stored.Credential.UserName);
             Assert.Equal("s3cret-pass", stored.Credential.Password);
-            using (var file = IsolatedStorageFile.GetUserStoreForApplication().OpenFile("subscriptions", FileMode.Open))
+            var store = IsolatedStorageFile.GetUserStoreForApplication();
+            var bytes = new byte[0];
+            using (var file = store.OpenFile("subscriptions", FileMode.Open))
             {
-                var bytes = new byte[file.Length];
+                bytes = new byte[file.Length];
                 file.Read(bytes, 0, bytes.Length);
                 Assert.DoesNotContain("s3cret-pass", Encoding.UTF8.GetString(bytes));
             }
+
+            // a read that fails once is tried again
+            using (var file = store.CreateFile("subscriptions"))
+                file.Write(new byte[] { 0x0A, 0xFF, 0xFF, 0xFF }, 0, 4);
+            var service = CommonComposition.Create().Resolve<ISubscriptionService>();
+            Assert.ThrowsAny<Exception>(() => service.GetSubscriptions().Result);
+            using (var file = store.CreateFile("subscriptions"))
+                file.Write(bytes, 0, bytes.Length);
+            Assert.Equal(subscription.Guid, service.GetSubscriptions().Result.Single().Guid);
         }
 
         [Fact]

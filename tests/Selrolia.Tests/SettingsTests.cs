@@ -35,6 +35,8 @@ namespace Selrolia.Tests
         {
             Launch();
             Eventually(() => Tasks.SequenceEqual(new[] { "PeriodicTask", "ResourceIntensiveTask" }));
+            Func<ApplicationSettings> saved = () => CommonComposition.Create().Resolve<IApplicationSettingsRepository>().Get().Result;
+            Eventually(() => saved().HasMigrationFlag(MigrationFlag.TileImages));
             Do("tap SettingsCommand");
             var page = Shows("ApplicationVersion: 1.0.0");
             Assert.Contains("DownloadOverWiFi: True", page);
@@ -54,7 +56,8 @@ namespace Selrolia.Tests
 
             Do("back");
             Eventually(() => Tasks.Length == 0);
-            Eventually(() => CommonComposition.Create().Resolve<IApplicationSettingsRepository>().Get().Result.Store == "iTunes");
+            Eventually(() => saved().Store == "iTunes");
+            Assert.True(saved().HasMigrationFlag(MigrationFlag.TileImages));
             Assert.Contains("SelectedStoreIndex: 1", Do("tap SettingsCommand"));
 
             Launch();

@@ -100,6 +100,11 @@ namespace Selrolia.Tests
             Do("tap delete CachedEpisodes/1");
             Shows("CachedEpisodes: 1 item(s)\n    [0] radio 3");
             Eventually(() => DownloadedFiles.Length == 1);
+
+            Answers.Enqueue("ok");
+            Do("tap delete CachedEpisodes/0");
+            Shows("CachedEpisodes: 0 item(s)");
+            Eventually(() => Stored.Single().CacheSummary.EpisodeCount == 0);
         }
 
         [Fact]

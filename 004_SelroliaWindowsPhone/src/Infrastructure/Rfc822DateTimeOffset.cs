@@ -218,11 +218,11 @@ namespace Selrolia.WindowsPhone.Infrastructure
 
                     if (value[0] < 'N')
                     {
-                        zone = TimeSpan.FromHours((value[0] - 'A' + 2) * -1);
+                        zone = TimeSpan.FromHours((value[0] - 'A') * -1);
                         return true;
                     }
 
-                    zone = TimeSpan.FromHours(value[0] - 'N' + 1);
+                    zone = value[0] == 'Z' ? TimeSpan.Zero : TimeSpan.FromHours(value[0] - 'N' + 1);
                     return true;
                 }
 
@@ -236,7 +236,7 @@ namespace Selrolia.WindowsPhone.Infrastructure
                         return false;
 
                     if (minutes > 59)
-                        throw new ArgumentOutOfRangeException("Minutes in custom zone cannot be greater than 59");
+                        return false;
 
                     zone = TimeSpan.FromMinutes(sign * (hours * 60 + minutes));
                     return true;

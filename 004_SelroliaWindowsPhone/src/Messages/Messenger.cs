@@ -13,7 +13,7 @@ namespace Selrolia.WindowsPhone.Messages
             if (suppressedTypes.Contains(typeof(TMessage)))
                 return;
 
-            foreach (var subscription in GetSubscriptions(typeof(TMessage)))
+            foreach (var subscription in GetSubscriptions(typeof(TMessage)).ToArray())
                 ((Action<TMessage>)subscription)(message);
         }
 

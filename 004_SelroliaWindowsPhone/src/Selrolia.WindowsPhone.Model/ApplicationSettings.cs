@@ -46,6 +46,7 @@ namespace Selrolia.WindowsPhone.Model
                 TransferPreferences = this.TransferPreferences,
                 BackgroundAgentMode = this.BackgroundAgentMode,
                 Store = this.Store,
+                MigrationFlags = this.MigrationFlags,
             };
         }
     }

@@ -56,20 +56,27 @@ namespace Selrolia.WindowsPhone.AudioAgent
                 case PlayState.Shutdown:
                     if (track != null)
                     {
-                        var trackData = new TrackData(track.Tag);
-                        if (trackData.IsEpisode)
+                        try
                         {
-                            var episodeDuration = track.Duration;
-                            var episodePosition = GetPlaybackPosition(player, playState, track);
-                            await feedCache.UpdateEpisodePosition(trackData.FeedId, trackData.EpisodeId, episodeDuration, episodePosition);
+                            var trackData = new TrackData(track.Tag);
+                            if (trackData.IsEpisode)
+                            {
+                                var episodeDuration = track.Duration;
+                                var episodePosition = GetPlaybackPosition(player, playState, track);
+                                await feedCache.UpdateEpisodePosition(trackData.FeedId, trackData.EpisodeId, episodeDuration, episodePosition);
 
-                            var subscriptions = await subscriptionService.GetSubscriptions();
-                            liveTileController.UpdateLiveTiles(subscriptions);
+                                var subscriptions = await subscriptionService.GetSubscriptions();
+                                liveTileController.UpdateLiveTiles(subscriptions);
 
-                            //Empty change to update the current playing status to all the listeners (through PropertyChanged)
-                            track.BeginEdit();
-                            track.Tag = track.Tag;
-                            track.EndEdit();
+                                //Empty change to update the current playing status to all the listeners (through PropertyChanged)
+                                track.BeginEdit();
+                                track.Tag = track.Tag;
+                                track.EndEdit();
+                            }
+                        }
+                        catch
+                        {
+                            // avoid potential exceptions in saving the position: the system waits for NotifyComplete.
                         }
                     }
 

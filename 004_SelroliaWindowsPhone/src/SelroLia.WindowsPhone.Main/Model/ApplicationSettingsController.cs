@@ -29,6 +29,7 @@ namespace Selrolia.WindowsPhone.Model
         private async void OnApplicationSettingsUpdated(
             ApplicationSettingsUpdated applicationSettingsUpdated)
         {
+            ApplicationSettings = applicationSettingsUpdated.ApplicationSettings;
             await repository.Update(
                 applicationSettingsUpdated.ApplicationSettings);
         }

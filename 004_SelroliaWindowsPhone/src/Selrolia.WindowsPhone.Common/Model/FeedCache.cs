@@ -272,14 +272,14 @@ namespace Selrolia.WindowsPhone.Model
 
         if (fileSystem.DirectoryExists(@"shared\ShellContent"))
         {
-          paths.AddRange(fileSystem.GetFiles(tileWildcard).Select(name => new Guid(name))
+          paths.AddRange(fileSystem.GetDirectories(tileWildcard).Select(name => new Guid(name))
                                     .Except(cachedFeedIds)
                                     .Select(id => GetFeedAlbumCachePath(MediaHistoryInfo.TileImage, id)));
         }
 
         if (fileSystem.DirectoryExists(AlbumCacheBasePath))
         {
-          paths.AddRange(fileSystem.GetFiles(imageWildcard).Select(name => new Guid(name))
+          paths.AddRange(fileSystem.GetDirectories(imageWildcard).Select(name => new Guid(name))
                                     .Except(cachedFeedIds)
                                     .Select(id => GetFeedAlbumCachePath(MediaHistoryInfo.NowPlayingImage, id)));
         }
@@ -492,6 +492,7 @@ namespace Selrolia.WindowsPhone.Model
       if (feed == null)
       {
         feed = new Feed(episode.Feed.Source);
+        feed.SubscriptionId = episode.Feed.SubscriptionId;
         feed.ImageUri = episode.Feed.ImageUri;
         feed.ThumbnailImageUri = episode.Feed.ThumbnailImageUri;
         this.UpdateFeedDetails(feed, episode.Feed);
@@ -594,6 +595,11 @@ namespace Selrolia.WindowsPhone.Model
         }
         catch (Exception)
         {
+          if (IsFeedImageCached(path) && IsFeedImageCached(thumbPath))
+          {
+            // Keep the images cached before rather than put the default image in their place.
+            return;
+          }
         }
       }
 

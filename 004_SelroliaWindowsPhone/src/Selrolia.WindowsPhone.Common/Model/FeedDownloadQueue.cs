@@ -111,32 +111,37 @@ namespace Selrolia.WindowsPhone.Model
         {
             if (this.TryStartProcessing())
             {
-                List<Task> activeTasks = await this.GetActiveDownloads(cancellationToken);
-
-                while (this.queue.Count > 0 || activeTasks.Count > 0)
+                try
                 {
-                    while (this.downloader.CanDownload())
-                    {
-                        Task download = await this.GetNextDownload(cancellationToken);
+                    List<Task> activeTasks = await this.GetActiveDownloads(cancellationToken);
 
-                        if (download == null)
+                    while (this.queue.Count > 0 || activeTasks.Count > 0)
+                    {
+                        while (this.downloader.CanDownload())
                         {
-                            break;
+                            Task download = await this.GetNextDownload(cancellationToken);
+
+                            if (download == null)
+                            {
+                                break;
+                            }
+
+                            activeTasks.Add(download);
                         }
 
-                        activeTasks.Add(download);
+                        if (activeTasks.Count > 0)
+                        {
+                            Task finishedTask = await TaskEx.WhenAny(activeTasks);
+                            activeTasks.Remove(finishedTask);
+                        }
                     }
 
-                    if (activeTasks.Count > 0)
-                    {
-                        Task finishedTask = await TaskEx.WhenAny(activeTasks);
-                        activeTasks.Remove(finishedTask);
-                    }
+                    this.log.Write("Download queue depleted");
                 }
-
-                this.log.Write("Download queue depleted");
-
-                this.processing = false;
+                finally
+                {
+                    this.processing = false;
+                }
             }
         }
 

@@ -120,7 +120,14 @@ namespace Selrolia.WindowsPhone.Model
                 case "windows-1251": return new Windows1251Encoding();
                 case "iso-8859-15": return new Iso885915Encoding();
             }
-            return Encoding.GetEncoding(encoding);
+            try
+            {
+                return Encoding.GetEncoding(encoding);
+            }
+            catch (ArgumentException e)
+            {
+                throw new FeedLoadException(FeedLoadExceptionReason.Format, e);
+            }
         }
 
         private async Task<HttpResponseMessage> Download(Feed feed)

@@ -86,14 +86,14 @@ namespace Selrolia.WindowsPhone.Model
         /// <returns></returns>
         public Task<IEnumerable<Subscription>> GetSubscriptions()
         {
-            if (allSubscriptionsCache != null)
+            if (allSubscriptionsCache != null && !allSubscriptionsCache.IsFaulted)
             {
                 return allSubscriptionsCache;
             }
 
             lock (lockObject)
             {
-                if (allSubscriptionsCache == null)
+                if (allSubscriptionsCache == null || allSubscriptionsCache.IsFaulted)
                 {
                     allSubscriptionsCache = GetSubscriptionsInternal();
                 }
@@ -169,6 +169,7 @@ namespace Selrolia.WindowsPhone.Model
             summary.EpisodeCount = downloadedEpisodes.Count;
             if (summary.EpisodeCount == 0)
             {
+                subscription.CacheSummary = summary;
                 return;
             }
 

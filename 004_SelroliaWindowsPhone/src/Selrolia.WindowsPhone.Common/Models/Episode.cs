@@ -224,7 +224,10 @@ namespace Selrolia.WindowsPhone.Model
 				SizeInBytes = this.SizeInBytes,
 				MediaType = this.MediaType,
                 FileExtension = this.FileExtension,
-				LastPlayed = this.LastPlayed
+				LastPlayed = this.LastPlayed,
+				Played = this.Played,
+				DownloadReason = this.DownloadReason,
+				DownloadAttempts = this.DownloadAttempts
 			};
 			
 			return result;

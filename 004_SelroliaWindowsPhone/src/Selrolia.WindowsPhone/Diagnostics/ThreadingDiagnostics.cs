@@ -19,8 +19,7 @@ namespace Selrolia.WindowsPhone.Diagnostics
 		[Conditional("DEBUG")]
 		public static void AssertBackgorundThread()
 		{
-			if (Application.Current.RootVisual != null
-				&& Application.Current.RootVisual.Dispatcher.CheckAccess()
+			if (Deployment.Current.Dispatcher.CheckAccess()
 				&& Debugger.IsAttached)
 			{
 				Debugger.Break();

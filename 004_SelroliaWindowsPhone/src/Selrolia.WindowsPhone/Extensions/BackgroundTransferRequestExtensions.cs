@@ -48,7 +48,7 @@ namespace Selrolia.WindowsPhone.Extensions
 					request.TransferStatusChanged -= handler;
 					try { BackgroundTransferService.Remove(request); }
 					catch (System.InvalidOperationException) { } // ignore errors
-					completionSource.SetCanceled();
+					completionSource.TrySetCanceled();
 				});
 			}
 

@@ -28,8 +28,9 @@ namespace Selrolia.WindowsPhone.Extensions
 		{
 			var pairStrings = query.Split('&');
 			return pairStrings.Select(pairString => pairString.Split(new[] {'='}))
-				.ToDictionary(kvp => Uri.UnescapeDataString(kvp[0]),
-					kvp => kvp.Length > 1 ? Uri.UnescapeDataString(kvp[1]) : null);
+				.GroupBy(kvp => Uri.UnescapeDataString(kvp[0]))
+				.ToDictionary(group => group.Key,
+					group => group.First().Length > 1 ? Uri.UnescapeDataString(group.First()[1]) : null);
 		}
 
 		public static Uri ForceAbsolute(this Uri uri)

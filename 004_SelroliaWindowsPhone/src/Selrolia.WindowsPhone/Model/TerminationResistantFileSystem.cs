@@ -35,7 +35,15 @@ namespace Selrolia.WindowsPhone.Model
         {
             using (var output = OpenWrite(relativeFilePath))
             {
-                await stream.CopyToAsync(output);
+                try
+                {
+                    await stream.CopyToAsync(output);
+                }
+                catch
+                {
+                    ((ReplacingStream)output).Abandon();
+                    throw;
+                }
             }
         }
 
@@ -185,6 +193,14 @@ namespace Selrolia.WindowsPhone.Model
             public override void Write(byte[] buffer, int offset, int count)
             {
                 stream.Write(buffer, offset, count);
+            }
+
+            /// <summary>Drops what was written: the target keeps its previous content.</summary>
+            public void Abandon()
+            {
+                stream.Dispose();
+                stream = null;
+                fileSystem.inner.DeleteFile(writingPath);
             }
 
             protected override void Dispose(bool disposing)

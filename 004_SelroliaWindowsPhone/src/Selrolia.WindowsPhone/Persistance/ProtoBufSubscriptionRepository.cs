@@ -82,11 +82,15 @@ namespace Selrolia.WindowsPhone.Persistance
 
         async Task Save()
         {
-            using (var stream = fileSystem.OpenWrite(RelativePath))
+            var subs = await GetAllInternal();
+            await DataTask(() =>
             {
-                var subs = await GetAllInternal();
-                typeModel.Serialize(stream, subs);
-            }
+                using (var stream = fileSystem.OpenWrite(RelativePath))
+                lock (((System.Collections.ICollection)subs).SyncRoot)
+                {
+                    typeModel.Serialize(stream, subs);
+                }
+            });
         }
 
         public async Task Delete(Subscription subscription)
@@ -112,12 +116,12 @@ namespace Selrolia.WindowsPhone.Persistance
 
         public Task<ICollection<Subscription>> GetAllInternal()
         {
-            if (getAllCache != null)
+            if (getAllCache != null && !getAllCache.IsFaulted)
                 return getAllCache;
 
             lock (lockObject)
             {
-                if (getAllCache != null)
+                if (getAllCache != null && !getAllCache.IsFaulted)
                     return getAllCache;
 
                 return (getAllCache = DataTask(() =>
