@@ -83,14 +83,12 @@ namespace Selrolia.WindowsPhone.Persistance
         async Task Save()
         {
             var subs = await GetAllInternal();
-            await DataTask(() =>
+            using (mutexAccess.Get())
+            using (var stream = fileSystem.OpenWrite(RelativePath))
+            lock (((System.Collections.ICollection)subs).SyncRoot)
             {
-                using (var stream = fileSystem.OpenWrite(RelativePath))
-                lock (((System.Collections.ICollection)subs).SyncRoot)
-                {
-                    typeModel.Serialize(stream, subs);
-                }
-            });
+                typeModel.Serialize(stream, subs);
+            }
         }
 
         public async Task Delete(Subscription subscription)
