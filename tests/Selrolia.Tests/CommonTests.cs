@@ -45,7 +45,7 @@ namespace Selrolia.Tests
             Assert.Equal("listener", stored.Credential.UserName);
             Assert.Equal("s3cret-pass", stored.Credential.Password);
             var store = IsolatedStorageFile.GetUserStoreForApplication();
-            var bytes = new byte[0];
+            byte[] bytes;
             using (var file = store.OpenFile("subscriptions", FileMode.Open))
             {
                 bytes = new byte[file.Length];

@@ -574,7 +574,8 @@ namespace Selrolia.WindowsPhone.Model
         await this.fileSystem.CreateDirectory(Path.GetDirectoryName(tilePath));
       }
 
-      var lastModified = IsFeedImageCached(path) && IsFeedImageCached(thumbPath) ? feed.ImageLastModified : DateTimeOffset.MinValue;
+      var imagesCached = IsFeedImageCached(path) && IsFeedImageCached(thumbPath);
+      var lastModified = imagesCached ? feed.ImageLastModified : DateTimeOffset.MinValue;
 
       BitmapImage image = null;
 
@@ -595,7 +596,7 @@ namespace Selrolia.WindowsPhone.Model
         }
         catch (Exception)
         {
-          if (IsFeedImageCached(path) && IsFeedImageCached(thumbPath))
+          if (imagesCached)
           {
             // Keep the images cached before rather than put the default image in their place.
             return;
