@@ -155,14 +155,12 @@ namespace Selrolia.WindowsPhone.AudioAgent
 
         private AudioTrack GetNextTrack()
         {
-            AudioTrack nextTrack = null;
-            return nextTrack;
+            return null;
         }
 
         private AudioTrack GetPreviousTrack()
         {
-            AudioTrack previousTrack = null;
-            return previousTrack;
+            return null;
         }
 
         protected override void OnError(BackgroundAudioPlayer player, AudioTrack track, Exception error, bool isFatal)
