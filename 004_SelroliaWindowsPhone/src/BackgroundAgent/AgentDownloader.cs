@@ -123,9 +123,9 @@ namespace Selrolia.WindowsPhone.BackgroundAgent
                     {
                         response = (HttpWebResponse)await request.GetResponseAsync();
                     }
-                    catch (WebException walrus)
+                    catch (WebException ex)
                     {
-                        response = walrus.Response as HttpWebResponse;
+                        response = ex.Response as HttpWebResponse;
                         if (response != null && response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                             return;
                         throw;

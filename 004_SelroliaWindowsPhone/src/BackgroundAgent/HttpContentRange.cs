@@ -10,13 +10,13 @@ namespace Selrolia.WindowsPhone.BackgroundAgent
             if (string.IsNullOrEmpty(value)) 
                 throw new ArgumentException();
 
-            var rx = Regex.Match(value, @"^(\w+)\s(\*|\d+\-\d+)/(\*|\d+)$");
-            if (!rx.Success) 
+            var match = Regex.Match(value, @"^(\w+)\s(\*|\d+\-\d+)/(\*|\d+)$");
+            if (!match.Success) 
                 throw new FormatException("Value does not match RFC specifications");
 
-            var unit = rx.Groups[1].Value;
-            var range = rx.Groups[2].Value;
-            var length = rx.Groups[3].Value;
+            var unit = match.Groups[1].Value;
+            var range = match.Groups[2].Value;
+            var length = match.Groups[3].Value;
 
             var output = new HttpContentRange();
 

@@ -17,7 +17,7 @@ namespace Selrolia.WindowsPhone.Diagnostics
 		}
 
 		[Conditional("DEBUG")]
-		public static void AssertBackgorundThread()
+		public static void AssertBackgroundThread()
 		{
 			if (Deployment.Current.Dispatcher.CheckAccess()
 				&& Debugger.IsAttached)

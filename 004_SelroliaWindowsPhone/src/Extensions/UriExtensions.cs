@@ -42,8 +42,8 @@ namespace Selrolia.WindowsPhone.Extensions
 		{
 			if (HasQuery(uri))
 			{
-				var query = uri.OriginalString.Substring(0, uri.OriginalString.LastIndexOf('?'));
-				uri = new Uri(query, UriKind.RelativeOrAbsolute);
+				var withoutQuery = uri.OriginalString.Substring(0, uri.OriginalString.LastIndexOf('?'));
+				uri = new Uri(withoutQuery, UriKind.RelativeOrAbsolute);
 			}
 
 			return uri;

@@ -81,7 +81,7 @@ namespace Selrolia.WindowsPhone.Model
     {
       this.log.Write("Start sync for " + subscription.Source);
 
-      var feedToUse = subscription.NewestFirst ? subscription.SynchronizedEpisodeCount : 0;
+      var maxEpisodeCount = subscription.NewestFirst ? subscription.SynchronizedEpisodeCount : 0;
       var cachedFeed = await this.GetFeedDetails(subscription.Guid);
 
       var cachedFeedExists = cachedFeed != null;
@@ -93,9 +93,9 @@ namespace Selrolia.WindowsPhone.Model
         return;
       }
 
-      var existingFeed = cachedFeed == null;
+      var isNewFeed = cachedFeed == null;
 
-      if (existingFeed)
+      if (isNewFeed)
       {
         cachedFeed = new Feed(subscription.Source);
         cachedFeed.SubscriptionId = subscription.Guid;
@@ -109,7 +109,7 @@ namespace Selrolia.WindowsPhone.Model
 
       cachedFeed.Credential = subscription.Credential;
 
-      var serverFeed = await this.feedLoader.LoadFeed(cachedFeed, feedToUse);
+      var serverFeed = await this.feedLoader.LoadFeed(cachedFeed, maxEpisodeCount);
 
       if (object.ReferenceEquals(serverFeed, cachedFeed))
       {
@@ -138,7 +138,7 @@ namespace Selrolia.WindowsPhone.Model
       bool lockAcquired = false;
       List<Episode> synchronizedEpisodes;
       List<Episode> outOfRangeEpisodes;
-      List<Episode> episodesWithFiles;
+      List<Episode> episodesToDownload;
 
       try
       {
@@ -146,7 +146,7 @@ namespace Selrolia.WindowsPhone.Model
 
         synchronizedEpisodes = subscription.OrderEpisodes(serverFeed.Episodes).Take(subscription.SynchronizedEpisodeCount).ToList();
         outOfRangeEpisodes = cachedFeed.Episodes.Except(synchronizedEpisodes).Where(e => e.DownloadReason == DownloadReason.Subscription).ToList();
-        episodesWithFiles = new List<Episode>();
+        episodesToDownload = new List<Episode>();
 
         foreach (var episode in outOfRangeEpisodes)
         {
@@ -164,13 +164,13 @@ namespace Selrolia.WindowsPhone.Model
             {
               // This episode needs to have feed and status updated with a clone that allows the download to be restarted.
               this.CloneEpisodeForSynchronization(existingEpisode, cachedFeed);
-              episodesWithFiles.Add(existingEpisode);
+              episodesToDownload.Add(existingEpisode);
             }
           }
           else
           {
             // This episode needs to be added and flagged for downloading.
-            episodesWithFiles.Add(episodeToAdd);
+            episodesToDownload.Add(episodeToAdd);
             cachedFeed.Episodes.Add(episodeToAdd);
           }
         }
@@ -188,7 +188,7 @@ namespace Selrolia.WindowsPhone.Model
       this.messenger.Post(new CancelDownloads(outOfRangeEpisodes));
 
       // This needs to be done outside the lock to prevent a deadlock when the file needs to be saved.
-      if (existingFeed)
+      if (isNewFeed)
       {
         cachedFeed = await this.feedCacheRepository.Create(cachedFeed);
       }
@@ -200,8 +200,8 @@ namespace Selrolia.WindowsPhone.Model
       await this.CleanUpEpisodeCache(cachedFeed);
       
       this.messenger.Post(new CancelDownloads(outOfRangeEpisodes));
-      this.messenger.Post(new EnqueDownloads(episodesWithFiles.AsEnumerable().Reverse().ToList()));
-      this.messenger.Post(new FeedSynchronized(subscription, cachedFeed, serverFeed, episodesWithFiles, episodesWithFiles));
+      this.messenger.Post(new EnqueDownloads(episodesToDownload.AsEnumerable().Reverse().ToList()));
+      this.messenger.Post(new FeedSynchronized(subscription, cachedFeed, serverFeed, episodesToDownload, episodesToDownload));
     }
 
     private async Task CleanUpEpisodeCache(Feed feed)
@@ -332,9 +332,9 @@ namespace Selrolia.WindowsPhone.Model
         }
 
         var feedIds = fileSystem.GetFiles(feedCachePattern).Select(name => new Guid(name)).ToList();
-        var cachedFeedIds = feedIds.Except(subscriptionList.Select(s => s.Guid)).ToList();
+        var unsubscribedFeedIds = feedIds.Except(subscriptionList.Select(s => s.Guid)).ToList();
 
-        foreach (var id in cachedFeedIds)
+        foreach (var id in unsubscribedFeedIds)
         {
           var feed = await this.GetFeedDetails(id);
 
@@ -583,16 +583,16 @@ namespace Selrolia.WindowsPhone.Model
       {
         try
         {
-          var image2 = await imageService.DownloadImage(imageUri, lastModified);
+          var remoteImage = await imageService.DownloadImage(imageUri, lastModified);
 
-          if (image2.IsUnmodified)
+          if (remoteImage.IsUnmodified)
           {
             this.log.Write("Feed image is unmodified from cache");
             return;
           }
 
-          image = image2.Image;
-          feed.ImageLastModified = image2.LastModified;
+          image = remoteImage.Image;
+          feed.ImageLastModified = remoteImage.LastModified;
         }
         catch (Exception)
         {
@@ -836,9 +836,9 @@ namespace Selrolia.WindowsPhone.Model
       }
     }
 
-    public Uri GetFeedImageUri(Guid guid, AlbumImage albumImage)
+    public Uri GetFeedImageUri(Guid subscriptionId, AlbumImage albumImage)
     {
-      return GetIsolatedStorageUri(GetCachedFeedImagePath(guid, albumImage));
+      return GetIsolatedStorageUri(GetCachedFeedImagePath(subscriptionId, albumImage));
     }
   }
 }

@@ -22,7 +22,7 @@ namespace Selrolia.WindowsPhone.Model
 
         private readonly Func<ApplicationSettings> applicationSettingsFactory;
 
-        private readonly ObservableCollection<Episode> observableCollection =
+        private readonly ObservableCollection<Episode> queuedEpisodes =
             new ObservableCollection<Episode>();
 
         private ListQueue<Episode> queue = new ListQueue<Episode>();
@@ -41,7 +41,7 @@ namespace Selrolia.WindowsPhone.Model
         {
             get
             {
-                return this.observableCollection;
+                return this.queuedEpisodes;
             }
         }
 
@@ -66,9 +66,9 @@ namespace Selrolia.WindowsPhone.Model
                 episode.DownloadStatus = DownloadStatus.Pending;
                 this.queue.Enqueue(episode);
 
-                if (!this.observableCollection.Contains(episode))
+                if (!this.queuedEpisodes.Contains(episode))
                 {
-                    this.observableCollection.Add(episode);
+                    this.queuedEpisodes.Add(episode);
                 }
             }
 
@@ -88,9 +88,9 @@ namespace Selrolia.WindowsPhone.Model
                     cancelling(episode);
                 }
 
-                if (this.observableCollection.Contains(episode))
+                if (this.queuedEpisodes.Contains(episode))
                 {
-                    this.observableCollection.Remove(episode);
+                    this.queuedEpisodes.Remove(episode);
                 }
 
                 episode.DownloadStatus = DownloadStatus.Deleted;
@@ -296,7 +296,7 @@ namespace Selrolia.WindowsPhone.Model
 
                             episode.DownloadStatus = DownloadStatus.Downloaded;
 
-                            this.observableCollection.Remove(episode);
+                            this.queuedEpisodes.Remove(episode);
 
                             this.messenger.Post(new EpisodeDownloaded(episode));
                         }

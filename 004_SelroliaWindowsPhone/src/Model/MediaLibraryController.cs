@@ -23,9 +23,9 @@ namespace Selrolia.WindowsPhone.Model
             messenger.Subscribe<EpisodePlaying>(this.SetNowPlaying);
         }
 
-        private async void AddNewEntry(EpisodeDownloaded obj)
+        private async void AddNewEntry(EpisodeDownloaded message)
         {
-            await this.CreateMediaHistoryItem(obj.Episode.Feed, "new", MediaHistoryInfo.ThumbnailImage, obj.Episode.MediaType, mhi => MediaHistory.Instance.WriteAcquiredItem(mhi));
+            await this.CreateMediaHistoryItem(message.Episode.Feed, "new", MediaHistoryInfo.ThumbnailImage, message.Episode.MediaType, mhi => MediaHistory.Instance.WriteAcquiredItem(mhi));
         }
 
         private async void SetNowPlaying(EpisodePlaying message)

@@ -46,7 +46,7 @@ namespace Selrolia.WindowsPhone.Persistance
                 var pattern = Path.Combine(RelativePath, "*");
                 var feeds = _fileSystem.GetFiles(pattern)
                                        .Select(filename => new Guid(filename))
-                                       .Select(GetSynchonous)
+                                       .Select(GetSynchronous)
                                        .Where(feed => feed != null);
 
                 return feeds.ToList();
@@ -55,10 +55,10 @@ namespace Selrolia.WindowsPhone.Persistance
 
         public Task<Feed> Get(Guid subscriptionGuid)
         {
-            return DataTask(() => GetSynchonous(subscriptionGuid));
+            return DataTask(() => GetSynchronous(subscriptionGuid));
         }
 
-        public Feed GetSynchonous(Guid subscriptionGuid)
+        public Feed GetSynchronous(Guid subscriptionGuid)
         {
             return Get(GetItemPath(subscriptionGuid));
         }
@@ -142,7 +142,7 @@ namespace Selrolia.WindowsPhone.Persistance
                                    });
         }
 
-        public Task RefreshFeedState(params Guid[] subscritpionsIds)
+        public Task RefreshFeedState(params Guid[] subscriptionIds)
         {
             return TaskEx.FromResult(default(object));
         }

@@ -34,10 +34,10 @@ namespace Selrolia.WindowsPhone.Model.Tiles
             await TaskEx.Run(() =>
             {
                 var navigateUri = this.GetNavigationUri(subscriptionId);
-                var primaryTile = ShellTile.ActiveTiles.FirstOrDefault(x => x.NavigationUri == navigateUri);
-                if (primaryTile != null)
+                var tile = ShellTile.ActiveTiles.FirstOrDefault(x => x.NavigationUri == navigateUri);
+                if (tile != null)
                 {
-                    primaryTile.Delete();
+                    tile.Delete();
                 }
             });
         }
@@ -50,9 +50,9 @@ namespace Selrolia.WindowsPhone.Model.Tiles
                     var updates = subscriptions.Where(f => f.CacheSummary != null).Select(this.CreateSubscriptionUpdateSummary).ToList();
                     var navigateUri = this.GetNavigationUri(subscriptionId);
                     var data = FeedTileBase.Create(navigateUri).CreateTileData(updates);
-                    var shellTile = typeof(ShellTile).GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public)
+                    var createMethod = typeof(ShellTile).GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public)
                         .FirstOrDefault(m => m.Name == "Create" && m.GetParameters().Length == 3);
-                    shellTile.Invoke(null, new object[] { navigateUri, data, false });
+                    createMethod.Invoke(null, new object[] { navigateUri, data, false });
                 });
         }
 
