@@ -3,7 +3,7 @@ using System.Net;
 using System.Net.Browser;
 using System.Net.Http;
 using System.IO.IsolatedStorage;
-using FenreRix.Net.Http.Compression;
+using Selrolia.WindowsPhone.Net.Http.Compression;
 using Selrolia.WindowsPhone.Diagnostics;
 using Selrolia.WindowsPhone.Messages;
 using Selrolia.WindowsPhone.Model;

@@ -3,7 +3,7 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace FenreRix.Net.Http.Compression
+namespace Selrolia.WindowsPhone.Net.Http.Compression
 {
     public class CompressedHttpClientHandler : HttpClientHandler
     {

@@ -5,7 +5,7 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Ionic.Zlib;
 
-namespace FenreRix.Net.Http.Compression
+namespace Selrolia.WindowsPhone.Net.Http.Compression
 {
     public sealed class GZipHttpContent : HttpContent
     {
