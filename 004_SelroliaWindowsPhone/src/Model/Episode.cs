@@ -208,7 +208,7 @@ namespace Selrolia.WindowsPhone.Model
 
 		public Episode Clone()
 		{
-			var result = new Episode
+			return new Episode
 			{
 				Feed = Feed,
 				SubscriptionId = this.SubscriptionId,
@@ -229,8 +229,6 @@ namespace Selrolia.WindowsPhone.Model
 				DownloadReason = this.DownloadReason,
 				DownloadAttempts = this.DownloadAttempts
 			};
-			
-			return result;
 		}
 
 		public override bool Equals(object obj)

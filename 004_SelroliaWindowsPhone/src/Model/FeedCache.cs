@@ -455,8 +455,7 @@ namespace Selrolia.WindowsPhone.Model
     public string GetEpisodeDownloadPath(Episode episode)
     {
       var fileName = episode.Id.ToString("N") + episode.FileExtension;
-      var downloadPath = Path.Combine(GetFeedEpisodeCachePath(episode.Feed), fileName);
-      return downloadPath;
+      return Path.Combine(GetFeedEpisodeCachePath(episode.Feed), fileName);
     }
 
     public async Task MigrateExtensionlessEpisode(Episode episode)

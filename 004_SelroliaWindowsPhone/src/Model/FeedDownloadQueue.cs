@@ -327,7 +327,7 @@ namespace Selrolia.WindowsPhone.Model
                 }
             }
 
-            if (episode.DownloadStatus == DownloadStatus.Failed && episode.DownloadAttempts < 3)
+            if (episode.DownloadStatus == DownloadStatus.Failed && episode.DownloadAttempts < MaximumDownloadAttempts)
             {
                 episode.DownloadAttempts++;
 

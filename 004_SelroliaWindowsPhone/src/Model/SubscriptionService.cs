@@ -60,8 +60,7 @@ namespace Selrolia.WindowsPhone.Model
 
         public async Task<Subscription> GetSubscription(Guid subscriptionGuid)
         {
-            var subscription = await subscriptionRepository.Get(subscriptionGuid);
-            return subscription;
+            return await subscriptionRepository.Get(subscriptionGuid);
         }
 
         public async Task<Subscription> CreateSubscription(Subscription subscription)

@@ -54,15 +54,13 @@ namespace Selrolia.WindowsPhone.Persistance
             if (bytes == null) return null;
 
             var unprotectedBytes = ProtectedData.Unprotect(bytes, null);
-            var plain = Encoding.UTF8.GetString(unprotectedBytes, 0, unprotectedBytes.Length);
-            return plain;
+            return Encoding.UTF8.GetString(unprotectedBytes, 0, unprotectedBytes.Length);
         }
 
         private static byte[] Encrypt(string value)
         {
             var bytes = Encoding.UTF8.GetBytes(value);
-            var protectedBytes = ProtectedData.Protect(bytes, null);
-            return protectedBytes;
+            return ProtectedData.Protect(bytes, null);
         }
     }
 }

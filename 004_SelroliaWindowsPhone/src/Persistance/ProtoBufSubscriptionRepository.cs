@@ -57,9 +57,8 @@ namespace Selrolia.WindowsPhone.Persistance
 
         public async Task<Subscription> Get(Guid subscriptionGuid)
         {
-            var subscription = (await GetAll())
+            return (await GetAll())
                 .FirstOrDefault(s => s.Guid == subscriptionGuid);
-             return subscription;
         }
 
 

@@ -38,7 +38,7 @@ namespace Selrolia.WindowsPhone.Model.Tiles
                 images.Insert(0, new Uri("icontile-nocycle.png", UriKind.Relative));
             }
 
-            images.AddRange(Enumerable.Range(0, 9 - images.Count).Select(_ => new Uri("", UriKind.Relative)));
+            images.AddRange(Enumerable.Range(0, MaxCycleImages - images.Count).Select(_ => new Uri("", UriKind.Relative)));
 
             return CreateShellTileData(totalUnplayedCount, DefaultImage, images);
         }

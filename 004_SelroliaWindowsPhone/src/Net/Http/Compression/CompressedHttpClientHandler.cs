@@ -21,13 +21,11 @@ namespace Selrolia.WindowsPhone.Net.Http.Compression
 
             if (response.Content.Headers.ContentEncoding.Contains("deflate"))
             {
-                var deflateContent = new DeflateHttpContent(await response.Content.ReadAsStreamAsync(), response.Content.Headers);
-                response.Content = deflateContent;
+                response.Content = new DeflateHttpContent(await response.Content.ReadAsStreamAsync(), response.Content.Headers);
             }
             else if (response.Content.Headers.ContentEncoding.Contains("gzip"))
             {
-                var gzipContent = new GZipHttpContent(await response.Content.ReadAsStreamAsync(), response.Content.Headers);
-                response.Content = gzipContent;
+                response.Content = new GZipHttpContent(await response.Content.ReadAsStreamAsync(), response.Content.Headers);
             }
 
             return response;
