@@ -21,7 +21,7 @@ namespace Selrolia.WindowsPhone
 {
     public partial class App : Application
     {
-        private Assembly[] typesToPreloadForPerformance;
+        private Assembly[] assembliesToPreloadForPerformance;
 
         private bool phoneApplicationInitialized = false;
 
@@ -46,7 +46,7 @@ namespace Selrolia.WindowsPhone
                 PhoneApplicationService.Current.UserIdleDetectionMode = IdleDetectionMode.Disabled;
             }
 
-            typesToPreloadForPerformance = new[]
+            assembliesToPreloadForPerformance = new[]
             {
                 typeof (DataContractSerializer).Assembly,
                 typeof (Coding4Fun.Phone.Controls.RoundButton).Assembly,

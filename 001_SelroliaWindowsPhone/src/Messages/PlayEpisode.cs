@@ -14,12 +14,12 @@ namespace Selrolia.WindowsPhone.Messages
             Navigate = navigate;
         }
 
-        public PlayEpisode(TrackData trackData, MediaType mediaType, TimeSpan position, bool resume)
+        public PlayEpisode(TrackData trackData, MediaType mediaType, TimeSpan position, bool navigate)
         {
             TrackData = trackData;
             PlayAsMediaType = mediaType;
             PlaybackPosition = position;
-            Navigate = resume;
+            Navigate = navigate;
         }
 
         public Episode Episode { get; private set; }

@@ -35,11 +35,11 @@ namespace Selrolia.WindowsPhone.Model
 
                 var args = uri.ForceAbsolute().Query;
 
-                var uriToCheckFor = ViewUris.NowPlaying(args);
+                var nowPlayingUri = ViewUris.NowPlaying(args);
                 
                 if (query.ContainsKey("mediatype") && query["mediatype"] == "video")
                 {
-                    uriToCheckFor = ViewUris.NowPlayingVideo(args);
+                    nowPlayingUri = ViewUris.NowPlayingVideo(args);
                 }
 
                 if (query.ContainsKey("deeplink"))
@@ -48,7 +48,7 @@ namespace Selrolia.WindowsPhone.Model
                     if (deeplink == "nowplaying" || deeplink == "play" || deeplink == "new" || deeplink == "recent")
                     {
                         Debug.WriteLine("BackgroundAudioUriMapper is hijacking uri " + uri);
-                        return uriToCheckFor;
+                        return nowPlayingUri;
                     }
                 }
             }

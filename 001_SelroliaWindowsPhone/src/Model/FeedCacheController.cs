@@ -43,37 +43,37 @@ namespace Selrolia.WindowsPhone.Model
 			await feedCache.UpdateFeedStatus(feed);
 		}
 
-		private async void OnDeleteEpisode(DeleteEpisode obj)
+		private async void OnDeleteEpisode(DeleteEpisode message)
 		{
-			feedDownloadQueue.Cancel(new[] { obj.Episode });
+			feedDownloadQueue.Cancel(new[] { message.Episode });
 
-			var feed = obj.Episode.Feed;
+			var feed = message.Episode.Feed;
 			lock (feed.SyncRoot)
 			{
-				if (!feed.Episodes.Contains(obj.Episode))
+				if (!feed.Episodes.Contains(message.Episode))
 				{
 					return;
 				}
 
-				if (obj.Episode.DownloadReason == DownloadReason.OnDemand)
+				if (message.Episode.DownloadReason == DownloadReason.OnDemand)
 				{
-					feed.Episodes.Remove(obj.Episode);
+					feed.Episodes.Remove(message.Episode);
 				}
 				else
 				{
-					obj.Episode.DownloadStatus = DownloadStatus.Deleted;
+					message.Episode.DownloadStatus = DownloadStatus.Deleted;
 				}
 			}
 
-			feedCache.DeleteEpisode(obj.Episode);
+			feedCache.DeleteEpisode(message.Episode);
 			await feedCache.UpdateFeedStatus(feed);
 		}
 
-		private async void OnCancelDownloads(CancelDownloads obj)
+		private async void OnCancelDownloads(CancelDownloads message)
 		{
-			feedDownloadQueue.Cancel(obj.Episodes);
+			feedDownloadQueue.Cancel(message.Episodes);
 
-			foreach (var episode in obj.Episodes)
+			foreach (var episode in message.Episodes)
 			{
 				if (episode.DownloadReason == DownloadReason.OnDemand)
 				{
@@ -84,25 +84,25 @@ namespace Selrolia.WindowsPhone.Model
 				}
 			}
 
-			foreach (var feed in obj.Episodes.Select(e => e.Feed).Distinct())
+			foreach (var feed in message.Episodes.Select(e => e.Feed).Distinct())
 			{
 				await feedCache.UpdateFeedStatus(feed);
 			}
 		}
 
-		private async void RefreshEpisodeData(ApplicationActivated obj)
+		private async void RefreshEpisodeData(ApplicationActivated message)
 		{
 			await feedCache.ReloadFeeds();
 		}
 
-		private async void OnDownloadEpisode(DownloadEpisode obj)
+		private async void OnDownloadEpisode(DownloadEpisode message)
 		{
-			obj.Episode.DownloadStatus = DownloadStatus.Queued;
-			await feedCache.UpdateFeedStatus(obj.Episode.Feed);
-			messenger.Post(new EnqueDownloads(new[] { obj.Episode }));
+			message.Episode.DownloadStatus = DownloadStatus.Queued;
+			await feedCache.UpdateFeedStatus(message.Episode.Feed);
+			messenger.Post(new EnqueDownloads(new[] { message.Episode }));
 		}
 
-		private async void EnqueuePendingDownloads(ApplicationStartup obj)
+		private async void EnqueuePendingDownloads(ApplicationStartup message)
 		{
 			var subscriptions = await subscriptionService.GetSubscriptions();
 			await feedCache.CleanupCache(subscriptions);
@@ -111,18 +111,18 @@ namespace Selrolia.WindowsPhone.Model
 			await feedDownloadQueue.Enqueue(episodesToDownload);
 		}
 
-		private async void OnEnqueDownloads(EnqueDownloads obj)
+		private async void OnEnqueDownloads(EnqueDownloads message)
 		{
-			await feedDownloadQueue.Enqueue(obj.Episodes);
+			await feedDownloadQueue.Enqueue(message.Episodes);
 		}
 
-		private async void OnSubscriptionRemoved(SubscriptionRemoved obj)
+		private async void OnSubscriptionRemoved(SubscriptionRemoved message)
 		{
-			var feed = await feedCache.GetFeedDetails(obj.SubscriptionId);
+			var feed = await feedCache.GetFeedDetails(message.SubscriptionId);
 			if (feed != null)
 			{
 				feedDownloadQueue.Cancel(feed.Episodes.SafeClone());
-				await feedCache.Remove(obj.SubscriptionId);
+				await feedCache.Remove(message.SubscriptionId);
 			}
 		}
 	}

@@ -21,11 +21,11 @@ namespace Selrolia.WindowsPhone.Model
         public const string StoreName = "iTunes";
 
         private const string CategoriesUrlFormat = "http://itunes.apple.com/WebObjects/MZStoreServices.woa/ws/genres?id=26&cc={0}";
-        private const string SeachHintUrlFormat = "https://itunes.apple.com/search?media=podcast&entity=podcast&country={0}&limit=5&term={1}";
+        private const string SearchHintUrlFormat = "https://itunes.apple.com/search?media=podcast&entity=podcast&country={0}&limit=5&term={1}";
         private const string SearchUrlFormat = "https://itunes.apple.com/search?media=podcast&entity=podcast&country={0}&limit=100&term={1}";
         private const string CategorySearchFormat = "https://itunes.apple.com/WebObjects/MZStoreServices.woa/ws/charts?cc={0}&g={1}&name={2}&limit=100";
         private const string LookupUrlFormat = "https://itunes.apple.com/lookup?id={0}";
-        private const string PodcastChatUrlFormat = "https://itunes.apple.com/WebObjects/MZStoreServices.woa/ws/charts?cc={0}&g={1}&name=Podcasts&limit=100";
+        private const string PodcastChartUrlFormat = "https://itunes.apple.com/WebObjects/MZStoreServices.woa/ws/charts?cc={0}&g={1}&name=Podcasts&limit=100";
 
         private const string FeaturedId = "1306";
         private const string TopId = "26";
@@ -59,7 +59,7 @@ namespace Selrolia.WindowsPhone.Model
 
         public async Task<IList<string>> GetSearchHint(string input, CancellationToken cancellationToken)
         {
-            var uri = new Uri(string.Format(ITunesStoreProvider.SeachHintUrlFormat, Country, Uri.EscapeDataString(input)));
+            var uri = new Uri(string.Format(ITunesStoreProvider.SearchHintUrlFormat, Country, Uri.EscapeDataString(input)));
             var response = await LoadLookupResults(uri, cancellationToken);
             return response.Select(f => f.Title).ToList();
         }
@@ -133,7 +133,7 @@ namespace Selrolia.WindowsPhone.Model
 
         private Task<RemoteList<StoreFeed>> GetChartFeed(string groupId, Func<CancellationToken> cancellationTokenAccessor)
         {
-            var uri = new Uri(string.Format(ITunesStoreProvider.PodcastChatUrlFormat, Country, groupId));
+            var uri = new Uri(string.Format(ITunesStoreProvider.PodcastChartUrlFormat, Country, groupId));
             return GetChartFeed(uri, cancellationTokenAccessor);
         }
 

@@ -89,11 +89,11 @@ namespace Selrolia.WindowsPhone.Model
 
         private void ShowFeedFormatErrorDialog(Uri uri)
         {
-            var messsage = new ShowMessageBox(Strings.FeedFormatErrorMessage, Strings.ErrorTitle, MessageBoxButton.OKCancel);
+            var message = new ShowMessageBox(Strings.FeedFormatErrorMessage, Strings.ErrorTitle, MessageBoxButton.OKCancel);
 
-            messenger.Post(messsage);
+            messenger.Post(message);
 
-            if (messsage.Result == MessageBoxResult.OK)
+            if (message.Result == MessageBoxResult.OK)
             {
                 var commentTask = new EmailComposeTask() {
                      To = "feedback@podcasts.example",

@@ -14,7 +14,7 @@ namespace Selrolia.WindowsPhone.Model
         private readonly IFeedCache feedCache;
         private readonly VideoPlayer videoPlayer = VideoPlayer.Instance;
 
-        private const string SavedVideoEpisodeId = "ActiveVideoEpisodeId";
+        private const string SavedVideoTrack = "ActiveVideoEpisodeId";
         private const string SavedVideoPosition = "ActiveVideoPosition";
 
         private bool shouldPlayWhenRestored;
@@ -38,7 +38,7 @@ namespace Selrolia.WindowsPhone.Model
 
         }
 
-        private void OnApplicationActivated(ApplicationActivated obj)
+        private void OnApplicationActivated(ApplicationActivated message)
         {
             if (shouldPlayWhenRestored && videoPlayer.Track != null)
             {
@@ -56,15 +56,15 @@ namespace Selrolia.WindowsPhone.Model
             }
         }
 
-        private void OnApplicationStartup(ApplicationStartup obj)
+        private void OnApplicationStartup(ApplicationStartup message)
         {
             object value;
-            if (obj.State.TryGetValue(SavedVideoEpisodeId, out value))
+            if (message.State.TryGetValue(SavedVideoTrack, out value))
             {
-                obj.State.Remove(SavedVideoEpisodeId);
+                message.State.Remove(SavedVideoTrack);
 
-                var playbackPosition = (TimeSpan)obj.State[SavedVideoPosition];
-                obj.State.Remove(SavedVideoPosition);
+                var playbackPosition = (TimeSpan)message.State[SavedVideoPosition];
+                message.State.Remove(SavedVideoPosition);
                 var track = (VideoTrack)value;
                 videoPlayer.Position = playbackPosition;
                 videoPlayer.Track = track;
@@ -73,12 +73,12 @@ namespace Selrolia.WindowsPhone.Model
             }
         }
 
-        private void OnApplicationShutdown(ApplicationShutdown obj)
+        private void OnApplicationShutdown(ApplicationShutdown message)
         {
             if (videoPlayer.Track != null)
             {
-                obj.State[SavedVideoPosition] = videoPlayer.Position;
-                obj.State[SavedVideoEpisodeId] = videoPlayer.Track;
+                message.State[SavedVideoPosition] = videoPlayer.Position;
+                message.State[SavedVideoTrack] = videoPlayer.Track;
 
                 shouldPlayWhenRestored = true;
 
@@ -123,7 +123,7 @@ namespace Selrolia.WindowsPhone.Model
             }
         }
 
-        private void OnApplicationUnobscured(ApplicationUnobscured obj)
+        private void OnApplicationUnobscured(ApplicationUnobscured message)
         {
             if (shouldPlayWhenRestored && videoPlayer.Track != null)
             {
@@ -133,7 +133,7 @@ namespace Selrolia.WindowsPhone.Model
             }
         }
 
-        private void OnApplicationObscured(ApplicationObscured obj)
+        private void OnApplicationObscured(ApplicationObscured message)
         {
             if (videoPlayer.PlayerState == PlayState.Playing ||
                 videoPlayer.PlayerState == PlayState.BufferingStarted)
@@ -143,22 +143,22 @@ namespace Selrolia.WindowsPhone.Model
             }
         }
 
-        private async void OnPlayEpisode(PlayEpisode obj)
+        private async void OnPlayEpisode(PlayEpisode message)
         {
-            if (obj.PlayAsMediaType == MediaType.Video)
+            if (message.PlayAsMediaType == MediaType.Video)
             {
-                var episode = obj.Episode;
-                var feed = obj.Feed;
+                var episode = message.Episode;
+                var feed = message.Feed;
                 if (episode == null)
                 {
-                    episode = await feedCache.GetEpisode(obj.TrackData.FeedId, obj.TrackData.EpisodeId);
+                    episode = await feedCache.GetEpisode(message.TrackData.FeedId, message.TrackData.EpisodeId);
                     if (episode == null)
                     {
                         return;
                     }
                     feed = episode.Feed;
                 }
-                PlayEpisode(episode, feed, obj.PlaybackPosition, obj.Navigate);
+                PlayEpisode(episode, feed, message.PlaybackPosition, message.Navigate);
             }
         }
 

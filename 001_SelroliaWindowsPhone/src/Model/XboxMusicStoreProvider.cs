@@ -22,7 +22,7 @@ namespace Selrolia.WindowsPhone.Model
         private const string PodcastChartUrlFormat = "http://catalog.zune.net/v3.2/en-US/podcastchart/zune/podcasts?chunksize=10";
         private const string PodcastDetailsUrlFormat = "http://catalog.zune.net/v3.2/{0}/podcast/{1}/";
         private const string CategoriesUrlFormat = "http://catalog.zune.net/v3.2/{0}/podcastCategories";
-        private const string SeachHintUrlFormat = "http://cdn.marketplaceedgeservice.windowsphone.com/v8/catalog/queries?os={0}&zLocale={1}&cc={2}&oc=&lang={1}&prefix={3}&chunksize=4&includeApplications=false&includeAlbums=false&includeArtists=false&includeTracks=false&includePodcasts=true";
+        private const string SearchHintUrlFormat = "http://cdn.marketplaceedgeservice.windowsphone.com/v8/catalog/queries?os={0}&zLocale={1}&cc={2}&oc=&lang={1}&prefix={3}&chunksize=4&includeApplications=false&includeAlbums=false&includeArtists=false&includeTracks=false&includePodcasts=true";
         private const string SearchUrlFormat = "http://catalog.zune.net/v3.2/{0}/podcast?q={1}&orderby={2}";
         private const string ImageUrlFormat = "http://image.catalog.zune.net/v3.2/image/{0}?width={1}&height={2}&resize=true";
         private const string CategorySearchFormat = "http://catalog.zune.net/v3.2/{0}/podcastCategories/{1}/podcasts/?orderby={2}&type={3}";
@@ -58,7 +58,7 @@ namespace Selrolia.WindowsPhone.Model
 
         public async Task<IList<string>> GetSearchHint(string input, CancellationToken cancellationToken)
         {
-            var url = new Uri(string.Format(SeachHintUrlFormat,
+            var url = new Uri(string.Format(SearchHintUrlFormat,
                                             Environment.OSVersion.Version, language, country, Uri.EscapeDataString(input)));
             var document = await this.LoadXDocument(url, cancellationToken);
 
@@ -204,11 +204,11 @@ namespace Selrolia.WindowsPhone.Model
             var title = element.Element(Zune07Element("title")).Value;
             var description = element.Element(Zune07Element("shortText")).Value;
             var author = element.Element(Zune07Element("author")).Value;
-            var image = element.Element(Zune07Element("image")).Element(Zune07Element("id")).Value;
+            var imageId = element.Element(Zune07Element("image")).Element(Zune07Element("id")).Value;
             var contentTypeString = element.Element(Zune07Element("contentType")).Value;
             var contentType = contentTypeString == "video" ? MediaType.Video : MediaType.Audio;
 
-            return new StoreFeed(id, title, author, description, null, null, GetThumbnailImageUrl(image), contentType, this);
+            return new StoreFeed(id, title, author, description, null, null, GetThumbnailImageUrl(imageId), contentType, this);
         }
 
         private Uri GetThumbnailImageUrl(string id)
@@ -251,11 +251,11 @@ namespace Selrolia.WindowsPhone.Model
         {
             var url = new Uri(string.Format(PodcastDetailsUrlFormat, language, NormalizePodcastId(feed.Id)));
             var document = await this.LoadXDocument(url, cancellationToken);
-            var podcastValue = document
+            var feedUrl = document
                 .Element(AtomElement("entry"))
                 .Element(Zune08Element("feedUrl")).Value;
 
-            return new Uri(podcastValue);
+            return new Uri(feedUrl);
         }
 
         private string NormalizePodcastId(string id)

@@ -21,11 +21,11 @@ namespace Selrolia.WindowsPhone.ViewModels
     {
       if (args.NavigationMode == System.Windows.Navigation.NavigationMode.New)
       {
-        LoadFeed();
+        LoadFeeds();
       }
     }
 
-    private async void LoadFeed()
+    private async void LoadFeeds()
     {
       Feeds.Clear();
       foreach (var feed in await feedCache.GetFeeds())

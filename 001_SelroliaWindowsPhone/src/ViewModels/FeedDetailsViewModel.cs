@@ -188,8 +188,8 @@ namespace Selrolia.WindowsPhone.ViewModels
 					// Make sure options aren't shown when subscribing.
 					using (SeriesSettingsCommand.DisableCanExecute())
 					{
-						var shi = storeViewModel.SelectedFeed;
-						shi.FeedUri = await storeViewModel.SelectedFeed.StoreProvider.GetFeedUri(storeViewModel.SelectedFeed, CancellationToken.None);
+						var selectedFeed = storeViewModel.SelectedFeed;
+						selectedFeed.FeedUri = await storeViewModel.SelectedFeed.StoreProvider.GetFeedUri(storeViewModel.SelectedFeed, CancellationToken.None);
 						Feed = storeViewModel.SelectedFeed.AsFeed();
 						Feed = await feedCache.CacheStreamingFeed(Feed);
 

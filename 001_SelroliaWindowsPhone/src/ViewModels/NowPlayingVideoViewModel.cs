@@ -220,7 +220,7 @@ namespace Selrolia.WindowsPhone.ViewModels
                     // somehow setting the track to null appears to fix that.
                     videoPlayer.Track = null;
 
-                    messenger.Post(new PlayEpisode(trackData, MediaType.Audio, position, resume: false));
+                    messenger.Post(new PlayEpisode(trackData, MediaType.Audio, position, navigate: false));
                     NavigationService.Replace(ViewUris.NowPlaying());
                 }
             }

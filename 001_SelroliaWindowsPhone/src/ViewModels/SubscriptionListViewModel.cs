@@ -70,28 +70,28 @@ namespace Selrolia.WindowsPhone.ViewModels
 			}
 		}
 
-		private void OnSubscriptionCreated(SubscriptionCreated obj)
+		private void OnSubscriptionCreated(SubscriptionCreated message)
 		{
 			this.LoadData();
 		}
 
-		private void OnSubscriptionDeleted(SubscriptionRemoved obj)
+		private void OnSubscriptionDeleted(SubscriptionRemoved message)
 		{
-			var removed = allSubscriptions.FirstOrDefault(x => x.SubscriptionId == obj.SubscriptionId);
+			var removed = allSubscriptions.FirstOrDefault(x => x.SubscriptionId == message.SubscriptionId);
 
 			if (removed != null)
 			{
 				this.allSubscriptions.Remove(removed);
 			}
 
-			removed = this.AudioSubscriptions.FirstOrDefault(s => s.SubscriptionId == obj.SubscriptionId);
+			removed = this.AudioSubscriptions.FirstOrDefault(s => s.SubscriptionId == message.SubscriptionId);
 
 			if (removed != null)
 			{
 				this.AudioSubscriptions.Remove(removed);
 			}
 
-			removed = this.VideoSubscriptions.FirstOrDefault(s => s.SubscriptionId == obj.SubscriptionId);
+			removed = this.VideoSubscriptions.FirstOrDefault(s => s.SubscriptionId == message.SubscriptionId);
 
 			if (removed != null)
 			{
@@ -195,7 +195,7 @@ namespace Selrolia.WindowsPhone.ViewModels
 			get
 			{
 				return this.deleteAllCacheCommand ??
-					 (this.deleteAllCacheCommand = new DelegateCommand(this.OnDeleteAgentCache));
+					 (this.deleteAllCacheCommand = new DelegateCommand(this.OnDeleteAllCache));
 			}
 		}
 
@@ -253,7 +253,7 @@ namespace Selrolia.WindowsPhone.ViewModels
 			return !message.IsPinned;
 		}
 
-		private void OnDeleteAgentCache()
+		private void OnDeleteAllCache()
 		{
 			this.feedCache.DeleteAllData();
 		}

@@ -33,24 +33,24 @@ namespace Selrolia.WindowsPhone.Views
             this.ConfigureContinuumTransition(this.ContinuumInTransition);
             this.ConfigureContinuumTransition(this.ContinuumOutTransition);
 
-            this.SubscriptionPivot.SelectionChanged += OnFeedPivotSelectionChanged;
-            this.Loaded += Store_Loaded;
+            this.SubscriptionPivot.SelectionChanged += OnSubscriptionPivotSelectionChanged;
+            this.Loaded += SubscriptionList_Loaded;
         }
 
         private void SubscriptionPivot_LoadedPivotItem(object sender, Microsoft.Phone.Controls.PivotItemEventArgs e)
         {
             if (e.Item == this.SubscriptionPivot.SelectedItem as PivotItem)
             {
-                this.OnFeedPivotSelectionChanged(this, null);
+                this.OnSubscriptionPivotSelectionChanged(this, null);
             }
         }
 
-        private void Store_Loaded(object sender, RoutedEventArgs e)
+        private void SubscriptionList_Loaded(object sender, RoutedEventArgs e)
         {
-            this.OnFeedPivotSelectionChanged(this, null);
+            this.OnSubscriptionPivotSelectionChanged(this, null);
         }
 
-        private void OnFeedPivotSelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void OnSubscriptionPivotSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             this.activeLinkedItems = this.linkedItems[this.SubscriptionPivot.SelectedIndex];
             var activePivotItem = (PivotItem)this.SubscriptionPivot.Items[this.SubscriptionPivot.SelectedIndex];
