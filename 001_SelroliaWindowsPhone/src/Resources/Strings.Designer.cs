@@ -214,9 +214,9 @@ namespace Selrolia.WindowsPhone.Resources {
         /// <summary>
         ///   Looks up a localized string similar to DOWNLOADING...
         /// </summary>
-        public static string EpisodeDownloadingUknownSizeLabel {
+        public static string EpisodeDownloadingUnknownSizeLabel {
             get {
-                return ResourceManager.GetString("EpisodeDownloadingUknownSizeLabel", resourceCulture);
+                return ResourceManager.GetString("EpisodeDownloadingUnknownSizeLabel", resourceCulture);
             }
         }
         
@@ -394,9 +394,9 @@ namespace Selrolia.WindowsPhone.Resources {
         /// <summary>
         ///   Looks up a localized string similar to NEW EPISODES.
         /// </summary>
-        public static string NewEpisdeCountLabel {
+        public static string NewEpisodeCountLabel {
             get {
-                return ResourceManager.GetString("NewEpisdeCountLabel", resourceCulture);
+                return ResourceManager.GetString("NewEpisodeCountLabel", resourceCulture);
             }
         }
         
@@ -585,9 +585,9 @@ namespace Selrolia.WindowsPhone.Resources {
         /// <summary>
         ///   Looks up a localized string similar to :.
         /// </summary>
-        public static string StatusLabelSeperator {
+        public static string StatusLabelSeparator {
             get {
-                return ResourceManager.GetString("StatusLabelSeperator", resourceCulture);
+                return ResourceManager.GetString("StatusLabelSeparator", resourceCulture);
             }
         }
         

@@ -86,7 +86,7 @@ namespace Selrolia.WindowsPhone.ViewModels
                             var remaining = total - Episode.PlaybackPosition;
                             var status = new StringBuilder();
                             status.Append(Episode.Date.ToString("d"));
-                            status.AppendFormat(Strings.StatusLabelSeperator);
+                            status.AppendFormat(Strings.StatusLabelSeparator);
                             status.AppendFormat(Strings.TimeRemaining, Math.Ceiling(remaining.TotalMinutes), Math.Ceiling(total.TotalMinutes));
                             return status.ToString();
                         }
@@ -102,7 +102,7 @@ namespace Selrolia.WindowsPhone.ViewModels
             {
                 if (Episode.SizeInBytes != 0)
                     return string.Format(Strings.EpisodeDownloadingLabel, Episode.SizeInBytes / BytesInMegaByte);
-                return Strings.EpisodeDownloadingUknownSizeLabel;
+                return Strings.EpisodeDownloadingUnknownSizeLabel;
             }
         }
 

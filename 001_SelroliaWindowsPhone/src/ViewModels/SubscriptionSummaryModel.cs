@@ -59,8 +59,8 @@ namespace Selrolia.WindowsPhone.ViewModels
                 builder.AppendFormat(Strings.EpisodeCountLabel, count);
                 if (unplayed > 0)
                 {
-                    builder.Append(Strings.StatusLabelSeperator);
-                    builder.AppendFormat(Strings.NewEpisdeCountLabel, unplayed);
+                    builder.Append(Strings.StatusLabelSeparator);
+                    builder.AppendFormat(Strings.NewEpisodeCountLabel, unplayed);
                 }
 
                 return builder.ToString();
