@@ -224,7 +224,7 @@ namespace Selrolia.WindowsPhone.Model
             }
 
             var trackData = TrackData.FromEpisode(episode);
-            var track = new AudioTrack(
+            return new AudioTrack(
                 uri,
                 episode.Title,
                 feed.Author,
@@ -233,7 +233,6 @@ namespace Selrolia.WindowsPhone.Model
                 trackData.ToString(),
                 EnabledPlayerControls.All
             );
-            return track;
         }
 
         private Task UpdateCurrentTrackPosition(TrackData currentTrackData)

@@ -106,7 +106,6 @@ namespace Selrolia.WindowsPhone.Model
 		{
 			var subscriptions = await subscriptionService.GetSubscriptions();
 			await feedCache.CleanupCache(subscriptions);
-			var feedDownloadQueue = this.feedDownloadQueue;
 			var episodesToDownload = await feedCache.GetPendingDownloads(subscriptions);
 			await feedDownloadQueue.Enqueue(episodesToDownload);
 		}

@@ -40,7 +40,7 @@ namespace Selrolia.WindowsPhone.Model
 
         public Feed AsFeed()
         {
-            var feed = new Feed(this.FeedUri)
+            return new Feed(this.FeedUri)
             {
                 SubscriptionId = Guid.NewGuid(),
                 Title = this.Title,    
@@ -50,8 +50,6 @@ namespace Selrolia.WindowsPhone.Model
                 ThumbnailImageUri = this.ImageUri,
                 MediaType = this.MediaType ?? Model.MediaType.Audio,
             };
-
-            return feed;
         }
 
         Uri IFeedDescriptor.ThumbnailImageUri

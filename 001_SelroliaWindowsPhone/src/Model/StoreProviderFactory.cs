@@ -43,9 +43,9 @@ namespace Selrolia.WindowsPhone.Model
                     return settings.Store;
 
                 if (System.Threading.Thread.CurrentThread.CurrentCulture.TwoLetterISOLanguageName.ToLowerInvariant() != "en")
-                    return "iTunes";
+                    return ITunesStoreProvider.StoreName;
 
-                return "Xbox";
+                return XboxMusicStoreProvider.StoreName;
             }
         }
 

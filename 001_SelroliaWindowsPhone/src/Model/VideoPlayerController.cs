@@ -241,15 +241,13 @@ namespace Selrolia.WindowsPhone.Model
             var trackData = TrackData.FromEpisode(episode);
 
             // Create the track object
-            VideoTrack track = new VideoTrack(
+            return new VideoTrack(
                 source,
                 episode.Title,
                 feed.Author,
                 feed.Title,
                 artUri,
                 trackData.ToString());
-
-            return track;
         }
 
         private Task<VideoTrack> GetVideoTrackStartedAsync()

@@ -60,9 +60,7 @@ namespace Selrolia.WindowsPhone.ViewModels
 
     private EpisodeDetailsViewModel CreateViewModel(Episode episode)
     {
-      var vm = new EpisodeDetailsViewModel(episode, messenger, showDownloadStatusCommand, null, episodeCommands);
-      
-      return vm;
+      return new EpisodeDetailsViewModel(episode, messenger, showDownloadStatusCommand, null, episodeCommands);
     }
 
     private void OnShowDownloadStatus(EpisodeDetailsViewModel model)

@@ -238,8 +238,7 @@ namespace Selrolia.WindowsPhone.ViewModels
 
 		private EpisodeDetailsViewModel CreateEpisodeViewModel(Episode episode)
 		{
-			var vm = new EpisodeDetailsViewModel(episode, messenger, episodeDetailsCommand, playEpisodeCommand, episodeCommands);
-			return vm;
+			return new EpisodeDetailsViewModel(episode, messenger, episodeDetailsCommand, playEpisodeCommand, episodeCommands);
 		}
 
 		private async void OnTogglePlayed(EpisodeDetailsViewModel model)
